@@ -1,0 +1,20 @@
+using Jalromex.Maths;
+using Jalromex.Debugging;
+using Jalromex.Core;
+using Proteus.Technical;
+using Proteus.Environment;
+
+namespace Proteus.World
+{
+    /// <summary>
+    /// Creature kinds, with no explicit numeric values assigned.
+    /// </summary>
+    public enum AnimalType
+    {
+        Worms,
+        Owl,
+        Crabs,
+        Fireflies,
+    }
+
+}

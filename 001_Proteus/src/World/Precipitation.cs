@@ -1,0 +1,15 @@
+using Proteus.Core;
+using Proteus.Utility;
+
+namespace Proteus.World
+{
+	/// <summary>
+	/// Precipitation kind; None means clear.
+	/// </summary>
+	public enum Precipitation
+	{
+		None,
+		Rain,
+		Snow
+	}
+}

@@ -1,0 +1,81 @@
+using System;
+using Jalromex.Core;
+using Jalromex.Maths;
+
+namespace Proteus.World;
+
+/// <summary>
+/// Samples terrain height at points around a critter and returns a steering vector away from
+/// positions at or below height 0.
+/// </summary>
+public class TerrainProbes
+{
+    private Critter mOwner;
+
+    private Vector2f[] mOffsets;
+
+    private bool mCurrentPosGood;
+
+    private float mBadProbes;
+
+    private Vector2f mLastGoodPos;
+
+    public bool CurrentPosGood => mCurrentPosGood;
+
+    public float BadProbes => mBadProbes;
+
+    public TerrainProbes(Critter owner, int numProbes)
+    {
+        mCurrentPosGood = true;
+        mOwner = owner;
+        mOffsets = new Vector2f[numProbes];
+        for (int i = 0; i < numProbes; i++)
+        {
+            // Each offset is a direction at an equal angle step, so probes are a fixed distance
+            // from the owner no matter what radius is passed in.
+            mOffsets[i] = new Vector2f(Utils.TWOPI / numProbes * i);
+        }
+    }
+
+    public Vector2f Test(float radius)
+    {
+        int num = 0;
+        Vector2f xY = mOwner.Position.XY;
+        Vector2f vector = default(Vector2f);
+        for (int i = 0; i < mOffsets.Length; i++)
+        {
+            Vector2f probePos = xY + mOffsets[i];
+            if (IsPositionBad(probePos))
+            {
+                vector -= mOffsets[i];
+                num++;
+            }
+        }
+        // This is the fraction of probes that failed, in 0 to 1.
+        mBadProbes = (float)num / (float)mOffsets.Length;
+        if (!vector.IsZero())
+        {
+            // Skip normalizing a zero vector, which happens when no probes failed or the failures
+            // cancel out.
+            vector.Normalize();
+        }
+        mCurrentPosGood = !IsPositionBad(xY);
+        if (mCurrentPosGood)
+        {
+            mLastGoodPos = xY;
+        }
+        else
+        {
+            // When the owner itself is on bad ground, this pull back toward the last good spot is
+            // added without normalizing, so it grows with the distance.
+            Vector2f vector2 = mLastGoodPos - xY;
+            vector += vector2;
+        }
+        return vector;
+    }
+
+    private bool IsPositionBad(Vector2f probePos)
+    {
+        return mOwner.World.GetTerrainHeight(probePos.X, probePos.Y) <= 0f;
+    }
+}
