@@ -22,7 +22,7 @@ namespace Proteus.World
         /// Used to make their wake up time defer a little more as time moves forwards.
         float mWakeTimeOffset;
 
-        private static AnimInitData flyingAid = new AnimInitData("mightfly", 16, 0, 6, 2, facingRepeatUp: true);
+        private static AnimInitData flyingAid = new AnimInitData("mightfly", 16, 0, 6, 2, true);
         private static VelocityParams velParamsNormal = new VelocityParams(
             mNewVelMixFactor: 0.9f,
             mPreventTerrainCrash: true, 

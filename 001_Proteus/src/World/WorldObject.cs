@@ -521,7 +521,7 @@ namespace Proteus.World
             {
                 mCurrentAnimation = anim;
                 mCurrentAnimation.Reset();
-                mCurrentAnimation.Playback = Animation.PlaybackType.LoopForward;
+                mCurrentAnimation.Playback = Animation.PlaybackType.Forwards;
             }
         }
 

@@ -17,6 +17,12 @@ namespace Tianxia.Drawing
 	public class RenderPatch
 	{
 		
+		// Edge directions, clockwise from the top; the opposite edge is (d + 2) & 3.
+		public const int NORTH = 0;
+		public const int EAST = 1;
+		public const int SOUTH = 2;
+		public const int WEST = 3;
+
 		private const int mMaxDepth = 256;
 		private static int[] mChildRefs = new int[mMaxDepth];
 		public static float LODTolerance = 50.0f;
@@ -37,6 +43,8 @@ namespace Tianxia.Drawing
 		{
 			FlatDebug,
 			FlatLit,
+			LEFT = FlatDebug,
+			RIGHT = FlatLit,
 		}
 		public RenderPatch(RenderPatch parent)
 		{
@@ -631,7 +639,7 @@ namespace Tianxia.Drawing
 					Gl.glBegin(Gl.GL_TRIANGLES);
 					break;
 				default:
-					Gl.glDepthMask(Gl.GL_FALSE);
+					Gl.glDepthMask(false);
 					Gl.glEnable(Gl.GL_LINE_SMOOTH);
 					Gl.glBegin(Gl.GL_LINES);
 					break;
@@ -646,7 +654,7 @@ namespace Tianxia.Drawing
 					break;
 				default:
 					Gl.glEnd();
-					Gl.glDepthMask(Gl.GL_TRUE);
+					Gl.glDepthMask(true);
 					break;
 			}
 		}

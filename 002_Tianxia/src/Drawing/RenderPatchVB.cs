@@ -6,7 +6,6 @@ using Tao.OpenGl;
 
 using Jalromex.Maths;
 
-using Tianxia.Controller;
 using Tianxia.Model;
 
 namespace Tianxia.Drawing

@@ -1,6 +1,5 @@
 using System;
 
-using Tianxia.Core;
 using Tianxia.Drawing;
 using Tianxia.Model;
 

@@ -1183,14 +1183,18 @@ namespace Jalromex.Drawing
 			Left = 0,
 			Right,
 			Justified,
-			Centre
+			Centre,
+			Center = Centre,
+			Middle = Centre
 		}
 		public enum VerticalJustification
 		{
 			Top = 0,
 			Bottom,
 			Justified,
-			Centre
+			Centre,
+			Center = Centre,
+			Middle = Centre
 		}
     }
 }

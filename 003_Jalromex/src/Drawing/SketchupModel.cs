@@ -89,7 +89,7 @@ namespace Jalromex.Drawing
 								//only support triangles:
 								if (parsed.Length == 4)
 								{
-									RawTriangle tri = new RawTriangle();
+									Face tri = new Face();
 									
 									for (int i = 1; i < parsed.Length; i++)
 									{
@@ -126,6 +126,7 @@ namespace Jalromex.Drawing
 				Vertex[] vertsForGL = new Vertex[verts.Count];
 				for (int i = 0; i < verts.Count; i++)
 				{
+				    vertsForGL[i] = new Vertex();
 				    vertsForGL[i].VertexPos = verts[i];
 					vertsForGL[i].Normal = normals[i];
 					vertsForGL[i].TexCoord[0] = uvs[i];

@@ -14,6 +14,15 @@ namespace Jalromex.Drawing
         public int[] mUVs = new int[4];
     }
 
+    /// <summary>
+    /// The faces read for one material, before they become drawable.
+    /// </summary>
+    public class RawMesh
+    {
+        public string mMaterialName;
+        public List<Face> mTrianglesByIndex = new List<Face>();
+    }
+
     public class Submesh
     {
         public string mMaterialName;
@@ -29,7 +38,7 @@ namespace Jalromex.Drawing
         {
             mFaces = faces.ToArray();
 
-            uint regKey = materialData.Materials[mMaterialName].TextureCRC;
+            long regKey = materialData.Materials[mMaterialName].TextureCRC;
             Surface texSurface = TextureLoader.Instance.GetTexture(regKey);
 
             mSprite = new GLSprite(texSurface);

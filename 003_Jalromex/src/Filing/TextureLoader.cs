@@ -7,6 +7,11 @@ using Jalromex.Drawing;
 namespace Jalromex.Filing
 {
     /// <summary>
+    /// Called by TextureLoader.Load with the surface of a texture it has just loaded.
+    /// </summary>
+    public delegate void OnLoadTextureCallback(Surface surface);
+
+    /// <summary>
     /// A handle to a texture object loaded by TextureLoader.
     /// </summary>
     public struct TextureHandle

@@ -8,8 +8,6 @@ using System.Drawing;
 using Jalromex.Maths;
 using Jalromex.Core;
 using Jalromex.Entities;
-using Jalromex.Physics;
-using Jalromex.Collision;
 
 namespace Jalromex.World
 {

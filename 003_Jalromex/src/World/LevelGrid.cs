@@ -4,7 +4,6 @@ using System.Xml;
 using System.Drawing;
 using Jalromex.Maths;
 
-using SdlDotNet.Graphics.Primitives;
 using SdlDotNet.Graphics;
 
 

@@ -3,10 +3,8 @@ using System.Xml;
 using System.IO;
 using SdlDotNet.Graphics;
 using System.Drawing;
-using SdlDotNet.Graphics.Primitives;
 using Jalromex.Filing;
 using Jalromex.Drawing;
-using SdlDotNet.Graphics.Sprites;
 
 namespace Jalromex.World
 {

@@ -5,6 +5,16 @@ using System.Drawing;
 
 namespace Jalromex.World
 {
+    /// <summary>
+    /// What a trigger does to its target.
+    /// </summary>
+    public enum TriggerActionType
+    {
+        Activate,
+        Deactivate,
+        Toggle
+    }
+
     public class TriggerAction
     {
         public TriggerActionType Type;
