@@ -5,7 +5,7 @@ namespace Tianxia.Model
 	/// <summary>
 	/// Grid of terrain tiles. All heights are stored per tile.
 	/// </summary>
-	public class Terrain : Jalromex.Core.Grids.Grid
+	public class Terrain : Grid
 	{
 		public TerrainTile TerrainTile(int x, int y)
 		{

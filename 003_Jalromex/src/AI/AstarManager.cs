@@ -275,12 +275,12 @@ namespace Jalromex.AI
                     // Try and pull the next item off the queue.
                     if (mPendingRequests.Count > 0)
                     {
-                        // First in, first out. The solver must be back in Created here, otherwise
+                        // First in, first out. The solver must be back in IDLE here, otherwise
                         // the check below throws.
                         mCurrentItem = mPendingRequests[0];
                         mPendingRequests.RemoveAt(0);
                         // This should never fail.
-                        if (mSolver.CurrentStatus != PathStatus.Created)
+                        if (mSolver.CurrentStatus != AstarSolver<NODE>.Status.IDLE)
                             throw (new Exception("AstarSolver in an inconsistent state - logic error"));
                     }
                     else
@@ -296,7 +296,7 @@ namespace Jalromex.AI
                     
                     // RequestPath is issued only on the first slice. Later Update calls keep
                     // calling Process on the same problem.
-                    if (mSolver.CurrentStatus == PathStatus.Created)
+                    if (mSolver.CurrentStatus == AstarSolver<NODE>.Status.IDLE)
                     {
                         mSolver.RequestPath(mCurrentItem.Spec);
                     }

@@ -12,6 +12,16 @@ namespace Jalromex.Maths
 			mZ = z;
 		}
 
+		public Vector3f(float x, float y)
+			: this(x, y, 0)
+		{
+		}
+
+		public Vector3f(Vector3f rhs)
+			: this(rhs.mX, rhs.mY, rhs.mZ)
+		{
+		}
+
 		/// <summary>
 		/// Builds a unit vector in the XY plane pointing at the given angle, with Z zeroed.
 		/// </summary>

@@ -1,9 +1,7 @@
-using Jalromex.Graphics;
 using Jalromex.Maths;
 using Jalromex.Input;
 using Jalromex;
 using Jalromex.Core;
-using Jalromex.Charts.General;
 
 namespace Tianxia.Model.Builder
 {

@@ -161,7 +161,7 @@ namespace Tianxia.Model.Builder
                         int tileIndex = world.RNG.Next(reg.InternalTiles.Count);
                         Vector2f middle = (Vector2f)reg.InternalTiles[tileIndex];
                         float lumpHeight = world.RNG.RandomInRange(0.5f, 2.5f);
-                        mWorld.Terrain.AddLump(middle, lumpHeight, 1f);
+                        mWorld.Terrain.AddLump(middle, lumpHeight, 1f, false);
                     }
                 }
             }

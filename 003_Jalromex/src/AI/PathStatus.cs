@@ -1,0 +1,12 @@
+namespace Jalromex.AI
+{
+	public enum PathStatus
+	{
+		Created,
+		Pending,
+		Processing,
+		CompletedSuccess,
+		CompletedFailure,
+		NotFound
+	}
+}

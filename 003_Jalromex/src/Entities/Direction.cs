@@ -1,0 +1,10 @@
+namespace Jalromex.Entities
+{
+	/// <summary>
+	/// The direction a hit lands from.
+	/// </summary>
+	public enum Direction
+	{
+		NONE
+	}
+}
