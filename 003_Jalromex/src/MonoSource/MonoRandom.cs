@@ -11,7 +11,7 @@ namespace MonoSource
 	{
 		private const int MBIG = int.MaxValue;
 		private const int MSEED = 161803398;
-		private const int LogLength = 1000;
+		private const int LogLength = 256;
 
 		private int inext;
 		private int inextp;
