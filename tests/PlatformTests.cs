@@ -1,0 +1,46 @@
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using Jalromex.Core;
+using Xunit;
+
+public class PlatformTests
+{
+	[Theory]
+	[InlineData(1)]
+	[InlineData(300)]
+	public void HiddenBytesSurviveAPng(int length)
+	{
+		byte[] data = new byte[length];
+		new System.Random(length).NextBytes(data);
+		string file = Path.GetTempFileName();
+		using (Bitmap bitmap = new Bitmap(40, 30))
+		{
+			Steganographer.Encode(bitmap, data);
+			bitmap.Save(file, ImageFormat.Png);
+		}
+		using (Bitmap read = new Bitmap(file))
+		{
+			Assert.Equal(data, Steganographer.Decode(read));
+		}
+		File.Delete(file);
+	}
+
+	[Theory]
+	[InlineData("resources/Fonts/debugfont.fnt")]
+	[InlineData("Resources/fonts/debugfont.fnt")]
+	[InlineData("resources/bitmaps/blank.png")]
+	[InlineData("Resources/Bitmaps/blank.png")]
+	[InlineData("resources/models\\../Bitmaps/blank.png")]
+	public void FixPathFindsEachSpelling(string spelling)
+	{
+		string root = Path.Combine(Path.GetTempPath(), "modlookup-test");
+		Directory.CreateDirectory(Path.Combine(root, "resources/Fonts"));
+		Directory.CreateDirectory(Path.Combine(root, "resources/bitmaps"));
+		Directory.CreateDirectory(Path.Combine(root, "resources/models"));
+		File.WriteAllText(Path.Combine(root, "resources/Fonts/debugfont.fnt"), "");
+		File.WriteAllText(Path.Combine(root, "resources/bitmaps/blank.png"), "");
+
+		Assert.True(File.Exists(new ModLookup().fixPath(root + "/" + spelling)));
+	}
+}
