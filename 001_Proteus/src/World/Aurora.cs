@@ -137,7 +137,7 @@ namespace Proteus.World
 			Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_FOG);
 			Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_DEPTH_TEST);
 			
-			Tao.OpenGl.Gl.glDepthMask (0);
+			Tao.OpenGl.Gl.glDepthMask (false);
 			
 			for (int c = 0; c < mCurtains.Count; c++)
 			{
@@ -149,7 +149,7 @@ namespace Proteus.World
 			Batcher.Instance.Flush ();
 			
 			World.TxRenderer.Camera.SetUpProjectionNearAndFar();
-			Tao.OpenGl.Gl.glDepthMask (1);
+			Tao.OpenGl.Gl.glDepthMask (true);
 			Tao.OpenGl.Gl.glEnable(Tao.OpenGl.Gl.GL_DEPTH_TEST);
 			Tao.OpenGl.Gl.glEnable(Tao.OpenGl.Gl.GL_FOG);
 			Tao.OpenGl.Gl.glBlendFunc(Tao.OpenGl.Gl.GL_SRC_ALPHA, Tao.OpenGl.Gl.GL_ONE_MINUS_SRC_ALPHA);

@@ -631,7 +631,7 @@ namespace Tianxia.Drawing
 					Gl.glBegin(Gl.GL_TRIANGLES);
 					break;
 				default:
-					Gl.glDepthMask(Gl.GL_FALSE);
+					Gl.glDepthMask(false);
 					Gl.glEnable(Gl.GL_LINE_SMOOTH);
 					Gl.glBegin(Gl.GL_LINES);
 					break;
@@ -646,7 +646,7 @@ namespace Tianxia.Drawing
 					break;
 				default:
 					Gl.glEnd();
-					Gl.glDepthMask(Gl.GL_TRUE);
+					Gl.glDepthMask(true);
 					break;
 			}
 		}

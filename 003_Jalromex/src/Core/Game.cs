@@ -819,7 +819,7 @@ namespace Jalromex.Core
 		virtual protected void PreRender()
 		{			
 			// Clear the RenderTarget's buffer
-			Gl.glDepthMask(Gl.GL_TRUE);	
+			Gl.glDepthMask(true);	
 			// Depth-buffer clears respect the depth mask, so the mask is turned on first or the
 			// depth buffer would keep old values.
 			Gl.glClear(Gl.GL_COLOR_BUFFER_BIT | Gl.GL_DEPTH_BUFFER_BIT);

@@ -448,9 +448,9 @@ namespace Jalromex.Drawing
         Gl.glDisable(Gl.GL_ALPHA_TEST);
       }
 
-      // mGlWriteToDepthBuffer is passed straight through as a GL boolean, so it should be GL_TRUE
+      // mGlWriteToDepthBuffer is compared with GL_TRUE, so it should be GL_TRUE
       // or GL_FALSE.
-      Gl.glDepthMask(mGlWriteToDepthBuffer);
+      Gl.glDepthMask(mGlWriteToDepthBuffer == Gl.GL_TRUE);
       Gl.glTexParameteri(Gl.GL_TEXTURE_2D, Gl.GL_TEXTURE_MIN_FILTER,
           mGlMinFilter);
       Gl.glTexParameteri(Gl.GL_TEXTURE_2D, Gl.GL_TEXTURE_MAG_FILTER,
