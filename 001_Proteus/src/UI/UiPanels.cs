@@ -158,12 +158,12 @@ namespace Proteus.UI
             btn.AnchorV = anv;
             // Offsets are stored as uint, so a rect extending past the panel edge wraps to a very
             // large value instead of going negative.
-            if (btn.AnchorV != AnchorV.None && rect.X >= 0)
+            if (btn.AnchorH != AnchorH.None && rect.X >= 0)
             {
                 btn.AnchorOffsetLeft = (uint)(rect.X);
                 btn.AnchorOffsetRight = (uint)(Width - (rect.X + rect.Width));
             }
-            if (btn.AnchorH != AnchorH.None && rect.Y >= 0)
+            if (btn.AnchorV != AnchorV.None && rect.Y >= 0)
             {
                 btn.AnchorOffsetTop = (uint)(rect.Y);
                 btn.AnchorOffsetBottom = (uint)(Height - (rect.Y + rect.Height));
