@@ -198,7 +198,7 @@ namespace Proteus.World
 
 		public void LuaRegistration(object target, LuaInterface.Lua lua)
 		{
-			LuaHelper.RegisterType (lua, "Jalromex.Drawing.ColorF");
+			LuaHelper.RegisterType (lua, "Jalromex.Core.ColorF");
 			LuaHelper.RegisterType (lua, "Proteus.World.Clut");
 			LuaHelper.RegisterType (lua, "Proteus.World.ClutEntry");
 			

@@ -656,7 +656,7 @@ namespace Proteus.World
             LuaHelper.RegisterType(lua, "Proteus.World.WorldInitData");
             LuaHelper.RegisterType(lua, "Proteus.World.TimeOfDay");
             LuaHelper.RegisterType(lua, "Proteus.World.TerrainPaintData");
-            LuaHelper.RegisterType(lua, "Proteus.World.Weather");
+            LuaHelper.RegisterType(lua, "Tianxia.Model.Weather");
 
             //World Init Data
             LuaHelper.RegisterFunction(lua, this, "SetWorldInitData");

@@ -4,7 +4,7 @@ using Jalromex;
 using Jalromex.AI;
 using Jalromex.Animationery;
 using Jalromex.Maths;
-using Lua = KopiLua.Lua;
+using Lua = LuaInterface.Lua;
 
 namespace Proteus.World
 {
