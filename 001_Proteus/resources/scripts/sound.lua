@@ -7,7 +7,7 @@ local loops = {
 	"ghostdusttrail",
 	-- critter groups (worlddb.lua)
 	"crab", "frog", "lovebird", "mayfly", "flashbug", "cricket", "quail", "owl", "squirrel",
-	"tuneworm", "bat", "watson",
+	"tuneworm", "bat", "watson", "bee_hive", "bee_mellow", "bee_mad",
 }
 for i, name in ipairs(loops) do
 	MakeLoopingElementQuick(name, "silent", 255, 1, 1)

@@ -26,6 +26,15 @@ flower:SetSoilAffs("1,0.6 1,1 1,1 1,0.6 1")
 flower:SetTreeAffs(1, 0.2)
 AddItem(flower)
 
+-- planted on graves only
+local graveFlower = dbHerb("uniqueflower_grave")
+graveFlower.StemSprite = AnimInitData("herbs", 16, 0, 2, 1, false)
+graveFlower.ColorName = "veg_herb"
+graveFlower.UseInScatterStep = false
+graveFlower.NumOffspring = 0
+graveFlower:SetTreeAffs(1, 1)
+AddItem(graveFlower)
+
 -- Trees
 local function tree(name)
 	local t = dbTree(name)
@@ -45,13 +54,13 @@ local oak = tree("tree")
 oak:SetSoilAffs("1,1 1,0.5 1,1 1,0.8 1")
 AddItem(oak)
 
-local giant = tree("GiantTree")
+local giant = tree("giantTree")
 giant.IsGiant = true
 giant.FoliageScale = 2
 giant.UseInScatterStep = false
 AddItem(giant)
 
--- Buildings, named after the kind of special object each one is
+-- Buildings: what the interest nodes build (InterestNodeSystem) and the town signposts
 local function building(name, special, colour)
 	local b = dbBuilding(name)
 	if special ~= nil then b:SetSpecial(special) end
@@ -60,13 +69,16 @@ local function building(name, special, colour)
 	return b
 end
 
-building("SeasonGate", "SeasonGate", "built_Stone").Model = "resources/models/stone.obj"
-building("SeasonGateClue", "SeasonGateClue", "built_Stone").Model = "resources/models/stone.obj"
-building("Home", "Home", "built_Stone").Model = "resources/models/stone.obj"
-building("TownBlock", "TownBlock", "built_Tower")
-building("Memorial", "Memorial", "built_Stone")
-building("SpiritStatue", "SpiritStatue", "built_Stone")
-building("Bonfire", "Bonfire", "built_Stone")
+local stone = "resources/models/stone.obj"
+building("seasonGate", "SeasonGate", "built_Stone").Model = stone
+building("circleStone", nil, "built_Stone").Model = stone
+building("avenueStone", "SeasonGateClue", "built_Stone").Model = stone
+building("cairn", nil, "built_Stone").Model = stone
+building("house", "Home", "built_Stone").Model = stone
+building("tower", "TownBlock", "built_Tower")
+building("memorial", "Memorial", "built_Stone")
+building("spiritStatue", "SpiritStatue", "built_Stone")
+building("bonfire", "Bonfire", "built_Stone")
 building("townSign", "Signpost", "built_Stone").Billboard = AnimInitData("sign", 32, 0, 0, 1, false)
 
 -- Critter groups: class by full type name, count, seasons, where they live
@@ -91,8 +103,10 @@ critters("cricket", "Cricket", "", 3, 6, "summer;autumn")
 critters("quail", "Quail", "1", 2, 4, "summer;autumn")
 local owl = critters("owl", "Owl", "", 1, 1, "autumn;winter")
 owl.RequiresTree = true
-owl:SetTreeAffinities("tree;GiantTree")
+owl:SetTreeAffinities("tree;giantTree")
 critters("squirrel", "Squirrel", "1", 1, 2, "autumn").MaxInstances = 4
 critters("tuneworm", "TuneWorm", "wormcritter2", 2, 3, "autumn")
 critters("bat", "Bat", "", 3, 5, "winter")
 critters("watson", "WatsonFox", "", 1, 1, "winter")
+-- kept by houses only (no placement score: never placed at random)
+critters("bee_hive", "Bee", "", 3, 5, "spring;summer;autumn").PlacementScore = 0
