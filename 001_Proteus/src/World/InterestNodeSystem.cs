@@ -221,10 +221,15 @@ namespace Proteus.World
 		}
 
 		/// <summary>
-		/// Stones in a line through the region towards the circle, set across it.
+		/// Stones in a line through the region towards the circle, set across it; none in the
+		/// sea round the omphalos.
 		/// </summary>
 		void BuildAvenue(GameWorldRegion gwr)
 		{
+			if (!CheckOnLand(gwr))
+			{
+				return;
+			}
 			float angle;
 			foreach (Vector2f pos in gwr.GenerateAvenueLocationsTowards(InterestNodeType.Circle, AvenueStonesEachSide, AvenueSpacing, out angle))
 			{
