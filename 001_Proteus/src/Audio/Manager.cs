@@ -7,7 +7,6 @@ using LuaInterface;
 using Jalromex.Core;
 using Proteus.World;
 using Jalromex.Maths;
-using Jalromex.Utilities;
 using Jalromex.Debugging;
 using Jalromex.Audio;
 

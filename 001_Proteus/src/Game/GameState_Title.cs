@@ -20,7 +20,6 @@ namespace Proteus.Game
 	using Jalromex.Core;
 	using Jalromex.Drawing;
 	using Jalromex.Maths;
-	using Jalromex.Tweaking;
 	using Jalromex.Animationery;
 	using Color = System.Drawing.Color;
 	using Rectangle = System.Drawing.Rectangle;
@@ -824,9 +823,9 @@ namespace Proteus.Game
 
 			int indent = 32;
 			RectangleF creditRect = new RectangleF(margin + indent, Screen.Height - margin - 48, -1, -1);
-			font.Draw("Robin Hale", creditRect, BitmapFont.HorizontalJustification.Left, BitmapFont.VerticalJustification.Top, 0, ColorF.White, 1.0f);
+			font.Draw("Robin Hale", creditRect, BitmapFont.HorizontalJustification.Left, BitmapFont.VerticalJustification.Top, 0, ColorF.White, 1.0f, false);
 			creditRect.Y += font.LineHeight + 8;
-			font.Draw("Jules Marlow", creditRect, BitmapFont.HorizontalJustification.Left, BitmapFont.VerticalJustification.Top, 0, ColorF.White, 1.0f);
+			font.Draw("Jules Marlow", creditRect, BitmapFont.HorizontalJustification.Left, BitmapFont.VerticalJustification.Top, 0, ColorF.White, 1.0f, false);
 
 		}
 
@@ -848,7 +847,7 @@ namespace Proteus.Game
 			int xpos = (Screen.Width - ((ProteusGame)ProteusGame.ProteusInstance).FontFancy.GetStringWidth(creatingOrRecreating, textScale)) / 2;
 			int ypos = Screen.Height - margin - 40;
 			RectangleF creditRect = new RectangleF(xpos, ypos, Screen.Width, -1);
-			fancyFont.Draw(str, creditRect, BitmapFont.HorizontalJustification.Left, BitmapFont.VerticalJustification.Bottom, 0, new ColorF(1, 1, 1, 0.5f), textScale);
+			fancyFont.Draw(str, creditRect, BitmapFont.HorizontalJustification.Left, BitmapFont.VerticalJustification.Bottom, 0, new ColorF(1, 1, 1, 0.5f), textScale, false);
 		}
 
 		private void DrawTitleLetters()

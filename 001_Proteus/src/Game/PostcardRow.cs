@@ -4,7 +4,6 @@ using System.Linq;
 using System.Drawing;
 using Jalromex.Core;
 using Jalromex.Maths;
-using Jalromex.Core.Extern;
 
 namespace Proteus.Game
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using Jalromex.Battle_State;
 using Jalromex.Maths;
 using Jalromex.Debugging;
 using Tao.OpenGl;
@@ -13,11 +12,7 @@ using SdlDotNet.Input;
 using Jalromex.Filing;
 using Jalromex.Drawing;
 using Jalromex.Core;
-using Jalromex.Scene;
-using Jalromex.Sound;
 using Jalromex.AI;
-using Proteus.Core;
-using Proteus.Scenes;
 using System.IO;
 
 using Proteus.World;

@@ -10,22 +10,15 @@ using SdlDotNet.Audio;
 using Tao.Sdl;
 using Tao.OpenGl;
 using Jalromex.UI;
-using Jalromex.Nodes;
 using Jalromex;
 using Jalromex.Drawing;
 using Jalromex.Maths;
 using Jalromex.Core;
-using Jalromex.Data;
-using Jalromex.Xml;
 using Jalromex.Animationery;
 using Jalromex.Audio;
-using Jalromex.Tools;
-using Jalromex.Tilibra;
-using Jalromex.Desmodus;
 using Jalromex.Input;
 using MonoSource;
 using Proteus.Game;
-using Proteus.Gumpy;
 using Proteus.UI;
 
 namespace Proteus.UI

@@ -1,14 +1,12 @@
 using Jalromex.Core;
 using Jalromex.UI;
 using Jalromex.Drawing;
-using SdlDotNet.Graphics.Sprites;
 using SdlDotNet.Graphics;
 using System.Drawing;
 using Jalromex.Audio;
 using Proteus.Game;
 using Proteus.World;
 using Tao.OpenGl;
-using Jalromex.Sorting;
 
 namespace Proteus.UI
 {

@@ -1,8 +1,6 @@
 using Jalromex.Maths;
 using Jalromex.Debugging;
 using Jalromex.Core;
-using Proteus.Technical;
-using Proteus.Environment;
 
 namespace Proteus.World
 {

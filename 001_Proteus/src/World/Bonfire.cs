@@ -2,10 +2,7 @@ using Jalromex.Maths;
 using Jalromex.Core;
 using Proteus.Game;
 using MonoSource;
-using Jalromex.Tilibra;
 using System.Drawing;
-using Jalromex.Desmodus;
-using Jalromex.Tools;
 
 namespace Proteus.World
 {

@@ -4,10 +4,7 @@ using System.Drawing;
 using Jalromex.Filing;
 using Jalromex.Maths;
 using Jalromex.Drawing;
-using Jalromex.Drawing.Cameras;
 using Jalromex.Animationery;
-using Jalromex.KopiLua;
-using Jalromex.Tiling;
 
 namespace Proteus.World
 {

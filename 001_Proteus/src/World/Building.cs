@@ -1,17 +1,11 @@
 using System;
 using Proteus.Game;
-using Proteus.World.Senses;
 using Jalromex.World;
 using Jalromex.Maths;
 using Jalromex.Animationery;
 using MonoSource;
-using Jalromex.Tools;
-using Jalromex.Desmodus;
-using Jalromex.Nodes;
 using Jalromex.Core;
-using Jalromex.Tilibra;
 using Jalromex.Drawing;
-using Jalromex.Struct;
 
 namespace Proteus.World
 {

@@ -3,7 +3,6 @@ using Jalromex.Animationery;
 using Jalromex.Core;
 using Jalromex.Maths;
 using Jalromex.Drawing;
-using Jalromex.Tools;
 using System.Drawing;
 
 namespace Proteus.World

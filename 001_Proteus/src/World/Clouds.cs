@@ -6,7 +6,6 @@ using Jalromex.Maths;
 using Jalromex.Filing;
 using Tao.OpenGl;
 using System.Drawing;
-using Jalromex.Scripting;
 using MonoSource;
 
 namespace Proteus.World

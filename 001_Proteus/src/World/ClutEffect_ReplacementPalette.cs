@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Jalromex;
 using Jalromex.Core;
-using Jalromex.Log;
 
 namespace Proteus.World
 {

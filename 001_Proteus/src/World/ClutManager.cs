@@ -322,7 +322,7 @@ namespace Proteus.World
 			}
 		}
 		
-		public void StartOscillators(WwRandom rng, float amplitude, float minPeriod, float maxPeriod, bool variableComponents)
+		public void StartOscillators(WwRandom rng, float amplitude, float minPeriod, float maxPeriod, bool variableComponents = true)
 		{
 			mHueOscillator.Set (rng, amplitude, minPeriod, maxPeriod, variableComponents);
 		}

@@ -4,7 +4,6 @@ using Jalromex.AI;
 using Jalromex.Maths;
 using Jalromex.Filing;
 using Jalromex.Core;
-using Jalromex.Maths.Geometry;
 using Jalromex.Animationery;
 using Jalromex.Debugging;
 
@@ -368,7 +367,7 @@ namespace Proteus.World
         /// If our height above the terrain is outside the comfortable range, we
         /// apply a force to take us back into the comfortable reunge.
         /// </summary>
-        protected Vector3f GetMaintainHeightForce(float minComfortableHeight, float maxComfortableHeight, float reduceUpwardForce)
+        protected Vector3f GetMaintainHeightForce(float minComfortableHeight, float maxComfortableHeight, float reduceUpwardForce = 1f)
         {
             float heightAboveGround = Position.Z - this.World.GetTerrainHeight(Position.X, Position.Y);
             float pushUp = 0.0f;
@@ -413,7 +412,7 @@ namespace Proteus.World
 
         public bool AvoidCollisions { get; protected set; }
 
-        protected void ApplyVel(float timeDelta, Vector3f vel, VelocityParams velParams, float reduceUpwardForce)
+        protected void ApplyVel(float timeDelta, Vector3f vel, VelocityParams velParams, float reduceUpwardForce = 1f)
         {
             // Avoidance is added before blending, so it is smoothed and speed-capped like any
             // other steering.

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Jalromex.Maths;
 using Jalromex.Core;
 using Jalromex.World;
-using Proteus.Core;
 using Jalromex.Audio;
 
 namespace Proteus.World
@@ -767,7 +766,7 @@ namespace Proteus.World
 			base.OnSeasonChange();
 		}
 		
-		internal Vector3f ModifyToAvoidCollision(Vector3f pos, float timeStep, Vector3f vel, WorldObject exception)
+		internal Vector3f ModifyToAvoidCollision(Vector3f pos, float timeStep, Vector3f vel, WorldObject exception = null)
 		{
 			// return small vector nudge
 			if (mCollidables == null || mCollidables.Count == 0)

@@ -4,8 +4,6 @@ using Jalromex.AI;
 
 namespace Proteus.World
 {
-    public delegate bool CheckCondition(CritterState state, Critter owner);
-    public delegate void TransitionCallback(CritterState state, Critter owner);
 
 
     // A derived FiniteState that keeps track of time spent in state, how to 'animate' its owning critter, and
@@ -187,7 +185,7 @@ namespace Proteus.World
             CueSound(cue, intrinsicVol);
         }
 
-        public float MakeAttenuatedVolume(float attenuationFactor, bool attenuate2d)
+        public float MakeAttenuatedVolume(float attenuationFactor, bool attenuate2d = false)
         {
             // With no player there is no listener position, so every cue from this state is
             // silent.

@@ -4,14 +4,7 @@ using Jalromex.Debugging;
 using Jalromex.Filing;
 using Jalromex.Core;
 using Jalromex.Drawing;
-using Jalromex.Drawing.Shaders;
-using Proteus.Technical;
-using Jalromex.Modelling;
 using Jalromex;
-using Jalromex.Scene;
-using Proteus.Environment;
-using Proteus.Environment.Generation;
-using Proteus.Utility;
 
 namespace Proteus.World
 {

@@ -2,7 +2,6 @@ using Jalromex.Maths;
 using Jalromex.Core;
 using System.Collections.Generic;
 using Jalromex.AI;
-using Jalromex.Tiling;
 using Jalromex.Animationery;
 
 namespace Proteus.World

@@ -1,28 +1,17 @@
 using Jalromex.Core;
-using Proteus.Core;
-using Proteus.Utility;
 using System.Xml.XPath;
 using Jalromex.Maths;
 using Jalromex.Debugging;
-using Proteus.World.Player.Actions;
-using Jalromex.Scene;
-using Proteus.World.Gardens;
 using System.Windows.Forms;
 using Jalromex.Filing;
 using Jalromex.Drawing;
 using Proteus.Game;
-using Proteus.World.Creatures;
-using Proteus.World.Player.PostProcessing;
-using Proteus.World.Player.Objects;
-using Jalromex.Modelling;
-using Jalromex.Drawing.Shaders;
-using Proteus.World.Environment;
 
 namespace Proteus.World
 {
 	/// <summary>
-	/// Values run 0 to 44 with no gaps, and NUMEFFECTS (45) is the count. New effects go before it
-	/// and NUMEFFECTS must go up by one.
+	/// Values run 0 to 82 with no gaps, and NUMEFFECTS (83), also named Num, is the count. New
+	/// effects go before it and NUMEFFECTS must go up by one.
 	/// </summary>
 	public enum DivEff
 	{
@@ -75,6 +64,46 @@ namespace Proteus.World
 		WeatherModSnow = 43,
 		WeatherModClear = 44,
 
-		NUMEFFECTS = 45
+		TimeAccelSlow = 45,
+		Mute = 46,
+		MuteSickness = 47,
+		MutePost = 48,
+		MuteGravity = 49,
+		ColourR = 50,
+		ColourG = 51,
+		ColourB = 52,
+		SunX = 53,
+		SunY = 54,
+		SunZ = 55,
+		SunSaturation = 56,
+		RandomTint = 57,
+		SensitivityModifier = 58,
+		SensitivityModifierInv = 59,
+		PlayerThreatRange = 60,
+		TeleportMedow = 61,
+		TeleportForest = 62,
+		TeleportSea = 63,
+		WaterLevel = 64,
+		TextureDetail = 65,
+		FogStart = 66,
+		FogEnd = 67,
+		MaterialProps0A = 68,
+		MaterialProps0B = 69,
+		MaterialProps1A = 70,
+		MaterialProps1B = 71,
+		MaterialProps2A = 72,
+		MaterialProps2B = 73,
+		IdMapMat0 = 74,
+		IdMapMat1 = 75,
+		IdMapMat2 = 76,
+		IdMapToggle = 77,
+		PauseMenu = 78,
+		HudFade = 79,
+		CharCreateRed = 80,
+		CharCreateGreen = 81,
+		CharCreateBlue = 82,
+
+		NUMEFFECTS = 83,
+		Num = NUMEFFECTS
 	}
 }

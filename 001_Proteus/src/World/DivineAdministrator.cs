@@ -1,8 +1,6 @@
 using System;
 using Jalromex.Core;
-using Jalromex.Sfx;
 using System.Collections.Generic;
-using Proteus.World.State;
 
 
 using K = SdlDotNet.Input.Key;
@@ -240,8 +238,8 @@ namespace Proteus.World
         }
 
         /// <summary>
-        /// Indexed by DivEff. Any slot left null is skipped by Update and the display, but
-        /// GetEffect on it throws.
+        /// Indexed by DivEff. Any slot left null is skipped by Update and the display, and
+        /// GetEffect on it gives 0.
         /// </summary>
         Effect[] mEffects = new Effect[(int)DivEff.Num];
 
@@ -388,7 +386,7 @@ namespace Proteus.World
 
         internal float GetEffect(DivEff divEff)
         {
-            return mEffects[(int)divEff].GetValue();
+            return mEffects[(int)divEff]?.GetValue() ?? 0f;
         }
 
         internal float GetPlayerSpeedChange()

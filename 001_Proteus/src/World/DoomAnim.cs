@@ -32,7 +32,7 @@ namespace Proteus.World
         /// <param name="numFrames">The total number of frames in , continuing onto the next row as necessary</param>
         /// <param name="frameSize">The width and height of a frame</param>
         /// <param name="frameTime">The time between frames in seconds</param>
-        public DoomAnim(int numFrames, int frameSize, Vector2i sideFrame, float frameTime, bool looping)
+        public DoomAnim(int numFrames, int frameSize, Vector2i sideFrame, float frameTime, bool looping = false)
             : this(numFrames, new Vector2i(frameSize, frameSize), sideFrame, sideFrame + new Vector2i(0, 1), sideFrame + new Vector2i(0, 2), frameTime, looping)
         {
 
@@ -150,7 +150,7 @@ namespace Proteus.World
             return this;
         }
 
-        internal DoomAnim WithBeats(int[] beats)
+        internal DoomAnim WithBeats(params int[] beats)
         {
             mBeats = beats;
             return this;

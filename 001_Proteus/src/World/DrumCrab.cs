@@ -3,10 +3,8 @@ using Jalromex;
 using Jalromex.AI;
 using Jalromex.Animationery;
 using Jalromex.Core;
-using Jalromex.Fileworks;
 using Jalromex.Maths;
 using MonoSource;
-using KopiLua;
 using Tao.OpenGl;
 
 namespace Proteus.World

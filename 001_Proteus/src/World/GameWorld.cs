@@ -19,7 +19,6 @@ using Proteus.Game;
 using Proteus.Audio;
 using Tao.OpenGl;
 
-using SX=SdlDotNet.Graphics.Sprites;
 
 using System.Xml.Serialization;
 using System.Diagnostics;
@@ -2016,6 +2015,18 @@ namespace Proteus.World
         public int CurrentSeason
         {
             get { return mCurrentSeason; }
+        }
+
+        /// <summary>
+        /// CurrentSeason's values by name (the same as Seasons); Fall is Autumn.
+        /// </summary>
+        public static class Season
+        {
+            public const int Spring = Seasons.Spring;
+            public const int Summer = Seasons.Summer;
+            public const int Autumn = Seasons.Autumn;
+            public const int Fall = Seasons.Autumn;
+            public const int Winter = Seasons.Winter;
         }
 
         public bool FirstPlaythrough

@@ -7,7 +7,6 @@ using Jalromex.AI;
 using Jalromex.Core;
 using Proteus.World.Economy;
 using Proteus.World;
-using Proteus.World.Characters;
 
 namespace Proteus.World
 {

@@ -11,10 +11,6 @@ using Jalromex.Filing;
 using Jalromex.Maths;
 using Tao.OpenGl;
 using Jalromex.Input;
-using Proteus.ScriptOT;
-using TinyIoC;
-using KopiLua;
-using EdgeComSourceTest1.Script;
 
 namespace Proteus.World
 {

@@ -6,7 +6,6 @@ using Jalromex.Maths;
 using Jalromex.Animationery;
 using Tianxia.Drawing;
 using Proteus.Game;
-using Proteus.Core;
 using Tao.OpenGl;
 
 namespace Proteus.World

@@ -1,11 +1,5 @@
-using Proteus.Environment;
-using Proteus.Utility;
-using Proteus.Core;
 using Jalromex.Maths;
 using System.Xml.XPath;
-using Proteus.World.Objects.Interest;
-using Jalromex.Modelling;
-using Jalromex.Environment;
 using Proteus.Game;
 using Jalromex.Debugging;
 using Jalromex.Core;

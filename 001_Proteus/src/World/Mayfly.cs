@@ -2,7 +2,6 @@ using Jalromex;
 using Jalromex.AI;
 using Jalromex.Animationery;
 using Jalromex.Core;
-using Jalromex.Fileworks;
 using Jalromex.Maths;
 using MonoSource;
 

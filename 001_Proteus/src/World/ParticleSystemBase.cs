@@ -10,11 +10,7 @@ using Jalromex.Filing;
 using Jalromex.Maths;
 using Tao.OpenGl;
 using Jalromex.Input;
-using Proteus.ScriptOT;
-using TinyIoC;
-using KopiLua;
 using System.Collections.Generic;
-using EdgeComSourceTest1.Script;
 
 namespace Proteus.World
 {

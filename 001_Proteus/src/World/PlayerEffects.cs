@@ -1,7 +1,5 @@
 using Jalromex.Maths;
 using System.Xml.XPath;
-using Proteus.Utility;
-using Proteus.Core;
 
 namespace Proteus.World
 {

@@ -1,8 +1,6 @@
 using Jalromex.Maths;
-using Proteus.Core;
 using Jalromex.Debugging;
 using Jalromex.Core;
-using Jalromex.Collider;
 using Jalromex.Drawing;
 using Jalromex.AI;
 

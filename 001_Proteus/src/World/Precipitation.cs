@@ -1,5 +1,3 @@
-using Proteus.Core;
-using Proteus.Utility;
 
 namespace Proteus.World
 {

@@ -11,7 +11,6 @@ using Jalromex.Animationery;
 using SdlDotNet.Graphics;
 using Tao.OpenGl;
 using Proteus.Game;
-using SdlDotNet.Graphics.Primitives;
 using Jalromex.Debugging;
 using SdlDotNet.Input;
 using MonoSource;

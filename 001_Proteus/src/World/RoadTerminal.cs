@@ -1,6 +1,3 @@
-using Proteus.World.Gardens;
-using Jalromex.Drawing.Shaders;
-using Jalromex.Modelling;
 using Jalromex.Core;
 using Jalromex.Filing;
 using Proteus.Game;

@@ -8,10 +8,7 @@ using Tao.Sdl;
 using MonoSource;
 using Tao.OpenGl;
 using Jalromex.Drawing;
-using Jalromex.Tilibra;
 using Proteus.Game;
-using Jalromex.Desmodus;
-using Jalromex.Tools;
 
 namespace Proteus.World
 {

@@ -1,8 +1,5 @@
-using Proteus.World.Objects;
-using Jalromex.Clock;
 using Jalromex.Maths;
 using Jalromex.Core;
-using Jalromex.Environment;
 
 namespace Proteus.World
 {

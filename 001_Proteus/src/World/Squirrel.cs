@@ -19,7 +19,7 @@ namespace Proteus.World
 		/// Shared by every squirrel; the per-squirrel mRunSpeedFactor scales the acceleration
 		/// passed alongside it in Goto rather than changing these limits.
 		/// </summary>
-		private static Critter.VelocityParams velParamsNormal = new Critter.VelocityParams(maxSpeed: 0.7f, ignoRep: true, stopFactor: 1.2f, triggerRad: 0.72f, accRange: 1.5f);
+		private static Critter.VelocityParams velParamsNormal = new Critter.VelocityParams(0.7f, true, 1.2f, 0.72f, 1.5f);
 
 		#region members
 
@@ -63,7 +63,7 @@ namespace Proteus.World
 		public Squirrel(CritterGroup group, int localId, string additionalInfo, string typename, Vector3f pos, GameWorld world)
 			: base(group, localId, additionalInfo, typename, pos, world)
 		{
-			frameTime = AppGlobal.AbsoluteMinHeight;
+			frameTime = absoluteMinHeight;
 			runFrameTime = 0.075f;
 
 			AvoidCollisions = true;

@@ -4,7 +4,6 @@ using Jalromex;
 using Jalromex.AI;
 using Jalromex.Animationery;
 using Jalromex.Core;
-using Jalromex.Fileworks;
 using Jalromex.Maths;
 using MonoSource;
 

@@ -1,18 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Timers;
-using KopiLua;
 using Jalromex.AI;
 using Jalromex.Core;
 using Jalromex.Debugging;
-using Jalromex.Gfx;
 using Jalromex.Maths;
-using Proteus.Core.Objects;
-using Proteus.Core.Story;
-using Proteus.Core.Story.Nodes;
 using Proteus.Game;
-using Proteus.Utility;
-using Proteus.Gui;
 
 using SdlDotNet.Input;
 namespace Proteus.World

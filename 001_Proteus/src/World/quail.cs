@@ -2,9 +2,7 @@ using Jalromex;
 using System;
 using Jalromex.Core;
 using Jalromex.AI;
-using SM=Jalromex.StaticWrappers;
 using Jalromex.Maths;
-using Proteus.World.Part;
 
 namespace Proteus.World
 {
@@ -18,7 +16,7 @@ namespace Proteus.World
         /// <summary>
         /// Shared by every quail; all movement states pass these same velocity params.
         /// </summary>
-        static VelocityParams velParamsNormal = new VelocityParams(0.7f, true);
+        static VelocityParams velParamsNormal = new VelocityParams(0.7f, true, 1.2f);
 
         TerrainProbes mTerrainProbes;
         string alarmChirpCue;

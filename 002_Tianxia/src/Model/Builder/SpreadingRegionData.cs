@@ -115,6 +115,17 @@ namespace Tianxia.Model.Builder
 			Hills_Rolling,
 
 			Chasm,
+			Shallow_Water,
+
+			// The names the game reads these by
+			Ocean = Water,
+			Lake = Water_Fresh,
+			Deep_Water = Water_Salt,
+			Field = Plains,
+			Flat = Plains,
+			Surface = Plains,
+			Hill = Hills,
+			Mountains = Hills,
 		}
 
 		[System.Flags]
