@@ -24,7 +24,11 @@ namespace Jalromex.Core
 
 		protected Program()
 		{
-			Sdl.SDL_Init(Sdl.SDL_INIT_VIDEO);
+			// Without video, SDL 1.2 fails later where it cannot say why.
+			if (Sdl.SDL_Init(Sdl.SDL_INIT_VIDEO) != 0)
+			{
+				throw new InvalidOperationException(Sdl.SDL_GetError());
+			}
 
 			// The data folder is the current directory or the nearest folder above the exe's
 			// that holds the known resource; if none does, the current directory is kept.
