@@ -1,10 +1,38 @@
 using System.Collections.Generic;
 using Jalromex.AI;
 using MonoSource;
+using Tianxia.Model;
+using Tianxia.Model.Builder;
 using Xunit;
 
 public class CoreTests
 {
+	// The island heightmap as GameWorld.CreateHeightmap builds it for a balanced world.
+	static float[,] BuildIsland(int seed)
+	{
+		const int size = 64;
+		World world = new World(size + 1, size + 1, seed);
+		WorldBuilder builder = new WorldBuilder(world);
+		builder.AddStep(new WGS_InitTerrain());
+		builder.AddStep(new WGS_NodelandBaseTerrain(true, 16, 20, 33, 5.5f));
+		builder.AddStep(new WGS_ClampTerrain(0, 100000));
+		while (!builder.DoStep()) { }
+
+		float[,] heights = new float[size + 1, size + 1];
+		for (int x = 0; x <= size; x++)
+			for (int y = 0; y <= size; y++)
+				heights[x, y] = world.Terrain.TerrainTile(x, y).Height;
+		return heights;
+	}
+
+	[Fact]
+	public void IslandHeightmapFollowsTheSeed()
+	{
+		float[,] first = BuildIsland(1234);
+		Assert.Equal(first, BuildIsland(1234));
+		Assert.NotEqual(first, BuildIsland(4321));
+	}
+
 	[Theory]
 	[InlineData(0)]
 	[InlineData(77)]
