@@ -10,6 +10,7 @@ namespace Jalromex.Drawing
     /// <summary>
     /// Keeps one Blitter per texture for opaque quads and one for translucent quads, and draws
     /// them all in Flush: the opaque ones first, then the translucent ones blended over them.
+    /// Blending stays on after Flush: text drawn straight through a font's own blitter needs it.
     /// </summary>
     public class Batcher
     {
@@ -91,7 +92,6 @@ namespace Jalromex.Drawing
                 Gl.glBlendFunc(Gl.GL_SRC_ALPHA, Gl.GL_ONE_MINUS_SRC_ALPHA);
                 foreach (Blitter blitter in mAlphaBlitters.Values)
                     blitter.Flush();
-                Gl.glDisable(Gl.GL_BLEND);
             }
         }
     }

@@ -43,7 +43,7 @@ namespace Jalromex.Drawing.Primitives
 					float lerp = Utils.Lerp(StartAngle, EndAngle, (float)(j / 2)/ (float)NumSides);
 					// Sin gives X and Cos gives Y, so angle 0 points along +Y and angles increase
 					// clockwise.
-					mVertices[j].VertexPos = new Vector3f((float)Math.Sin(lerp), (float)Math.Cos(lerp), 0);
+					mVertices[j].VertexPos = new Vector3f((float)Math.Sin(lerp), (float)Math.Cos(lerp));
 					mVertices[j].Normal = new Vector3f((float)Math.Sin(lerp), (float)Math.Cos(lerp), 0);
 					// Texture coordinates map the unit circle into the 0..1 square.
 					mVertices[j].TexCoord[0] = mVertices[j].TexCoord[1] = new Vector2f((float)( Math.Sin(lerp) + 1.0) * 0.5f, (float)(Math.Cos(lerp) + 1.0) * 0.5f);

@@ -29,7 +29,7 @@ namespace Jalromex.Drawing.Primitives
             for (int i = 0; i < 8; i++)
             {
                 mVertices[i] = new Vertex();
-                mVertices[i].VertexPos = Box.GetVertex(i);
+                mVertices[i].VertexPos = new Vector3f(Box.GetVertex(i));
             }
 
             // Each normal points out from the box centre along the corner diagonal, then is

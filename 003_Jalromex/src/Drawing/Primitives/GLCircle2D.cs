@@ -71,7 +71,7 @@ namespace Jalromex.Drawing.Primitives
                 // Dividing by NumSides - 1 places the last rim vertex at a full turn, on top of
                 // the first.
                 float CurrAngle = (float)(i - 1) / (float)(NumSides - 1) * (float)Math.PI * 2.0f;
-                mVertices[i].VertexPos = new Vector3f((float)Math.Sin(CurrAngle), (float)Math.Cos(CurrAngle), 0.0f);
+                mVertices[i].VertexPos = new Vector3f((float)Math.Sin(CurrAngle), (float)Math.Cos(CurrAngle));
                 mVertices[i].Normal = new Vector3f((float)Math.Sin(CurrAngle), (float)Math.Cos(CurrAngle), 0.0f);
                 mVertices[i].TexCoord[0] =
                     new Vector2f(
