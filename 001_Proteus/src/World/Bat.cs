@@ -24,11 +24,11 @@ namespace Proteus.World
 
         private static AnimInitData flyingAid = new AnimInitData("mightfly", 16, 0, 6, 2, facingRepeatUp: true);
         private static VelocityParams velParamsNormal = new VelocityParams(
-            mNewVelMixFactor: 0.9f,
-            mPreventTerrainCrash: true, 
-            mMaxSpeed: 1.2f, 
-            mMinComfyHeight: 1f, 
-            mMaxComfyHeight: 1f);
+            0.9f,
+            true, 
+            1.2f, 
+            1f, 
+            1f);
 
         public Bat(CritterGroup group, int localId, string additionalInfo, string typename, Vector3f pos, GameWorld world) :
             base(group, localId, additionalInfo, typename, pos, world)

@@ -289,10 +289,10 @@ namespace Proteus.World
         {
             // make a list of all the region's tiles which are low and flat
             var tiles = region.GetFilteredTiles(
-                slopeThreshold: 0.005f,
-                maxHeight: 6.0f,
-                minWater: 0,
-                maxWater: 27.0f);
+                0.005f,
+                6.0f,
+                0,
+                27.0f);
 
             for (int i = tiles.Count - 1; i <= 0; ++i)
             {

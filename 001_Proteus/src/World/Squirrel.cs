@@ -85,7 +85,7 @@ namespace Proteus.World
 
 			DoomAnim run = new DoomAnim(5, mDoomFrameSize, new Vector2i(3, 0), runFrameTime, true)
 				.WithBeats(1, 0, 0, 1, 0);
-			run = run.WithVelocityBasedAnimSpeed(velocityForSameSpeedAsAnim: 1);
+			run = run.WithVelocityBasedAnimSpeed(1);
 
 			// Descend uses row 3 and 4 sprite frames starting at column 0, ascend the same rows
 			// starting at column 4.

@@ -1,0 +1,51 @@
+using Jalromex.Core;
+using Jalromex.Maths;
+using Proteus.World;
+using Xunit;
+
+public class PostcardTests
+{
+	[Fact]
+	public void PostcardDataReadsBackWhatGetPostcardDataWrote()
+	{
+		PostcardData written = new PostcardData();
+		written.WorldSize = 96;
+		written.WorldSeed = 1234567;
+		written.EasterEggFlags = 5;
+		written.Day = 3;
+		written.Hour = 19.5f;
+		written.Season = Seasons.Autumn;
+		written.PlayerPos = new Vector3f(40.25f, 12.5f, 3.125f);
+		written.PlayerFacing = 135f;
+		written.PlayerHeadTilt = -12.5f;
+		written.MiscBuffer = new WwBuffer(new byte[] { 7, 8, 9 });
+
+		// The layout of ProteusGame.GetPostcardData
+		WwBuffer buff = new WwBuffer();
+		buff.WriteString("Proteus");
+		buff.WriteShort(4);
+		written.ToFromBuffer(true, buff);
+		buff.WriteByte(42);
+
+		WwBuffer card = new WwBuffer(buff.ToArray());
+		Assert.True(card.ValidateString("Proteus"));
+		Assert.Equal(4, card.ReadShort());
+		PostcardData read = new PostcardData();
+		read.ToFromBuffer(false, card);
+
+		Assert.Equal(written.WorldSeed, read.WorldSeed);
+		Assert.Equal(written.WorldSize, read.WorldSize);
+		Assert.Equal(written.EasterEggFlags, read.EasterEggFlags);
+		Assert.Equal(written.Season, read.Season);
+		Assert.Equal(written.Day, read.Day);
+		Assert.Equal(written.Hour, read.Hour);
+		Assert.Equal(written.PlayerPos.X, read.PlayerPos.X);
+		Assert.Equal(written.PlayerPos.Y, read.PlayerPos.Y);
+		Assert.Equal(written.PlayerPos.Z, read.PlayerPos.Z);
+		Assert.Equal(written.PlayerFacing, read.PlayerFacing);
+		Assert.Equal(written.PlayerHeadTilt, read.PlayerHeadTilt);
+		Assert.Equal(new byte[] { 7, 8, 9 }, read.MiscBuffer.ToArray());
+		// Nothing past the misc bytes was taken.
+		Assert.Equal(42, card.ReadByte());
+	}
+}
