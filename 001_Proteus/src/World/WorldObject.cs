@@ -520,7 +520,7 @@ namespace Proteus.World
             {
                 mCurrentAnimation = anim;
                 mCurrentAnimation.Reset();
-                mCurrentAnimation.Playback = Animation.PlaybackType.LoopForward;
+                mCurrentAnimation.Playback = Animation.PlaybackType.Forwards;
             }
         }
 
