@@ -17,6 +17,11 @@ namespace Jalromex.Maths
 		{
 		}
 
+		public Vector3f(Vector3f rhs)
+			: this(rhs.mX, rhs.mY, rhs.mZ)
+		{
+		}
+
 		/// <summary>
 		/// Builds a unit vector in the XY plane pointing at the given angle, with Z zeroed.
 		/// </summary>
