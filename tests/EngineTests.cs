@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using Jalromex.AI;
 using Jalromex.Core;
 using Jalromex.Editors;
 using Jalromex.World;
@@ -80,8 +81,13 @@ public class EngineTests
 		foreach (float w in new float[] { 0, 1, 0, 3, 0 })
 			items.Add(new Weighted { Weight = w });
 		WwRandom rng = new WwRandom(7);
+		Dictionary<string, float> slices = new Dictionary<string, float> { { "none", 0 }, { "a", 1 }, { "b", 3 }, { "nil", 0 } };
+		RouletteWheel<string> wheel = new RouletteWheel<string>(rng, slices);
 		for (int i = 0; i < 500; i++)
+		{
 			Assert.NotEqual(0f, rng.RoulettePickFromList(items, false).Weight);
+			Assert.NotEqual(0f, slices[wheel.Spin()]);
+		}
 	}
 
 	[Fact]
