@@ -7,7 +7,6 @@ namespace Jalromex.UI
     using Jalromex.Core;
     using Jalromex.Input;
     using Jalromex.Maths;
-    using Jalromex.Rendery;
 
     /// <summary>
     /// Basic text entry widget.
