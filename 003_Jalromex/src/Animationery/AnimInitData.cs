@@ -15,7 +15,7 @@ namespace Jalromex.Animationery
             LowerCentre,
             Centre,
             TopCentre,
-            Centred
+            Centred = Centre
         }
 
         public string mTextureName;
