@@ -44,14 +44,14 @@ namespace Jalromex.UI
     /// </summary>
     public class OnMouseEventArgs : UiEventArgs
     {
-        private MouseState mState;
+        private MouseStateRecorder mState;
 
-        public OnMouseEventArgs(MouseState state)
+        public OnMouseEventArgs(MouseStateRecorder state)
         {
             mState = state;
         }
 
-        public MouseState State
+        public MouseStateRecorder State
         {
             get { return mState; }
         }
@@ -59,26 +59,26 @@ namespace Jalromex.UI
 
     public class OnMouseEnterArgs : OnMouseEventArgs
     {
-        public OnMouseEnterArgs(MouseState state) : base(state) { }
+        public OnMouseEnterArgs(MouseStateRecorder state) : base(state) { }
     }
 
     public class OnMouseExitArgs : OnMouseEventArgs
     {
-        public OnMouseExitArgs(MouseState state) : base(state) { }
+        public OnMouseExitArgs(MouseStateRecorder state) : base(state) { }
     }
 
     public class OnMouseMoveArgs : OnMouseEventArgs
     {
-        public OnMouseMoveArgs(MouseState state) : base(state) { }
+        public OnMouseMoveArgs(MouseStateRecorder state) : base(state) { }
     }
 
     public class OnMouseClickArgs : OnMouseEventArgs
     {
-        public OnMouseClickArgs(MouseState state) : base(state) { }
+        public OnMouseClickArgs(MouseStateRecorder state) : base(state) { }
     }
 
     public class OnMouseReleaseArgs : OnMouseEventArgs
     {
-        public OnMouseReleaseArgs(MouseState state) : base(state) { }
+        public OnMouseReleaseArgs(MouseStateRecorder state) : base(state) { }
     }
 }
