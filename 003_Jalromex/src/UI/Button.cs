@@ -2,7 +2,6 @@ using System.Drawing;
 using SdlDotNet.Graphics;
 using Jalromex.Core;
 using Jalromex.Drawing;
-using Jalromex.Maths;
 
 namespace Jalromex.UI
 {

@@ -162,7 +162,8 @@ namespace Jalromex.UI
         }
 
         /// <summary>
-        /// The fade alpha, multiplied by the parent's, so a fading window fades its contents.
+        /// A widget of the UI's own (a window) fades out when hidden and in when shown, at the UI's
+        /// FadeSpeed; a widget inside takes its parent's alpha, and has none while hidden.
         /// </summary>
         public float DrawAlpha
         {
@@ -171,7 +172,7 @@ namespace Jalromex.UI
                 if (mParent == null)
                     return mDrawAlpha;
 
-                return mDrawAlpha * mParent.DrawAlpha;
+                return mHidden ? 0.0f : mParent.DrawAlpha;
             }
         }
 
@@ -188,13 +189,13 @@ namespace Jalromex.UI
         }
 
         /// <summary>
-        /// Draws the children that are shown or still fading out.
+        /// Draws the children that are shown.
         /// </summary>
         public virtual void Draw()
         {
             foreach (Widget w in mWidgets)
             {
-                if (!w.Hidden || w.DrawAlpha > 0.01f)
+                if (!w.Hidden)
                     w.Draw();
             }
         }
