@@ -1,5 +1,9 @@
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using Jalromex.Core;
 using Jalromex.Maths;
+using Proteus.Game;
 using Proteus.World;
 using Xunit;
 
@@ -47,5 +51,43 @@ public class PostcardTests
 		Assert.Equal(new byte[] { 7, 8, 9 }, read.MiscBuffer.ToArray());
 		// Nothing past the misc bytes was taken.
 		Assert.Equal(42, card.ReadByte());
+	}
+
+	static string SaveCard(string name, WwBuffer hidden)
+	{
+		string path = Path.Combine(Path.GetTempPath(), name);
+		using (Bitmap bitmap = new Bitmap(64, 40))
+		{
+			Steganographer.Encode(bitmap, hidden.ToArray());
+			bitmap.Save(path, ImageFormat.Png);
+		}
+		return path;
+	}
+
+	[Fact]
+	public void PostcardReadsItsSeedAndEndsLoadedEvenWithoutWorldData()
+	{
+		PostcardData data = new PostcardData();
+		data.WorldSize = 48;
+		data.WorldSeed = 4242;
+		data.MiscBuffer = new WwBuffer();
+		WwBuffer buff = new WwBuffer();
+		buff.WriteString("Proteus");
+		buff.WriteShort(4);
+		data.ToFromBuffer(true, buff);
+		Postcard card = new Postcard(SaveCard("worldb-card.png", buff));
+		card.ReadFromFile();
+		Assert.True(card.IsLoaded());
+		Assert.True(card.HasValidData());
+		Assert.Equal(4242, card.WorldSeed);
+
+		// Taken on the title screen: no world, so only the tag and version.
+		WwBuffer titleOnly = new WwBuffer();
+		titleOnly.WriteString("Proteus");
+		titleOnly.WriteShort(4);
+		Postcard title = new Postcard(SaveCard("worldb-title.png", titleOnly));
+		title.ReadFromFile();
+		Assert.True(title.IsLoaded());
+		Assert.False(title.HasValidData());
 	}
 }
