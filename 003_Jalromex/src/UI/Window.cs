@@ -117,7 +117,7 @@ namespace Jalromex.UI
 
             if (mouse.LButtonJustPressed && Contains(mouse.Position))
             {
-                Widget under = GetTopMostWidgetUnder(mouse.Position, false);
+                Widget under = GetTopMostWidgetUnder(mouse.Position, true);
                 if (under == this || under == mPane)
                 {
                     Rectangle r = WorldRect;
