@@ -38,8 +38,8 @@ namespace Jalromex.UI
         public AnchorV AnchorV = AnchorV.None;
 
         /// <summary>
-        /// Distances kept from the parent's edges (from its centre when centred). Set from the
-        /// local rect when the anchor is chosen.
+        /// Distances kept from the parent's edges. A centred widget sits half their difference
+        /// off the parent's centre, so equal offsets centre it.
         /// </summary>
         public uint AnchorOffsetLeft;
         public uint AnchorOffsetRight;
