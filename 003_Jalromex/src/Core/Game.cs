@@ -371,6 +371,8 @@ namespace Jalromex.Core
 			set
 			{
 				mResizeable = value;
+				// As in ResetVideoMode: a resizeable screen's viewport follows its size.
+				mLockViewportSize = !mResizeable;
 			}
 		}
 
