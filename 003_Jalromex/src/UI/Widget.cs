@@ -38,8 +38,8 @@ namespace Jalromex.UI
         public AnchorV AnchorV = AnchorV.None;
 
         /// <summary>
-        /// Distances kept from the parent's edges (from its centre when centred). Set from the
-        /// local rect when the anchor is chosen.
+        /// Distances kept from the parent's edges. A centred widget sits half their difference
+        /// off the parent's centre, so equal offsets centre it.
         /// </summary>
         public uint AnchorOffsetLeft;
         public uint AnchorOffsetRight;
@@ -162,7 +162,8 @@ namespace Jalromex.UI
         }
 
         /// <summary>
-        /// The fade alpha, multiplied by the parent's, so a fading window fades its contents.
+        /// A widget of the UI's own (a window) fades out when hidden and in when shown, at the UI's
+        /// FadeSpeed; a widget inside takes its parent's alpha, and has none while hidden.
         /// </summary>
         public float DrawAlpha
         {
@@ -171,7 +172,7 @@ namespace Jalromex.UI
                 if (mParent == null)
                     return mDrawAlpha;
 
-                return mDrawAlpha * mParent.DrawAlpha;
+                return mHidden ? 0.0f : mParent.DrawAlpha;
             }
         }
 
@@ -188,13 +189,13 @@ namespace Jalromex.UI
         }
 
         /// <summary>
-        /// Draws the children that are shown or still fading out.
+        /// Draws the children that are shown.
         /// </summary>
         public virtual void Draw()
         {
             foreach (Widget w in mWidgets)
             {
-                if (!w.Hidden || w.DrawAlpha > 0.01f)
+                if (!w.Hidden)
                     w.Draw();
             }
         }
