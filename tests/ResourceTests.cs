@@ -14,35 +14,10 @@ using Xunit;
 /// </summary>
 public class ResourceTests
 {
-	class TestGame : Jalromex.Core.Game
-	{
-		public override string Title { get { return "test"; } }
-		public override string KnownResourceFilename { get { return "resources/Fonts/debugfont.fnt"; } }
-	}
-
-	static readonly object sLock = new object();
-
-	// Like the game, work from the folder that holds the resources.
-	static ResourceTests()
-	{
-		DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-		while (!Directory.Exists(Path.Combine(dir.FullName, "001_Proteus")))
-		{
-			dir = dir.Parent;
-		}
-		Directory.SetCurrentDirectory(Path.Combine(dir.FullName, "001_Proteus"));
-	}
-
-	// Texture and script paths go through the game's ModLookup.
+	// Texture and script paths go through the game's ModLookup, from the folder that holds the resources.
 	static void NeedGame()
 	{
-		lock (sLock)
-		{
-			if (Jalromex.Core.Game.Instance == null)
-			{
-				new TestGame();
-			}
-		}
+		TestGame.Start();
 	}
 
 	// Colour names the code asks for by name, and the vignette palettes.
@@ -134,6 +109,7 @@ public class ResourceTests
 	[Fact]
 	public void ScriptErrorEscapesWorldDatabase()
 	{
+		NeedGame();
 		string bad = Path.GetTempFileName();
 		File.WriteAllText(bad, "AddItem(dbHerb(\"seaweed\"))\nerror(\"broken database\")\n");
 		// WorldDatabase looks in Resources/scripts: climb from there to the root.

@@ -15,15 +15,7 @@ public class WorldTests
 	/// </summary>
 	static GameWorld Generate(int seed)
 	{
-		Directory.SetCurrentDirectory(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "../../../../001_Proteus"));
-		if (ProteusGame.ProteusInstance == null)
-		{
-			// What ProteusGame.Main and Run set up before any world is made, short of a window.
-			ProteusGame game = new ProteusGame();
-			typeof(ProteusGame).GetField("mProteusInstance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, game);
-			typeof(Jalromex.Core.Game).GetMethod("EnumerateVideoModes", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(game, null);
-			typeof(ProteusGame).GetField("mSettings", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(game, new Settings(Path.GetTempPath() + "proteus-test"));
-		}
+		TestGame.Start();
 		GameWorld world = new PossibleWorld(48, seed, "default").Pick();
 		// TickGenerationUntilFinished starts the section timer before the steps.
 		typeof(GameWorld).GetMethod("StartLoadTiming", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(world, null);
