@@ -13,7 +13,7 @@ using Xunit;
 /// <summary>
 /// The title screen as a user runs it: Proteus.exe started as Main starts it ("window", sound
 /// through SDL's dummy driver, a HOME of its own) on the X display the tests run under, driven
-/// by xdotool (keys held for a few frames: the game reads key state once a tick). The window
+/// by xdotool (keys and buttons held for a few frames: the game reads key state once a tick). The window
 /// is 960x600 at the display's top left.
 /// </summary>
 public class TitleTests : IDisposable
@@ -79,12 +79,12 @@ public class TitleTests : IDisposable
 
 	static void Key(string key)
 	{
-		XDo("keydown " + key + " sleep 0.15 keyup " + key);
+		XDo("keydown " + key + " sleep 0.3 keyup " + key);
 	}
 
 	static void Click(int x, int y)
 	{
-		XDo("mousemove " + x + " " + y + " sleep 0.2 mousedown 1 sleep 0.15 mouseup 1");
+		XDo("mousemove " + x + " " + y + " sleep 0.2 mousedown 1 sleep 0.3 mouseup 1");
 	}
 
 	void AssertQuits()
@@ -185,12 +185,12 @@ public class TitleTests : IDisposable
 	public void AltEnterTogglesFullscreenAtTheScreensSize()
 	{
 		Start();
-		XDo("keydown alt keydown Return sleep 0.15 keyup Return keyup alt");
+		XDo("keydown alt keydown Return sleep 0.3 keyup Return keyup alt");
 		Thread.Sleep(2000);
 		Assert.Contains("Fullscreen True", SettingsText);
 		using (Bitmap shot = Screenshot())
 			Assert.Equal(1280, shot.Width);
-		XDo("keydown alt keydown Return sleep 0.15 keyup Return keyup alt");
+		XDo("keydown alt keydown Return sleep 0.3 keyup Return keyup alt");
 		Thread.Sleep(2000);
 		Assert.Contains("Fullscreen False", SettingsText);
 		using (Bitmap shot = Screenshot())
@@ -232,6 +232,7 @@ public class TitleTests : IDisposable
 		}
 
 		Start();
+		Thread.Sleep(2000); // out of the black
 		// Sky above the horizon, ground below it.
 		using (Bitmap shot = Screenshot())
 			Assert.NotEqual(shot.GetPixel(20, 500), shot.GetPixel(20, 20));
