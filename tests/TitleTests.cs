@@ -189,7 +189,11 @@ public class TitleTests : IDisposable
 		Thread.Sleep(2000);
 		Assert.Contains("Fullscreen True", SettingsText);
 		using (Bitmap shot = Screenshot())
+		{
 			Assert.Equal(1280, shot.Width);
+			// Drawn over the whole screen: the ground reaches its bottom right corner.
+			Assert.Equal(shot.GetPixel(200, 690), shot.GetPixel(1270, 790));
+		}
 		XDo("keydown alt keydown Return sleep 0.3 keyup Return keyup alt");
 		Thread.Sleep(2000);
 		Assert.Contains("Fullscreen False", SettingsText);
