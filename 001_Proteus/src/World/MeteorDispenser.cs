@@ -22,9 +22,9 @@ namespace Proteus.World
 		const float NormalInterval = 40f;
 		const float ShowerInterval = 6f;
 		const float NightHours = 4f;
-		const float Size = 0.012f;
+		const float Size = 0.015f;
 		const int TailLength = 8;
-		const float TailStep = 0.02f;
+		const float TailStep = 0.03f;
 		const float SkyRadius = 1.2f;
 
 		CelestialSphere mSphere;
@@ -63,7 +63,7 @@ namespace Proteus.World
 			{
 				WwRandom rng = mSphere.World.RNG;
 				Meteor m = new Meteor();
-				m.Pos = new Vector2f(rng.RandomInRange(0f, 360f), rng.RandomInRange(25f, 70f));
+				m.Pos = new Vector2f(rng.RandomInRange(0f, 360f), rng.RandomInRange(8f, 50f));
 				m.Motion = new Vector2f(rng.RandomInRange(10f, 30f) * rng.RandomSign(), -rng.RandomInRange(8f, 20f));
 				m.MaxLife = m.Life = rng.RandomInRange(0.4f, 1.2f);
 				mMeteors.Add(m);
