@@ -56,7 +56,7 @@ namespace Proteus.World
 			{
 				AddInfo(InterestNodeType.ChristmasTree, ScoreForest, BuildChristmasTree, 1, 1, RoadTerminal.None);
 			}
-			// Set by GameWorld round the omphalos, so not scored. Roads keep off the circle.
+			// Set by GameWorld round the omphalos, so not scored. No road starts on the gate.
 			AddInfo(InterestNodeType.Circle, null, BuildCircle, 0, 0, RoadTerminal.None);
 			AddInfo(InterestNodeType.StoneAvenue, null, BuildAvenue, 0, 0, RoadTerminal.None);
 		}
