@@ -749,6 +749,7 @@ namespace Proteus.World
 
         internal void SetSeasonTriggerClue()
         {
+            World.SeasonTransitionGate.AddClueObject(this);
         }
         #endregion
 
