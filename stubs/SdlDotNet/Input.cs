@@ -26,8 +26,8 @@ namespace SdlDotNet.Input
 	[Flags]
 	public enum KeyModifier
 	{
-		None = 0, LeftShift = 1, RightShift = 2, LeftControl = 64, RightControl = 128,
-		LeftAlt = 256, RightAlt = 512, LeftMeta = 1024, RightMeta = 2048, NumLock = 4096, Caps = 8192
+		LeftShift = 1, RightShift = 2, LeftControl = 64, RightControl = 128,
+		LeftAlt = 256, RightAlt = 512, LeftMeta = 1024, RightMeta = 2048
 	}
 
 	public static class Keyboard

@@ -32,7 +32,7 @@ namespace Jalromex.Drawing
             }
         }
 
-        protected Surface mSurface;
+        private Surface mSurface;
         private int mTextureId;
         private bool mUploaded;
 

@@ -7,12 +7,10 @@ namespace Jalromex.Editors
     /// </summary>
     internal abstract class MapEditorAction : Action
     {
-        private string mName;
         private Level mLevel;
 
         public MapEditorAction(string name, Level level)
         {
-            mName = name;
             mLevel = level;
         }
 

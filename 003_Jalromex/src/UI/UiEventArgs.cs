@@ -13,7 +13,6 @@ namespace Jalromex.UI
         public Widget DestinationWidget
         {
             get { return mDestinationWidget; }
-            set { mDestinationWidget = value; }
         }
 
         public UiEventArgs WithDestinationWidget(Widget destination)

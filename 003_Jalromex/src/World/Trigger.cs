@@ -6,13 +6,10 @@ using System.Drawing;
 namespace Jalromex.World
 {
     /// <summary>
-    /// What a trigger does to its target.
+    /// What a trigger does to its target; level files give it as a number, and no code names one.
     /// </summary>
     public enum TriggerActionType
     {
-        Activate,
-        Deactivate,
-        Toggle
     }
 
     public class TriggerAction

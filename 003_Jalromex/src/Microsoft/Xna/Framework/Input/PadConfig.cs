@@ -10,8 +10,6 @@ namespace Microsoft.Xna.Framework.Input
 
         public PadConfig(string name, int id)
         {
-            this.Name = name;
-            this.ID = id;
             this.LeftStick = new Stick();
             this.Dpad = new Input();
             for (int i = 0; i < this.buttons.Length; i++)
@@ -20,8 +18,6 @@ namespace Microsoft.Xna.Framework.Input
             }
         }
 
-        public string Name { get; private set; }
-        public int ID { get; private set; }
         public Stick LeftStick { get; private set; }
         public Input Dpad { get; private set; }
 
