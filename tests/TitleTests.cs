@@ -117,8 +117,12 @@ public class TitleTests : IDisposable
 	public void Dispose()
 	{
 		if (mGame != null && !mGame.HasExited)
+		{
 			mGame.Kill();
-		Directory.Delete(mHome, true);
+			mGame.WaitForExit();
+		}
+		if (Directory.Exists(mHome))
+			Directory.Delete(mHome, true);
 	}
 
 	[Fact]
