@@ -155,7 +155,12 @@ namespace Proteus.UI
             {
                 if ((message as InterfaceCommandEventArgs).mCmd == "postcards")
                 {
-                    System.Diagnostics.Process.Start(Game.ProteusGame.ProteusInstance.GameDataLocation + "/Postcards");
+                    string folder = Game.ProteusGame.ProteusInstance.GameDataLocation + "/Postcards";
+                    // Mono's shell execute hands no folder to the desktop's opener: name it (xdg-open, from xdg-utils)
+                    if (System.Environment.OSVersion.Platform == System.PlatformID.Unix)
+                        System.Diagnostics.Process.Start("xdg-open", folder);
+                    else
+                        System.Diagnostics.Process.Start(folder);
                 }
             }
             return base.ReceiveMessage(SourceWidget, message);
