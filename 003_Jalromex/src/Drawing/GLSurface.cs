@@ -11,16 +11,13 @@ namespace Jalromex.Drawing
     /// </summary>
     public class GLSurface
     {
-        private static bool mMode2D;
         /// <summary>
         /// Setting it to true loads a projection in screen pixels, y down, for 2D drawing.
         /// </summary>
         public static bool Mode2D
         {
-            get { return mMode2D; }
             set
             {
-                mMode2D = value;
                 if (value)
                 {
                     Gl.glMatrixMode(Gl.GL_PROJECTION);

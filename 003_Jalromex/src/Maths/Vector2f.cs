@@ -83,16 +83,11 @@ namespace Jalromex.Maths
 		}
 
 		/// <summary>
-		/// Angle in radians from the X axis; setting gives a unit vector at that angle.
+		/// Angle in radians from the X axis.
 		/// </summary>
 		public float Direction
 		{
 			get { return (float)System.Math.Atan2(mY, mX); }
-			set
-			{
-				mX = (float)System.Math.Cos(value);
-				mY = (float)System.Math.Sin(value);
-			}
 		}
 
 		/// <summary>

@@ -34,7 +34,7 @@ namespace Jalromex.UI
     /// </summary>
     public class UiSoundEventArgs : UiEventArgs
     {
-        public string Filename { get; set; }
+        public string Filename { get; }
     }
 
     /// <summary>
