@@ -9,8 +9,8 @@ namespace Jalromex.Core
 	public static class Utils
 	{
 		public const float Pi = (float)Math.PI;
-		public const float Pif = (float)Math.PI;
-		public const float CPiF = (float)Math.PI;
+		public const float Pif = Pi;
+		public const float CPiF = Pi;
 		public const float TWOPI = (float)(Math.PI * 2);
 		public const float CDeg2Rad = (float)(Math.PI / 180);
 
@@ -21,6 +21,7 @@ namespace Jalromex.Core
 		public class PulseFn
 		{
 			private float mSharpness;
+			private float mPower;
 			private float mEdge;
 
 			/// <param name="sharpness">how many standard deviations fit in a half width</param>
@@ -31,8 +32,6 @@ namespace Jalromex.Core
 				mPower = power;
 				mEdge = (float)Math.Exp(-0.5 * sharpness * sharpness);
 			}
-
-			private float mPower;
 
 			public float Rbf(float dx, float halfWidth, float peak)
 			{
