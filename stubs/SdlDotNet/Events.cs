@@ -69,6 +69,8 @@ namespace SdlDotNet.Core
 				{
 					break;
 				}
+				// The window system's other messages: Windows Forms serves the clipboard's requests from here.
+				System.Windows.Forms.Application.DoEvents();
 
 				int now = Sdl.SDL_GetTicks();
 				frames++;
