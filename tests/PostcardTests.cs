@@ -53,9 +53,12 @@ public class PostcardTests
 		Assert.Equal(42, card.ReadByte());
 	}
 
-	static string SaveCard(string name, WwBuffer hidden)
+	/// <summary>
+	/// A postcard PNG as the game saves one, holding the hidden bytes; a world's card when the
+	/// bytes are CardData's.
+	/// </summary>
+	internal static string SaveCard(string path, WwBuffer hidden)
 	{
-		string path = Path.Combine(Path.GetTempPath(), name);
 		using (Bitmap bitmap = new Bitmap(64, 40))
 		{
 			Steganographer.Encode(bitmap, hidden.ToArray());
@@ -64,18 +67,26 @@ public class PostcardTests
 		return path;
 	}
 
-	[Fact]
-	public void PostcardReadsItsSeedAndEndsLoadedEvenWithoutWorldData()
+	/// <summary>
+	/// The tag, the version and a size-48 world's data, as GetPostcardData writes them.
+	/// </summary>
+	internal static WwBuffer CardData(int seed)
 	{
 		PostcardData data = new PostcardData();
 		data.WorldSize = 48;
-		data.WorldSeed = 4242;
+		data.WorldSeed = seed;
 		data.MiscBuffer = new WwBuffer();
 		WwBuffer buff = new WwBuffer();
 		buff.WriteString("Proteus");
 		buff.WriteShort(4);
 		data.ToFromBuffer(true, buff);
-		Postcard card = new Postcard(SaveCard("worldb-card.png", buff));
+		return buff;
+	}
+
+	[Fact]
+	public void PostcardReadsItsSeedAndEndsLoadedEvenWithoutWorldData()
+	{
+		Postcard card = new Postcard(SaveCard(Path.Combine(Path.GetTempPath(), "worldb-card.png"), CardData(4242)));
 		card.ReadFromFile();
 		Assert.True(card.IsLoaded());
 		Assert.True(card.HasValidData());
@@ -85,7 +96,7 @@ public class PostcardTests
 		WwBuffer titleOnly = new WwBuffer();
 		titleOnly.WriteString("Proteus");
 		titleOnly.WriteShort(4);
-		Postcard title = new Postcard(SaveCard("worldb-title.png", titleOnly));
+		Postcard title = new Postcard(SaveCard(Path.Combine(Path.GetTempPath(), "worldb-title.png"), titleOnly));
 		title.ReadFromFile();
 		Assert.True(title.IsLoaded());
 		Assert.False(title.HasValidData());

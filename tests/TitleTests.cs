@@ -224,20 +224,8 @@ public class TitleTests : IDisposable
 	public void TheDownArrowShowsThePostcardsWhenThereAreSome()
 	{
 		// A postcard as a game saves it: the tag, the version and the world's data.
-		PostcardData data = new PostcardData();
-		data.WorldSize = 48;
-		data.WorldSeed = 4242;
-		data.MiscBuffer = new WwBuffer();
-		WwBuffer buff = new WwBuffer();
-		buff.WriteString("Proteus");
-		buff.WriteShort(4);
-		data.ToFromBuffer(true, buff);
 		Directory.CreateDirectory(Path.Combine(DataFolder, "Postcards"));
-		using (Bitmap card = new Bitmap(96, 60))
-		{
-			Steganographer.Encode(card, buff.ToArray());
-			card.Save(Path.Combine(DataFolder, "Postcards", "card.png"), ImageFormat.Png);
-		}
+		PostcardTests.SaveCard(Path.Combine(DataFolder, "Postcards", "card.png"), PostcardTests.CardData(4242));
 
 		Start();
 		Thread.Sleep(2000); // out of the black
