@@ -46,6 +46,7 @@ public class TitleTests : IDisposable
 		info.RedirectStandardError = true;
 		info.EnvironmentVariables["HOME"] = mHome;
 		info.EnvironmentVariables["SDL_AUDIODRIVER"] = "dummy";
+		info.EnvironmentVariables["PATH"] = Path.Combine(mHome, "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
 		mGame = new Process();
 		mGame.StartInfo = info;
 		mGame.OutputDataReceived += OnOutput;
@@ -221,8 +222,14 @@ public class TitleTests : IDisposable
 	}
 
 	[Fact]
-	public void TheDownArrowShowsThePostcardsWhenThereAreSome()
+	public void TheDownArrowShowsThePostcardsAndTheirFolderGoesToTheOpener()
 	{
+		// The desktop's opener, standing in to say what it was handed.
+		string opener = Path.Combine(mHome, "bin", "xdg-open");
+		Directory.CreateDirectory(Path.GetDirectoryName(opener));
+		File.WriteAllText(opener, "#!/bin/sh\necho \"$@\" > \"" + mHome + "/opened.txt\"\n");
+		Process.Start("chmod", "+x " + opener).WaitForExit();
+
 		// A postcard as a game saves it: the tag, the version and the world's data.
 		Directory.CreateDirectory(Path.Combine(DataFolder, "Postcards"));
 		PostcardTests.SaveCard(Path.Combine(DataFolder, "Postcards", "card.png"), PostcardTests.CardData(4242));
@@ -237,6 +244,9 @@ public class TitleTests : IDisposable
 		// The horizon has gone up past the top: the ground, with the postcards on it, fills the screen.
 		using (Bitmap shot = Screenshot())
 			Assert.Equal(shot.GetPixel(20, 500), shot.GetPixel(20, 20));
+		Click(100, 588); // "Go to postcard folder..."
+		Thread.Sleep(1000);
+		Assert.Equal(Path.Combine(DataFolder, "Postcards"), File.ReadAllText(Path.Combine(mHome, "opened.txt")).Trim());
 		Key("Escape");
 		AssertQuits();
 	}
