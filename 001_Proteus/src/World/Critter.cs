@@ -294,7 +294,7 @@ namespace Proteus.World
                 0,
                 27.0f);
 
-            for (int i = tiles.Count - 1; i <= 0; ++i)
+            for (int i = tiles.Count - 1; i >= 0; --i)
             {
                 var mo = tiles[i].MajorObject;
                 if (mo != null) // never settle on a tile with a major organism
