@@ -188,7 +188,7 @@ namespace Proteus.Game
 					new RectangleF(0, curY, exw, exh),
 					BitmapFont.HorizontalJustification.Center,
 					BitmapFont.VerticalJustification.Top,
-					0.0f, white, titleScale, false);
+					0.0f, white, titleScale);
 			}
 			curY += titleSpace;
 
@@ -201,7 +201,7 @@ namespace Proteus.Game
 						new RectangleF(0, curY, exw, exh),
 						BitmapFont.HorizontalJustification.Center,
 						BitmapFont.VerticalJustification.Top,
-						0.0f, white, scale, false);
+						0.0f, white, scale);
 				}
 				curY += lineSpace;
 			}
@@ -223,7 +223,7 @@ namespace Proteus.Game
 					new RectangleF(0, curY, exw, exh),
 					BitmapFont.HorizontalJustification.Center,
 					BitmapFont.VerticalJustification.Top,
-					0.0f, white, titleScale, false);
+					0.0f, white, titleScale);
 			}
 			curY += titleSpace;
 
@@ -236,7 +236,7 @@ namespace Proteus.Game
 						new RectangleF(0, curY, exw, exh),
 						BitmapFont.HorizontalJustification.Center,
 						BitmapFont.VerticalJustification.Top,
-						0.0f, white, scale, false);
+						0.0f, white, scale);
 				}
 				curY += lineSpace;
 			}
@@ -261,7 +261,7 @@ namespace Proteus.Game
 					new RectangleF(0, curY, exw, exh),
 					BitmapFont.HorizontalJustification.Center,
 					BitmapFont.VerticalJustification.Top,
-					0.0f, white, titleScale, false);
+					0.0f, white, titleScale);
 			}
 			curY += titleSpace;
 
@@ -296,7 +296,7 @@ namespace Proteus.Game
 							new RectangleF(x, curY, availableWidth, exh),
 							BitmapFont.HorizontalJustification.Center,
 							BitmapFont.VerticalJustification.Top,
-							0.0f, white, scale, false);
+							0.0f, white, scale);
 					}
 					nameI++;
 				}
@@ -312,7 +312,7 @@ namespace Proteus.Game
 					new RectangleF(0, curY, exw, exh),
 					BitmapFont.HorizontalJustification.Center,
 					BitmapFont.VerticalJustification.Top,
-					0.0f, white, scale, false);
+					0.0f, white, scale);
 			}
 
 			curY += lineSpace;
@@ -334,7 +334,7 @@ namespace Proteus.Game
 					new RectangleF(0, curY, exw, exh),
 					BitmapFont.HorizontalJustification.Center,
 					BitmapFont.VerticalJustification.Top,
-					0.0f, white, titleScale, false);
+					0.0f, white, titleScale);
 			}
 			curY += titleSpace;
 
@@ -347,7 +347,7 @@ namespace Proteus.Game
 						new RectangleF(0, curY, exw, exh),
 						BitmapFont.HorizontalJustification.Center,
 						BitmapFont.VerticalJustification.Top,
-						0.0f, white, scale, false);
+						0.0f, white, scale);
 				}
 				curY += lineSpace;
 			}
@@ -368,7 +368,7 @@ namespace Proteus.Game
 					new RectangleF(0, curY, exw, exh),
 					BitmapFont.HorizontalJustification.Center,
 					BitmapFont.VerticalJustification.Top,
-					0.0f, white, titleScale, false);
+					0.0f, white, titleScale);
 			}
 			curY += titleSpace;
 
@@ -381,7 +381,7 @@ namespace Proteus.Game
 						new RectangleF(0, curY, exw, exh),
 						BitmapFont.HorizontalJustification.Center,
 						BitmapFont.VerticalJustification.Top,
-						0.0f, white, scale, false);
+						0.0f, white, scale);
 				}
 				curY += lineSpace;
 			}

@@ -823,9 +823,9 @@ namespace Proteus.Game
 
 			int indent = 32;
 			RectangleF creditRect = new RectangleF(margin + indent, Screen.Height - margin - 48, -1, -1);
-			font.Draw("Robin Hale", creditRect, BitmapFont.HorizontalJustification.Left, BitmapFont.VerticalJustification.Top, 0, ColorF.White, 1.0f, false);
+			font.Draw("Robin Hale", creditRect, BitmapFont.HorizontalJustification.Left, BitmapFont.VerticalJustification.Top, 0, ColorF.White, 1.0f);
 			creditRect.Y += font.LineHeight + 8;
-			font.Draw("Jules Marlow", creditRect, BitmapFont.HorizontalJustification.Left, BitmapFont.VerticalJustification.Top, 0, ColorF.White, 1.0f, false);
+			font.Draw("Jules Marlow", creditRect, BitmapFont.HorizontalJustification.Left, BitmapFont.VerticalJustification.Top, 0, ColorF.White, 1.0f);
 
 		}
 
@@ -847,7 +847,7 @@ namespace Proteus.Game
 			int xpos = (Screen.Width - ((ProteusGame)ProteusGame.ProteusInstance).FontFancy.GetStringWidth(creatingOrRecreating, textScale)) / 2;
 			int ypos = Screen.Height - margin - 40;
 			RectangleF creditRect = new RectangleF(xpos, ypos, Screen.Width, -1);
-			fancyFont.Draw(str, creditRect, BitmapFont.HorizontalJustification.Left, BitmapFont.VerticalJustification.Bottom, 0, new ColorF(1, 1, 1, 0.5f), textScale, false);
+			fancyFont.Draw(str, creditRect, BitmapFont.HorizontalJustification.Left, BitmapFont.VerticalJustification.Bottom, 0, new ColorF(1, 1, 1, 0.5f), textScale);
 		}
 
 		private void DrawTitleLetters()

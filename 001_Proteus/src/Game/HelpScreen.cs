@@ -122,21 +122,21 @@ namespace Proteus.Game
 				dstKeyboardMouse_Text,
 				BitmapFont.HorizontalJustification.Right,
 				BitmapFont.VerticalJustification.Center,
-				0.0f, fullWhite, textScale, false);
+				0.0f, fullWhite, textScale);
 
 			font.Draw(
 				mHelpTexts[1],
 				dstJoypad_Text,
 				BitmapFont.HorizontalJustification.Left,
 				BitmapFont.VerticalJustification.Center,
-				0.0f, fullWhite, textScale, false);
+				0.0f, fullWhite, textScale);
 
 			font.Draw(
 				mHelpTexts[2],
 				dstExplore_Text,
 				BitmapFont.HorizontalJustification.Right,
 				BitmapFont.VerticalJustification.Center,
-				0.0f, fullWhite, textScale, false);
+				0.0f, fullWhite, textScale);
 			
 						Batcher.Instance.Flush();
 		}

@@ -77,7 +77,7 @@ namespace Proteus.UI
             // Draws nothing for a null or empty tooltip.
             if (mUI.Tooltip != null && mUI.Tooltip != "")
             {
-                Vector2i mouse = (Vector2i)SdlDotNet.Input.Mouse.MousePosition;
+                Vector2i mouse = SdlDotNet.Input.Mouse.MousePosition;
                 ColorF col = new ColorF(Color.White);
                 int width = Game.ProteusGame.ProteusInstance.Font.GetStringWidthNoFormatting(mUI.Tooltip);
                 // The box flips to the left or above the cursor when the 20 pixel offset would

@@ -60,7 +60,7 @@ namespace Proteus.UI
 
         public void Draw(BitmapFont font, Vector2i origin, float fade)
         {
-            Vector2i mouse = (Vector2i)SdlDotNet.Input.Mouse.MousePosition - origin;
+            Vector2i mouse = SdlDotNet.Input.Mouse.MousePosition - origin;
             ColorF col;
             if (Contains(mouse))
             {
@@ -166,7 +166,7 @@ namespace Proteus.UI
         {
             mCurrentColourCycleTime += timeElapsed;
             SimpleMenuItem res = null;
-            Vector2i mouse = (Vector2i)SdlDotNet.Input.Mouse.MousePosition - origin;
+            Vector2i mouse = SdlDotNet.Input.Mouse.MousePosition - origin;
             for (int i = 0; i < mItems.Count; ++i)
             {
                 if (mItems[i].Contains(mouse))

@@ -287,7 +287,7 @@ namespace Jalromex.Drawing
 			}
 		}
 
-		public void Draw(String text, RectangleF bounds, HorizontalJustification hjustify, VerticalJustification vjustify, float z, ColorF colour, float scale, Boolean batch)
+		public void Draw(String text, RectangleF bounds, HorizontalJustification hjustify, VerticalJustification vjustify, float z, ColorF colour, float scale, Boolean batch = false)
 		{
 			// Account for the font's normal scale
 			scale *= mNormalScale;

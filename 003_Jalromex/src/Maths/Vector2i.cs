@@ -61,7 +61,7 @@ namespace Jalromex.Maths
 			return new Point(v.mX, v.mY);
 		}
 
-		public static explicit operator Vector2i(Point p)
+		public static implicit operator Vector2i(Point p)
 		{
 			return new Vector2i(p.X, p.Y);
 		}
