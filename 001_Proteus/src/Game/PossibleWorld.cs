@@ -25,7 +25,6 @@ public class PossibleWorld
 	private GameWorld mWorld;
 	private TextureHandle mSilhouette;
 	private GLSprite mSprite;
-	private int mScreenLeft, mScreenRight;
 
 	public PossibleWorld(int size, int seed, string palette)
 	{
@@ -35,12 +34,11 @@ public class PossibleWorld
 	}
 
 	/// <summary>
-	/// The span of screen the island's icon is given.
+	/// The span of screen the island's icon is given. The title draws and picks by its own
+	/// layout, so nothing here keeps it.
 	/// </summary>
 	public void SetScreenPos(int left, int right)
 	{
-		mScreenLeft = left;
-		mScreenRight = right;
 	}
 
 	/// <summary>

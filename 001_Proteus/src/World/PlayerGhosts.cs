@@ -39,17 +39,26 @@ namespace Proteus.World
 		}
 
 		/// <summary>
+		/// The carried trails, then this world's own.
+		/// </summary>
+		List<List<Vector2f>> AllGhosts()
+		{
+			List<List<Vector2f>> ghosts = new List<List<Vector2f>>(mGhosts);
+			if (mMainGhost != null)
+			{
+				ghosts.Add(mMainGhost);
+			}
+			return ghosts;
+		}
+
+		/// <summary>
 		/// A byte count of trails, then for each a byte count of points and the points.
 		/// </summary>
 		internal void ReadWritePostCardData(WwBuffer buffer, bool write)
 		{
 			if (write)
 			{
-				List<List<Vector2f>> ghosts = new List<List<Vector2f>>(mGhosts);
-				if (mMainGhost != null)
-				{
-					ghosts.Add(mMainGhost);
-				}
+				List<List<Vector2f>> ghosts = AllGhosts();
 				if (ghosts.Count > MaxGhosts)
 				{
 					ghosts.RemoveRange(0, ghosts.Count - MaxGhosts);
@@ -88,14 +97,8 @@ namespace Proteus.World
 		/// </summary>
 		public List<List<Vector2i>> GetPixelTrails()
 		{
-			List<List<Vector2f>> ghosts = new List<List<Vector2f>>(mGhosts);
-			if (mMainGhost != null)
-			{
-				ghosts.Add(mMainGhost);
-			}
-
 			List<List<Vector2i>> result = new List<List<Vector2i>>();
-			foreach (List<Vector2f> ghost in ghosts)
+			foreach (List<Vector2f> ghost in AllGhosts())
 			{
 				List<Vector2i> pixels = new List<Vector2i>();
 				for (int i = 1; i < ghost.Count; i++)
