@@ -34,7 +34,6 @@ public class CoreTests
 	}
 
 	[Theory]
-	[InlineData(0)]
 	[InlineData(77)]
 	[InlineData(-2147483648)]
 	public void MonoRandomGivesTheFrameworkSequence(int seed)

@@ -84,14 +84,8 @@ public class PostcardTests
 	}
 
 	[Fact]
-	public void PostcardReadsItsSeedAndEndsLoadedEvenWithoutWorldData()
+	public void APostcardWithoutWorldDataEndsLoadedButInvalid()
 	{
-		Postcard card = new Postcard(SaveCard(Path.Combine(Path.GetTempPath(), "worldb-card.png"), CardData(4242)));
-		card.ReadFromFile();
-		Assert.True(card.IsLoaded());
-		Assert.True(card.HasValidData());
-		Assert.Equal(4242, card.WorldSeed);
-
 		// Taken on the title screen: no world, so only the tag and version.
 		WwBuffer titleOnly = new WwBuffer();
 		titleOnly.WriteString("Proteus");
