@@ -22,7 +22,7 @@ namespace Proteus.World
 			get { return mPos; }
 		}
 
-		public PathFollower(List<MapTile> tiles, GameWorld world, float step = 1f / 16f, float wander = 0f)
+		public PathFollower(List<MapTile> tiles, GameWorld world, float step, float wander)
 		{
 			mStep = step;
 			foreach (MapTile tile in tiles)

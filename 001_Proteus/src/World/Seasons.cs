@@ -30,9 +30,6 @@ namespace Proteus.World
 
 	public enum EdSeason
 	{
-		Spring = Seasons.Spring,
 		Summer = Seasons.Summer,
-		Autumn = Seasons.Autumn,
-		Winter = Seasons.Winter,
 	}
 }
