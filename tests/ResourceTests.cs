@@ -11,15 +11,10 @@ using Xunit;
 
 /// <summary>
 /// The shipped resource tree (001_Proteus/resources) read through the classes that read it.
+/// Texture and script paths go through the game's ModLookup, so tests start TestGame.
 /// </summary>
 public class ResourceTests
 {
-	// Texture and script paths go through the game's ModLookup, from the folder that holds the resources.
-	static void NeedGame()
-	{
-		TestGame.Start();
-	}
-
 	// Colour names the code asks for by name, and the vignette palettes.
 	static readonly string[] sColourNames = {
 		"gen_tint", "atmos_sky", "atmos_fogGround", "atmos_fogSky", "cel_sun", "cel_moon", "cel_star1",
@@ -32,7 +27,7 @@ public class ResourceTests
 	[Fact]
 	public void EverySeasonsClutAnswersEveryColourName()
 	{
-		NeedGame();
+		TestGame.Start();
 		for (int season = 0; season < 4; season++)
 		{
 			ClutManager cm = new ClutManager(season, "default", -1);
@@ -51,7 +46,7 @@ public class ResourceTests
 	[Fact]
 	public void InitScriptPaintsEveryTerrainWithClutColours()
 	{
-		NeedGame();
+		TestGame.Start();
 		GameWorld world = (GameWorld)FormatterServices.GetUninitializedObject(typeof(GameWorld));
 		typeof(GameWorld).GetMethod("InitFromScript", BindingFlags.NonPublic | BindingFlags.Instance)
 			.Invoke(world, new object[] { PossibleWorld.InitScript });
@@ -109,7 +104,7 @@ public class ResourceTests
 	[Fact]
 	public void ScriptErrorEscapesWorldDatabase()
 	{
-		NeedGame();
+		TestGame.Start();
 		string bad = Path.GetTempFileName();
 		File.WriteAllText(bad, "AddItem(dbHerb(\"seaweed\"))\nerror(\"broken database\")\n");
 		// WorldDatabase looks in Resources/scripts: climb from there to the root.
@@ -135,7 +130,7 @@ public class ResourceTests
 	[InlineData("Resources/fonts/bigfancy.fnt")]
 	public void FontLoadsAndMeasures(string file)
 	{
-		NeedGame();
+		TestGame.Start();
 		BitmapFont font = new BitmapFont(file);
 		Assert.True(font.GetStringWidth("a") > 0);
 		Assert.Equal(7 * font.GetStringWidth("a"), font.GetStringWidth("Proteus"));
