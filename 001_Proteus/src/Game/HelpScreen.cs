@@ -71,13 +71,13 @@ namespace Proteus.Game
 
 			int textWidth_Others = totalWidth - hSpace * 2 - imgSize - textOffset;
 
-			// The keyboard/mouse destination is two rows wide, matching its two-cell source, but
-			// it starts only one row in from the right margin.
-			Rectangle dstKeyboardMouse = new Rectangle(totalWidth - hSpace - imgSize, vSpace, (imgSize * 2), imgSize);
+			// The keyboard/mouse destination is two rows wide, matching its two-cell source, and
+			// it starts two rows in from the right margin.
+			Rectangle dstKeyboardMouse = new Rectangle(totalWidth - hSpace - (imgSize * 2), vSpace, (imgSize * 2), imgSize);
 			Rectangle dstJoypad = new Rectangle(hSpace, vSpace + imgSize,imgSize,imgSize);
 			Rectangle dstExplore = new Rectangle(totalWidth - hSpace - imgSize, vSpace + (imgSize + imgSize), imgSize, imgSize);
 
-			Rectangle dstKeyboardMouse_Text = new Rectangle(hSpace, vSpace + textStartOffsetY, textWidth_Others, imgSize);
+			Rectangle dstKeyboardMouse_Text = new Rectangle(hSpace, vSpace + textStartOffsetY, textWidth_Others - imgSize, imgSize);
 			Rectangle dstJoypad_Text = new Rectangle(hSpace + imgSize + textOffset, vSpace + imgSize + textStartOffsetY, textWidth_Others, imgSize);
 			Rectangle dstExplore_Text = new Rectangle(hSpace, vSpace + imgSize + imgSize + textStartOffsetY, textWidth_Others, imgSize);
 
