@@ -166,7 +166,7 @@ public class PostcardRack : IDisposable
 				// Busyloop until the thread is truly running
 				do
 				{
-				} while (!mWorkerThread.IsAlive);
+				} while (!mWorkerThread.IsAlive && (mWorkerThread.ThreadState & ThreadState.Unstarted) != 0);
 			}
 			else
 			{

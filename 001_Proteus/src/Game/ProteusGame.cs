@@ -145,7 +145,7 @@ namespace Proteus.Game
             mRtWorld = world;
             mWorldGenBackgroundWorkerThread = new Thread(new ThreadStart(mRtWorld.TickGenerationUntilFinished));
             mWorldGenBackgroundWorkerThread.Start();
-            while (!mWorldGenBackgroundWorkerThread.IsAlive);
+            while (!mWorldGenBackgroundWorkerThread.IsAlive && (mWorldGenBackgroundWorkerThread.ThreadState & System.Threading.ThreadState.Unstarted) != 0);
         }
         #endregion
 

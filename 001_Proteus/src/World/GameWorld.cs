@@ -2566,7 +2566,7 @@ namespace Proteus.World
 
             // Spins until the loader thread is running, before the palette managers are built on
             // this thread.
-            while (!mAudioLoaderThread.IsAlive) { }
+            while (!mAudioLoaderThread.IsAlive && (mAudioLoaderThread.ThreadState & System.Threading.ThreadState.Unstarted) != 0) { }
 
             mClutManagers = new ClutManager[4];
             for (int i = 0; i < 4; i++)
