@@ -161,7 +161,8 @@ public class TitleTests : IDisposable
 		AssertQuits();
 		Assert.Contains("InvertY False", SettingsText);
 
-		// Settings are written back as read at start-up.
+		// Settings are written back as read at start-up, a comment line in them included.
+		File.WriteAllText(Path.Combine(DataFolder, "settings.txt"), "# mine\n" + SettingsText);
 		Start();
 		Assert.Contains("InvertY False", SettingsText);
 		Key("o");

@@ -242,20 +242,22 @@ public class Settings
 		foreach (string line in lines)
 		{
 			string[] words = line.Split(new char[]{' ','\t'},StringSplitOptions.RemoveEmptyEntries);
-			// A line holding only a comment or spaces gives an empty words array; ParseLine then
-			// throws on words[0], and LoadAndParseFile reports it and stops reading further lines.
+			// A line holding only a comment or spaces gives an empty words array, which ParseLine
+			// skips.
 			lineParserFn(words);
 		}
 	}
 
 	private void ParseLine(string[] words)
 	{
+		if (words.Length == 0)
+			return;
 		string keyTest = words[0];
 		switch (keyTest)
 		{
 			// The window rect key is not a SettingKey, so it is handled before the enum parse.
 			case mWindowRectKey:
-				WindowRectCache = ParseRect(words[1]);
+				try { WindowRectCache = ParseRect(words[1]); } catch { }
 				break;
 			default:
 				SettingKey key;
