@@ -58,9 +58,8 @@ namespace Proteus.Game
 
         internal bool IsNewerThanCurrentBuild()
         {
-            // This holds for any timestamp in the past, so it does not compare against the build
-            // time.
-            return mIsValid && DateTime.UtcNow > mTimestamp;
+            // This holds only for timestamps later than the build time.
+            return mIsValid && ProteusGame.RetrieveLinkerTimestamp() < mTimestamp;
         }
 
         internal static VersionInfo BuildFromUri(string uri)
