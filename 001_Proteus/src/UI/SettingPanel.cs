@@ -150,9 +150,9 @@ namespace Proteus.UI
 
                 // Steps from Min up to but not including Max, then adds Max itself. Min 0, Max 1,
                 // Step 0.25 gives "0","0.25","0.5","0.75","1" with the F2 format. The float sum
-                // can drift, so a step that lands just under Max also leaves a value almost equal
-                // to Max before it.
-                for (float value = mNumericSetting.Min; value < mNumericSetting.Max; value += mNumericSetting.Step)
+                // can drift, so a step whose label matches that of Max is left out in favour of
+                // Max itself.
+                for (float value = mNumericSetting.Min; value < mNumericSetting.Max && value.ToString(stepFormat) != mNumericSetting.Max.ToString(stepFormat); value += mNumericSetting.Step)
                 {
                     mItems.Add(value.ToString(stepFormat));
                 }
@@ -319,7 +319,7 @@ namespace Proteus.UI
             {
                 // Rebuilds the value from the index, not from the item text, so it stays exact
                 // even where the label is rounded.
-                mNumericSetting.Current = mNumericSetting.Min + (mNumericSetting.Step * mCurrentIndex);
+                mNumericSetting.Current = Math.Min(mNumericSetting.Max, mNumericSetting.Min + (mNumericSetting.Step * mCurrentIndex));
             }
         }
     }
