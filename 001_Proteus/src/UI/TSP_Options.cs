@@ -338,13 +338,15 @@ namespace Proteus.UI
 
         void SetPage(int newPage)
         {
+            float pos = Utils.Sigmoid(mScrollInterp);
+            if (mScrollState < 0) { pos = -pos; }
             mCurrentPage = newPage; 
             for (int xi = 0; xi < mPagesOfRows.Length; ++xi)
             {
                 for (int i = 0; i < mPagesOfRows[xi].mRows.Length; ++i)
                 {
                     Widget wid = mPagesOfRows[xi].mRows[i].mWidget;
-                    if (mCurrentPage == xi) { wid.Show(); }
+                    if (mCurrentPage == xi) { ReposWidget(wid, (int)(this.topMargin + (pos + mScrollLine + i) * settingBoxHeight)); }
                     else { wid.Hide(); }
                 }
             }
