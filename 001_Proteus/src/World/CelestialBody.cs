@@ -282,7 +282,7 @@ namespace Proteus.World
             }
             else if (mCelestialPosition.Y < -90)
             {
-                mCelestialPosition.Y = -90f + (mCelestialPosition.Y + 90);
+                mCelestialPosition.Y = -90f - (mCelestialPosition.Y + 90);
                 mCelestialPosition.X += 180;
                 this.mMotion.Y *= -1;
             }
