@@ -113,7 +113,7 @@ namespace Proteus.World
                         }
                     }
 
-                    if (mBeats != null)
+                    if (mBeats != null && !mStopped)
                     {
                         // mBeats needs one entry per frame; returned as an event id for the new
                         // frame, -1 when no frame changed.
