@@ -2096,8 +2096,10 @@ namespace Proteus.World
                 mCurrentYear++;
                 mCurrentSeason = 0;
             }
-            // The manager for the new season must already exist; the audio loader thread fills the
-            // array in order, and TickGenerationUntilFinished only waits for the starting season.
+            // If the manager for the new season is not loaded yet, this waits for the audio loader
+            // thread, which fills the array in order.
+            if (mAudioManagers[mCurrentSeason] == null)
+                mAudioLoaderThread.Join();
             mAudioManagers[mCurrentSeason].Start();
             if (mCurrentSeason == 1)
                 mAudioManagers[mCurrentSeason].SetFastVolChange();
@@ -2763,6 +2765,8 @@ namespace Proteus.World
         {
             mPlayer.DemoReset();
 
+            if (mCurrentSeason != STARTINGSEASON && mAudioManagers[mCurrentSeason] != null)
+                mAudioManagers[mCurrentSeason].BeginFade(2);
             BeginSeasons(STARTINGSEASON);
         }
 
