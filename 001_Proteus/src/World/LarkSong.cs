@@ -143,11 +143,11 @@ namespace Proteus.World
         }
 
         /// <summary>
-        /// Returns true when the song is stopped, because -1 marks no current word.
+        /// Returns true while the song plays; -1 marks no current word.
         /// </summary>
         public bool IsSinging()
         {
-            return mCurrentWordIdx == -1;
+            return mCurrentWordIdx != -1;
         }
 
         public void Start(Critter singer)
