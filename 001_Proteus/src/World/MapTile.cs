@@ -557,7 +557,7 @@ namespace Proteus.World
 
                 // worldObject is still null if the database item matched none of the types above,
                 // and a negative id means no owning town.
-                if (od.mOwningTownId >= 0)
+                if (worldObject != null && od.mOwningTownId >= 0)
                 {
                     worldObject.SetOwningTown(od.mOwningTownId);
                 }
