@@ -173,7 +173,7 @@ namespace Proteus.World
 
 		private void StartFlight(CritterState state, Critter owner)
 		{
-
+			mCurrentPerchPos = Position;
 		}
 	}
 }
