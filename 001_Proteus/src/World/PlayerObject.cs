@@ -392,6 +392,7 @@ namespace Proteus.World
             float blackoutRadius = World.WorldSize * .5f * CORNER_SQRT2 + 2;
             float blackoutRange = 5f;
             float t = Utils.Lerp(distToCentre, blackoutRadius, blackoutRadius + blackoutRange, 0f, 1f, true);
+            IncreaseEyesClosedBlackoutLevel(t);
 
             const float BLACKOUT_THRESH = 0.5f;
             return t > BLACKOUT_THRESH;
