@@ -335,6 +335,8 @@ namespace Proteus.World
                 case State.Clusters:
                 case State.GiantSphere:
                 case State.Trail:
+                    if (World.SeasonTransitionGate.CurrentHost == null)
+                        break;
                     Vector3f vecFromHost = particle.mPos - World.SeasonTransitionGate.CurrentHost.Position;
                     vecFromHost.Z = 0;
                     vecFromHost.Normalize();

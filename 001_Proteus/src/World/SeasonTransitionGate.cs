@@ -460,7 +460,8 @@ namespace Proteus.World
         public void Update(float time)
         {
             // Distance ignores height, so the gate zones are vertical cylinders.
-            mPlayerDist = (mWorld.Player.Position - mCurrentHost.Position).XY.Length;
+            if (mCurrentHost != null)
+                mPlayerDist = (mWorld.Player.Position - mCurrentHost.Position).XY.Length;
 
             // Suppress vignette darkness round players in all seasons
             var darknessSuppress = Utils.Lerp(mPlayerDist / mRingRadii[0], 1, 1.5f, 0, 1, true);
