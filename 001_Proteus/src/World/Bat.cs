@@ -75,7 +75,7 @@ namespace Proteus.World
 
         float ScoreTreeNearest(Tree candidateTree)
         {
-            return (candidateTree.Position - Position).XZ.LengthSquared;
+            return (candidateTree.Position - Position).XY.LengthSquared;
         }
 
         private void SetNestPos()

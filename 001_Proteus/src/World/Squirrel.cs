@@ -238,8 +238,8 @@ namespace Proteus.World
 
 		private float ScoreSquirrelTreeNearest(Tree candidateTree)
 		{
-			// Lower scores win. This uses X and Z while the other distance checks use X and Y.
-			return (candidateTree.Position - Position).XZ.LengthSquared;
+			// Lower scores win. This uses X and Y like the other distance checks.
+			return (candidateTree.Position - Position).XY.LengthSquared;
 		}
 
 		private void PickTreeAndTeleport(CritterState state, Critter owner)
