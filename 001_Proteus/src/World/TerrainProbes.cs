@@ -31,8 +31,8 @@ public class TerrainProbes
         mOffsets = new Vector2f[numProbes];
         for (int i = 0; i < numProbes; i++)
         {
-            // Each offset is a direction at an equal angle step, so probes are a fixed distance
-            // from the owner no matter what radius is passed in.
+            // Each offset is a unit direction at an equal angle step, scaled by the radius passed
+            // in to Test.
             mOffsets[i] = new Vector2f(Utils.TWOPI / numProbes * i);
         }
     }
@@ -44,7 +44,7 @@ public class TerrainProbes
         Vector2f vector = default(Vector2f);
         for (int i = 0; i < mOffsets.Length; i++)
         {
-            Vector2f probePos = xY + mOffsets[i];
+            Vector2f probePos = xY + mOffsets[i] * radius;
             if (IsPositionBad(probePos))
             {
                 vector -= mOffsets[i];
