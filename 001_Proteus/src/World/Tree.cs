@@ -239,7 +239,7 @@ namespace Proteus.World
 				mFoliagePositions.Add (new FoliageClump(foliageCentre + clumpPos, right, up, 1f));
 			}
 			
-			if (lowerToTrunkTop) {
+			if (lowerToTrunkTop && mPgTrunkData != null) {
 				for (int i = startCount; i < this.mFoliagePositions.Count; ++i) {
 					FoliageClump clump = mFoliagePositions[i];
 					// Needs mPgTrunkData; only clumps added by this call are clamped so they never
