@@ -540,7 +540,9 @@ namespace Tianxia.Drawing
 			{
 				if (Children[nextChild] == null)
 				{
+					int[] savedRefs = (int[])mChildRefs.Clone();
 					CreateChild(nextChild);
+					Array.Copy(savedRefs, mChildRefs, mMaxDepth);
 				}
 			}
 
