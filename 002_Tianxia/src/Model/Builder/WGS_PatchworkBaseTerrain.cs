@@ -16,6 +16,7 @@ namespace Tianxia.Model.Builder
 		SpreadingRegionSystem mHeightmapBuilderRegions;
 		List<int> mHillRegionIdsLeftToBuild;
 		int mHillRegionIdInProgress;
+		bool mHillRegionBuildInProgress;
 		WGS_PatchworkBaseTerrain.State mCurrentState;
 		WGS_PatchworkBaseTerrain.RegionStyle mRegionStyle;
 		
@@ -375,12 +376,13 @@ namespace Tianxia.Model.Builder
 				}
 			}
 			
-			// An id of 0 means no hill region is being built. A hill region whose id is 0 would
-			// therefore be dequeued and never grown.
-			if (mHillRegionIdsLeftToBuild.Count > 0 || mHillRegionIdInProgress != 0)
+			// A separate flag marks whether a hill region is being built, so any region id,
+			// including 0, is grown.
+			if (mHillRegionIdsLeftToBuild.Count > 0 || mHillRegionBuildInProgress)
 			{
-				if (mHillRegionIdInProgress == 0)
+				if (!mHillRegionBuildInProgress)
 				{
+					mHillRegionBuildInProgress = true;
 					mHillRegionIdInProgress = mHillRegionIdsLeftToBuild[0];
 					mHillRegionIdsLeftToBuild.RemoveAt(0);
 
@@ -403,6 +405,7 @@ namespace Tianxia.Model.Builder
 					MakeHeightFromIterCounts(world, heightScalar, maxReg);
 					
 					mHillRegionIdInProgress = 0;
+					mHillRegionBuildInProgress = false;
 				}
 				else
 					mHeightmapBuilderRegions.Grow(WorldBuilder.mIterationsPerFrame);
