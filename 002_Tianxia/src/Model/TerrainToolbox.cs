@@ -44,7 +44,7 @@ namespace Tianxia.Model
 
                     if (fDiff > 0)
                     {
-                        mTerrain.TerrainTile((int)x, (int)y).Height += j;
+                        mTerrain.TerrainTile(i, j).Height += fDiff;
                     }
                 }
             }
