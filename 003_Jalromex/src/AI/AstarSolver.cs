@@ -70,6 +70,22 @@ namespace Jalromex.AI
 
                 mClosedList.Add(currentWN);
 
+                bool finished = false;
+                //is it the end of the road?
+                if (mPathSpec.EndNode != null && mPathSpec.EndNode == currentWN.Node)
+                {
+                    finished = true;
+                }
+                if (mPathSpec.AstarEndCondition(currentWN.Node))
+                {
+                    finished = true;
+                }
+                if (finished)
+                {
+                    FinishProcessing(currentWN);
+                    return true;
+                }
+
                 List<NODE> neighbourNodes = mPathSpec.AstarGetNodeNeighbours(currentWN.Node);
                 foreach (NODE neighbourNode in neighbourNodes)
                 {
@@ -83,23 +99,6 @@ namespace Jalromex.AI
                             AstarWorkingNode<NODE> openWN = FindInList(mOpenList, neighbourNode); //look in open list
                             float hToHere = mPathSpec.AstarHeuristic(neighbourNode);
                             AstarWorkingNode<NODE> neighbourWN = new AstarWorkingNode<NODE>(neighbourNode, currentWN, costFromCurrentToNeighbour, hToHere);
-
-                            bool finished = false;
-                            //is it the end of the road?
-                            if (mPathSpec.EndNode != null && mPathSpec.EndNode == neighbourNode)
-                            {
-                                finished = true;
-                            }
-                            if (mPathSpec.AstarEndCondition(neighbourNode))
-                            {
-                                finished = true;
-                            }
-                            if (finished)
-                            {
-                                mClosedList.Add(neighbourWN);
-                                FinishProcessing(neighbourWN);
-                                return true;
-                            }
 
                             if (openWN == null) //is not in Open list either
                             {
