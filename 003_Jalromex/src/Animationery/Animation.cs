@@ -126,7 +126,7 @@ namespace Jalromex.Animationery
                     case AnimInitData.HandlePos.Centre:
                         frame.handle = new Vector2i(-size.Width / 2, size.Height / 2); break;
                     case AnimInitData.HandlePos.TopCentre:
-                        frame.handle = new Vector2i(0, 0); break;
+                        frame.handle = new Vector2i(-size.Width / 2, size.Height); break;
                 }
 				frame.movement = new Rectangle(0, 0, 0, 0);
 				x += size.Width;
