@@ -317,9 +317,9 @@ namespace Jalromex.Core
 			try
 			{
 				mJoy1 = new Jalromex.Input.Controller360( 0 );
-				mJoy2 = new Jalromex.Input.Controller360( 0 );
-				mJoy3 = new Jalromex.Input.Controller360( 0 );					
-				mJoy4 = new Jalromex.Input.Controller360( 0 );			
+				mJoy2 = new Jalromex.Input.Controller360( 1 );
+				mJoy3 = new Jalromex.Input.Controller360( 2 );					
+				mJoy4 = new Jalromex.Input.Controller360( 3 );			
 			}
 			catch
 			{
@@ -711,13 +711,12 @@ namespace Jalromex.Core
 
 			mKeyboard.Update();
 
-			// Only mJoy1 is checked; the other three are updated on the assumption they were
-			// created alongside it.
+			// A pad that was not found stays null and is not updated.
 			if(mJoy1!=null) {
 				mJoy1.Update();
-				mJoy2.Update();
-				mJoy3.Update();
-				mJoy4.Update();
+				if(mJoy2!=null) mJoy2.Update();
+				if(mJoy3!=null) mJoy3.Update();
+				if(mJoy4!=null) mJoy4.Update();
 			}
 
 			float seconds = args.SecondsElapsed;
