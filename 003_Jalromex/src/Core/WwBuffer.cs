@@ -134,9 +134,11 @@ namespace Jalromex.Core
         {
             byte[] byteRep = BitConverter.GetBytes(value);
             WriteEndianBytes(byteRep);
+            int savedReadIndex = mReadIndex;
             mReadIndex = mData.Count - 2; //Same as: ReadIndex = WriteIndex - 2
             
             ReadShort();
+            mReadIndex = savedReadIndex;
         }
 
         public short ReadShort()
