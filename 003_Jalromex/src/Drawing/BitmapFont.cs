@@ -351,10 +351,14 @@ namespace Jalromex.Drawing
 			// Adjust vertical position
 			if (bounds.Height > 0)
 			{
+				// Layout pass at the final scale to count the lines. The formatting state is kept as it was.
+				FormattingInfo savedFormattingInfo = new FormattingInfo(mFormattingInfo);
+				DrawProcessText(text, bounds, hjustify, lineHeight, z, scale, out penPos, out numLines, false, batch);
+				mFormattingInfo = savedFormattingInfo;
 				if (vjustify == VerticalJustification.Bottom)
 					bounds.Y += bounds.Height - ((numLines + 1) * lineHeight);
 				if (vjustify == VerticalJustification.Centre)
-					bounds.Y += ((bounds.Height / 2) - ((numLines + 1) * lineHeight)) / 2;
+					bounds.Y += (bounds.Height - ((numLines + 1) * lineHeight)) / 2;
 				if (vjustify == VerticalJustification.Justified)
 					lineHeight += (bounds.Height - ((numLines + 1) * lineHeight)) / (numLines + 1);
 			}
@@ -792,8 +796,8 @@ namespace Jalromex.Drawing
 			int numLines;
 
 			DrawProcessText(text, bounds, HorizontalJustification.Left, lineHeight, 0, scale, out cursorPosition, out numLines, false, false);
-            // numLines counts advances between lines, not the lines themselves.
-            return lineHeight * numLines;
+            // numLines counts advances between lines, so one more is added for the first line.
+            return lineHeight * (numLines + 1);
         }
 
 		/// <summary>
