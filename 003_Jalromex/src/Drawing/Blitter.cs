@@ -552,6 +552,12 @@ namespace Jalromex.Drawing
 
 				        mVertexCounter = 0;
 			        }
+			        // A blitter that switched depth writes off turns them back on, so later drawing
+			        // that never sets the mask (the depth clears and the terrain) still writes depth.
+			        if (mGlWriteToDepthBuffer == Gl.GL_FALSE)
+			        {
+			            Gl.glDepthMask(true);
+			        }
 		        }
 			}
         }
@@ -573,6 +579,12 @@ namespace Jalromex.Drawing
             else
             {
                 Gl.glDisable(Gl.GL_DEPTH_TEST);
+            }
+            // Only a blitter that writes no depth sets the mask; others leave the caller's mask
+            // as it is (the aurora turns it off around its curtains).
+            if (mGlWriteToDepthBuffer == Gl.GL_FALSE)
+            {
+                Gl.glDepthMask(false);
             }
             if (mGlAlphaTest)
             {
