@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Drawing;
+using System.Globalization;
 
 using Tao.OpenGl;
 using Tao.Sdl;
@@ -31,6 +32,7 @@ namespace Jalromex.Drawing
             // names onto it; a name with no slash or backslash makes the substring call throw.
             string path = ExtractPathFromFilename(file);
 
+            file = Game.Instance.ModLookup.fixPath(file);
             if (!File.Exists(file))
                 return false;
 
@@ -45,7 +47,6 @@ namespace Jalromex.Drawing
             Submesh curSubmesh = null;
             List<Submesh> submeshes = new List<Submesh>();
 
-            file = Game.Instance.ModLookup.fixPath(file);
             string[] lines = File.ReadAllLines(file);
             foreach (string line in lines)
             {
@@ -77,7 +78,7 @@ namespace Jalromex.Drawing
                             {
                                 // A value that fails to parse becomes 0 and the line is still
                                 // kept, so later indices keep their positions.
-                                float.TryParse(parts[i], out vert[i - 1]);
+                                float.TryParse(parts[i], NumberStyles.Float, CultureInfo.InvariantCulture, out vert[i - 1]);
                             }
                             // Z is negated to turn the OBJ right-handed coordinates into the
                             // engine's left-handed ones; for example (1, 2, 3) is stored as (1, 2,
@@ -89,7 +90,7 @@ namespace Jalromex.Drawing
                             float[] normal = new float[3];
                             for (int i = 1; i < 4; i++)
                             {
-                                float.TryParse(parts[i], out normal[i - 1]);
+                                float.TryParse(parts[i], NumberStyles.Float, CultureInfo.InvariantCulture, out normal[i - 1]);
                             }
                             // Normals get the same Z flip as positions so they stay matched to
                             // them.
@@ -102,7 +103,7 @@ namespace Jalromex.Drawing
                             // of the line; only U and V are stored.
                             for (int i = 1; i < 4 && i < parts.Length; i++)
                             {
-                                float.TryParse(parts[i], out uv[i - 1]);
+                                float.TryParse(parts[i], NumberStyles.Float, CultureInfo.InvariantCulture, out uv[i - 1]);
                             }
                             textureCoords.Add(new PointF(uv[0], uv[1]));
                         }
@@ -126,7 +127,7 @@ namespace Jalromex.Drawing
                                             f.mVerts[i - 1]--;
                                         if (Int32.TryParse(subparts[1], out f.mUVs[i - 1]))
                                             f.mUVs[i - 1]--;
-                                        if (Int32.TryParse(subparts[2], out f.mNorms[i - 1]))
+                                        if (subparts.Length >= 3 && Int32.TryParse(subparts[2], out f.mNorms[i - 1]))
                                             f.mNorms[i - 1]--;
                                     }
                                 }
@@ -281,14 +282,17 @@ namespace Jalromex.Drawing
                     // v = 0.25 is sent as 0.75.
                     Gl.glTexCoord2f(u, 1 - v);
 
+                    if (mNormals.Length > 0)
+                    {
+                        float i1 = mNormals[f.mNorms[j]].X;
+                        float i2 = mNormals[f.mNorms[j]].Y;
+                        float i3 = mNormals[f.mNorms[j]].Z;
+                        Gl.glNormal3f(i1, i2, i3);
+                    }
                     float x = mVertices[f.mVerts[j]].X;
                     float y = mVertices[f.mVerts[j]].Y;
                     float z = mVertices[f.mVerts[j]].Z;
                     Gl.glVertex3f(x, y, z);
-                    float i1 = mNormals[f.mNorms[j]].X;
-                    float i2 = mNormals[f.mNorms[j]].Y;
-                    float i3 = mNormals[f.mNorms[j]].Z;
-                    Gl.glNormal3f(x, y, z);
                 }
             }
             Gl.glEnd();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using System.Globalization;
 using Jalromex.Maths;
 using Jalromex.Core;
 using Tao.OpenGl;
@@ -60,7 +61,7 @@ namespace Jalromex.Drawing
 								for(int i = 1; i < 4; i++)
 								{
 									// A failed TryParse leaves that component at 0.
-									float.TryParse(parsed[i], out xyz[i-1]);
+									float.TryParse(parsed[i], NumberStyles.Float, CultureInfo.InvariantCulture, out xyz[i-1]);
 								}
 								// Z is negated when reading to flip handedness. Normals get the
 								// same flip.
@@ -71,7 +72,7 @@ namespace Jalromex.Drawing
 								float[] xyz = new float[3];
 								for (int i = 1; i < 4; i++)
 								{
-									float.TryParse(parsed[i], out xyz[i - 1]);
+									float.TryParse(parsed[i], NumberStyles.Float, CultureInfo.InvariantCulture, out xyz[i - 1]);
 								}
 								normals.Add(new Vector3f(xyz[0], xyz[1], -xyz[2]));
 							}
@@ -80,7 +81,7 @@ namespace Jalromex.Drawing
 								float[] xyz = new float[3];
 								for (int i = 1; i < 4; i++)
 								{
-									float.TryParse(parsed[i], out xyz[i - 1]);
+									float.TryParse(parsed[i], NumberStyles.Float, CultureInfo.InvariantCulture, out xyz[i - 1]);
 								}
 								uvs.Add(new Vector2f(xyz[0], xyz[1]));
 							}
