@@ -36,15 +36,18 @@ namespace Jalromex.Drawing
         }
 
         /// <summary>
-        /// Reads without taking the lock that LoadModel holds, and returns null for an unknown key.
+        /// Reads under the same lock that LoadModel holds, and returns null for an unknown key.
         /// </summary>
         public Model GetModel(long crc)
         {
-            Model model;
-            if (!mModels.TryGetValue(crc, out model))
-                return null;
+            lock (mModels)
+            {
+                Model model;
+                if (!mModels.TryGetValue(crc, out model))
+                    return null;
 
-            return model;
+                return model;
+            }
         }
 
         /// <summary>
