@@ -37,7 +37,7 @@ namespace Jalromex.Drawing
     }
 
     /// <summary>
-    /// Only newmtl and mapKd lines are read here. Any line containing '#' anywhere is skipped
+    /// Only newmtl and map_Kd lines are read here. Any line containing '#' anywhere is skipped
     /// entirely, not only from the '#' onward.
     /// </summary>
     public void Load(string path, string objfilename)
@@ -63,9 +63,9 @@ namespace Jalromex.Drawing
               currEntry = new MaterialEntry();
               // A repeated material name throws, because Dictionary.Add rejects duplicate keys.
               mMaterials.Add(words[1], currEntry);
-            } else if (words[0] == "mapKd")
+            } else if (words[0] == "map_Kd")
             {
-              // A mapKd line before any newmtl leaves currEntry null and throws. The texture path
+              // A map_Kd line before any newmtl leaves currEntry null and throws. The texture path
               // is the directory, then the static modifier, then the file name.
               currEntry.SetTexture(path + mTexturePathModifier + words[1]);
             }
