@@ -22,11 +22,12 @@ namespace Jalromex.Drawing.Primitives
         public GLCircle2D()
         {
             int NumSides = 12;
+            Scale = Vector2f.Unit;
             // Two extra slots hold the centre and a repeat of the first rim vertex to close the
             // fan.
             mVertices = new Vertex[NumSides + 2];
 
-            for (int i = 1; i < NumSides; i++)
+            for (int i = 1; i < NumSides + 1; i++)
             {
                 mVertices[i] = new Vertex(2);
                 float CurrAngle = (float)(i - 1) / (float)(NumSides) * (float)Math.PI * 2.0f;
@@ -38,16 +39,15 @@ namespace Jalromex.Drawing.Primitives
                         (((float)Math.Cos(CurrAngle) + 1) * 0.5f));
                 mVertices[i].Color = new ColorF(System.Drawing.Color.White);
             }
-            mVertices[0] = new Vertex();
+            mVertices[0] = new Vertex(2);
             mVertices[0].VertexPos = Vector3f.Zero;
             mVertices[0].Normal = Vector3f.Zero;
             mVertices[0].TexCoord[0] =
                 mVertices[0].TexCoord[1] =
                     Vector2f.Unit * 0.5f;
             mVertices[0].Color = new ColorF(System.Drawing.Color.White);
-            // Copies the first rim vertex into slot NumSides - 1, not the last slot, so the last
-            // two slots stay null.
-            mVertices[NumSides - 1] = mVertices[1];
+            // Copies the first rim vertex into the last slot to close the fan.
+            mVertices[NumSides + 1] = mVertices[1];
         }
 
         /// <summary>
