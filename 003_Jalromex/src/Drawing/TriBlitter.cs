@@ -392,8 +392,7 @@ namespace Jalromex.Drawing
           Gl.glDrawArrays(Gl.GL_TRIANGLES, 0, mVertexCounter);
           Gl.glDisableClientState(Gl.GL_VERTEX_ARRAY);
           Gl.glDisableClientState(Gl.GL_COLOR_ARRAY);
-          // The normal array is not disabled here, so it stays enabled after a flush that used
-          // normals.
+          Gl.glDisableClientState(Gl.GL_NORMAL_ARRAY);
           Gl.glDisableClientState(Gl.GL_TEXTURE_COORD_ARRAY);
           mVertexCounter = 0;
         }
@@ -406,6 +405,7 @@ namespace Jalromex.Drawing
             {
               Gl.glColor4f(mColours[i].r, mColours[i].g, mColours[i].b, mColours[i].a);
               Gl.glTexCoord2f(mTexCoords[i].u, mTexCoords[i].v);
+              if (mUseNormals) Gl.glNormal3f(mNormals[i].x, mNormals[i].y, mNormals[i].z);
               Gl.glVertex3f(mVerts[i].x, mVerts[i].y, mVerts[i].z);
             }
           }
@@ -414,6 +414,7 @@ namespace Jalromex.Drawing
             for (int i = 0; i < mVertexCounter; i++)
             {
               Gl.glColor4f(mColours[i].r, mColours[i].g, mColours[i].b, mColours[i].a);
+              if (mUseNormals) Gl.glNormal3f(mNormals[i].x, mNormals[i].y, mNormals[i].z);
               Gl.glVertex3f(mVerts[i].x, mVerts[i].y, mVerts[i].z);
             }
           }
