@@ -67,10 +67,10 @@ namespace Jalromex.Filing
         {
             lock (thisLock)
             {
-                filename = name;
-                // This constructor hashes the name as given, while Load hashes it lower-cased, so
-                // the two can differ for the same file.
-                crc = Jalromex.Core.CRC.GetCrc32(filename);
+                filename = Jalromex.Core.Game.Instance.ModLookup.fixPath(name);
+                // This constructor resolves and hashes the name the same way Load does, so both
+                // give the same handle for the same file.
+                crc = Jalromex.Core.CRC.GetCrc32(filename.ToLower());
             }
         }
 
