@@ -219,7 +219,7 @@ namespace Jalromex.Maths
 
             // t is the projection of the centre onto the segment as a fraction of its length; it
             // is clamped so the nearest point never leaves the segment.
-            float t = dot / normSquared;
+            float t = normSquared > 0.0f ? dot / normSquared : 0.0f;
 
             if (t < 0.0f)
             {
@@ -264,7 +264,7 @@ namespace Jalromex.Maths
             float c2 = v.DotProduct(v);
             // A projection past the squared length means the point lies beyond End, so the
             // distance is to End.
-            if (c2 < c1)
+            if (c2 <= c1)
             {
                 w = point - End;
                 return w.Length;
@@ -277,16 +277,18 @@ namespace Jalromex.Maths
 
         public Vector2f ClosestPointTo(Vector2f searchPos)
         {
-            // t is not divided by the squared length, so it is a true fraction only for
-            // unit-length segments.
-            float t = (searchPos - Start).DotProduct(End - Start);
+            // t is divided by the squared length, so it is a fraction along the segment; a
+            // zero-length segment gives Start.
+            float lengthSquared = LengthSquared;
+            float t = lengthSquared > 0.0f ? (searchPos - Start).DotProduct(End - Start) / lengthSquared : 0.0f;
             t = Math.Max(Math.Min(1.0f, t), 0.0f);
             return Vector2f.Lerp(Start, End, t);
         }
 
         public float ProportionAlongSegment(Vector2f searchPos)
         {
-            float t = (searchPos - Start).DotProduct(End - Start);
+            float lengthSquared = LengthSquared;
+            float t = lengthSquared > 0.0f ? (searchPos - Start).DotProduct(End - Start) / lengthSquared : 0.0f;
             return t;
         }
     }
