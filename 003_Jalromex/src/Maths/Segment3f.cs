@@ -51,8 +51,9 @@ namespace Jalromex.Maths
             {
                 float dx = mEnd.X - mStart.X;
                 float dy = mEnd.Y - mStart.Y;
-                // Only X and Y add to the squared length, so a segment along Z has length zero.
-                return dx * dx + dy * dy;
+                float dz = mEnd.Z - mStart.Z;
+                // X, Y and Z all add to the squared length.
+                return dx * dx + dy * dy + dz * dz;
             }
         }
 
@@ -131,8 +132,7 @@ namespace Jalromex.Maths
             float normSquared = v2.DotProduct(v2);
             float dot = v1.DotProduct(v2);
 
-            // A zero-length segment divides by zero here, giving NaN or infinity for t.
-            float t = dot / normSquared;
+            float t = normSquared > 0.0f ? dot / normSquared : 0.0f;
 
             if (t < 0.0f)
             {
@@ -183,7 +183,7 @@ namespace Jalromex.Maths
             float c2 = v.DotProduct(v);
             // Past End when the projection exceeds the squared length; between the ends the
             // perpendicular foot is used.
-            if (c2 < c1)
+            if (c2 <= c1)
             {
                 w = point - End;
                 return w.Length;
@@ -196,16 +196,20 @@ namespace Jalromex.Maths
 
         public Vector3f ClosestPointTo(Vector3f searchPos)
         {
-            // The projection is unnormalised; only on unit-length segments is it the fraction
-            // along the segment.
+            // The projection is divided by the squared length to give the fraction along the
+            // segment.
             float t = (searchPos - Start).DotProduct(End - Start);
+            float lengthSquared = LengthSquared;
+            if (lengthSquared > 0.0f)
+                t /= lengthSquared;
             t = Math.Max(Math.Min(1.0f, t), 0.0f);
             return Vector3f.Lerp(Start, End, t);
         }
 
         public float ProportionAlongSegment(Vector3f searchPos)
         {
-            float t = (searchPos - Start).DotProduct(End - Start);
+            float lengthSquared = LengthSquared;
+            float t = lengthSquared > 0.0f ? (searchPos - Start).DotProduct(End - Start) / lengthSquared : 0.0f;
             return t;
         }
     }
