@@ -59,12 +59,18 @@ namespace Jalromex.UI
         /// </summary>
         public int StartY
         {
-            // Maps the handle offset to a data offset. For example, with a 168-pixel track, a
-            // handle at 42 gives 25%, and 25% of DataHeight 400 plus 10 gives 102.
+            // Maps the handle offset to a data offset. For example, with a 168-pixel track and an
+            // 84-pixel handle, a handle at 42 gives 50%, and 50% of DataHeight 400 plus 10 minus
+            // visible height 200 gives 105.
             get
             {
-                float percent = (float)this.mYPos / (float)ScrollBarRegionHeight;
-                float maxDataVisible = this.DataHeight + 10;
+                int travel = this.ScrollBarRegionHeight - this.mScrollButtonSize;
+                if (travel <= 0)
+                {
+                    return 0;
+                }
+                float percent = (float)this.mYPos / (float)travel;
+                float maxDataVisible = this.DataHeight + 10 - this.VisibleHeight;
                 return (int)(maxDataVisible * percent);
             }
         }
