@@ -317,8 +317,8 @@ namespace Jalromex.World
             // For 16-pixel tiles a world rectangle at x 10, width 30 has Left 10 and Right 40, so
             // it covers tiles 0 through 2: X 0, Width 2.
             Rectangle gridRect = new Rectangle(WorldRect.Left / Layer(layer).TileSet.TileWidth, WorldRect.Top / Layer(layer).TileSet.TileHeight, 0, 0);
-            gridRect.Width = WorldRect.Right / Layer(layer).TileSet.TileWidth - gridRect.X;
-            gridRect.Height = WorldRect.Bottom / Layer(layer).TileSet.TileHeight - gridRect.Y;
+            gridRect.Width = (WorldRect.Right - 1) / Layer(layer).TileSet.TileWidth - gridRect.X;
+            gridRect.Height = (WorldRect.Bottom - 1) / Layer(layer).TileSet.TileHeight - gridRect.Y;
 
             return gridRect;
         }
@@ -339,8 +339,10 @@ namespace Jalromex.World
         /// </summary>
         public bool IsEqualTo(LevelGrid testGrid)
         {
-            // Walks only this grid's layers and sizes; extra layers in testGrid are not compared,
-            // and a smaller testGrid makes GetTile fail.
+            // Grids with different layer counts are unequal; otherwise this grid's layer sizes are
+            // walked.
+            if (testGrid.NumLayers != mLayers.Count)
+                return false;
             for (int i = 0; i < mLayers.Count; i++)
             {
                 for (int y = 0; y < Layer(i).Height; y++)
