@@ -75,6 +75,13 @@ public class WorldJobTests
 
 		Assert.True((world.Player.Position - start).XY.Length > 3);
 		Assert.True(world.CelestialSphere.CurrentHour > hour);
+
+		// Ashore, then far out at sea: the screen goes dark and the player wakes on the island.
+		world.Player.Position = world.SeasonTransitionGate.CurrentHost.Position;
+		Run(world, 1);
+		world.Player.Position = new Vector3f(-40, -40, 0);
+		Run(world, 5);
+		Assert.NotNull(world.GetTile(world.Player.Position));
 	}
 
 	[Fact]
@@ -82,6 +89,8 @@ public class WorldJobTests
 	{
 		GameWorld world = Play(new PossibleWorld(48, 2024, "default").Pick());
 		Assert.Equal(Seasons.Spring, world.CurrentSeason);
+		// A gate whose host is not picked yet updates as well.
+		new SeasonTransitionGate(world).Update(Tick);
 		world.CelestialSphere.SetHour(20);
 		world.Player.Position = world.SeasonTransitionGate.CurrentHost.Position;
 		Run(world, 9);
