@@ -780,7 +780,7 @@ namespace Proteus.World
 			Vector3f predicted = pos + vel*timeStep;
 
 			// need to be able to migrate away from stuff at the start
-			const float kpls = 0.1f;
+			const float heightMargin = 0.1f;
 
 			// influence based on speed
 			float speed = vel.Length;
@@ -801,20 +801,20 @@ namespace Proteus.World
 				Vector3f dist = predicted - w.Position;
 				// Only obstacles whose top (plus 0.1) is above the predicted point count, so
 				// anything the critter is well above is ignored.
-				if (dist.Z < (w.Height + kpls))
+				if (dist.Z < (w.Height + heightMargin))
 				{
 					dist.Z = 0;
-					float whem2 = dist.Length;
-					if (whem2 > 0)
+					float horizontalDist = dist.Length;
+					if (horizontalDist > 0)
 					{
-                        dist /= whem2;
+                        dist /= horizontalDist;
 
                         float atDist = 0.1f; // at this distance we will gradually turn either way
-                        float pltd = 0.5f; // this is minimum dist we'll be avoiding from
+                        float minAvoidDist = 0.5f; // this is minimum dist we'll be avoiding from
                         // Repulsion is 0 when the gap beyond the obstacle radius is 0.5 or more,
                         // rises to 1 at 0.1, and is squared. Example: a gap of 0.3 gives 0.5, and
                         // squaring makes it 0.25.
-                        float rep = Utils.Lerp(whem2 - w.CollisionRadius, pltd, atDist, 0, 1, true);
+                        float rep = Utils.Lerp(horizontalDist - w.CollisionRadius, minAvoidDist, atDist, 0, 1, true);
                         rep *= rep;
 
                         avoidCollisionVector += dist * rep * speed;

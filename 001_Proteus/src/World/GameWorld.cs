@@ -705,7 +705,7 @@ namespace Proteus.World
             mGrowableTrees = mWorldDatabase.GetGrowablePlants<WDBI_Tree>(RNG);
             
             int iterations = 1;
-            //master lewp:
+            //master loop:
 
             for (int w = 0; w < iterations; w++)
             {
@@ -715,10 +715,10 @@ namespace Proteus.World
                 // tiles) spread only 5 times per round instead of 500.
                 int num_scatterings = 50;
                 int num_spreadings = WorldSize < 96 ? 5 : 500;
-                for (int lewp = 0; lewp < num_scatterings; lewp++)
+                for (int scatterRound = 0; scatterRound < num_scatterings; scatterRound++)
                 {
                     ScatterPlants();
-                    for (int spreading_lewp = 0; spreading_lewp < num_spreadings; spreading_lewp++)
+                    for (int spreadRound = 0; spreadRound < num_spreadings; spreadRound++)
                         SpreadPlants();
                 }
             }
@@ -1537,7 +1537,7 @@ namespace Proteus.World
 
             List<int> remaining = new List<int>(mGameWorldRegions.Keys);
             List<int> group = null;
-            int lewp = 1;
+            int groupId = 1;
 
             // Takes one region from the remaining list and grows its group from neighbours that
             // can group with it, until a pass adds nothing; the group is then saved and the next
@@ -1574,9 +1574,9 @@ namespace Proteus.World
                 }
                 else
                 {
-                    mGWRGroups.Add(new GameWorldRegionGroup(this, lewp, group));
+                    mGWRGroups.Add(new GameWorldRegionGroup(this, groupId, group));
                     group = null;
-                    lewp++;
+                    groupId++;
                 }
             }
         }
@@ -1669,43 +1669,42 @@ namespace Proteus.World
             }
 
             //then the dominant land, and dominant water
-            int landiest = -1;
+            int oceanId = -1;
+            int oceanCount = 0;
+            int landId = -1;
             int landCount = 0;
-            int watery = -1;
-            int waterCount = 0;
 
             foreach (int id in occurrenceCounts.Keys)
             {
                 SpreadingRegion r = srs.GetRegionFromId(id);
                 GeographicRegionData geoData = (GeographicRegionData)r.Data;
 
-                // Despite the variable names, ocean regions are counted under landiest and other
-                // terrain under watery. The non-ocean region wins whenever one is present, so a
+                // The non-ocean region wins whenever one is present, so a
                 // tile goes to ocean only if all four corners are ocean.
                 if (geoData.MyTerrain == GeographicRegionData.Terrain.Ocean)
                 {
-                    if (occurrenceCounts[id] > landCount)
+                    if (occurrenceCounts[id] > oceanCount)
                     {
-                        landCount = occurrenceCounts[id];
-                        landiest = id;
+                        oceanCount = occurrenceCounts[id];
+                        oceanId = id;
                     }
                 }
                 else
                 {
-                    if (occurrenceCounts[id] > waterCount)
+                    if (occurrenceCounts[id] > landCount)
                     {
-                        waterCount = occurrenceCounts[id];
-                        watery = id;
+                        landCount = occurrenceCounts[id];
+                        landId = id;
                     }
                 }
             }
 
             //Perfer landiness
-            if (watery > -1)
-                return watery; //return the index of the region with the most occurrences
+            if (landId > -1)
+                return landId; //return the index of the region with the most occurrences
 
-            Utils.Assert(landiest > -1);
-            return landiest;
+            Utils.Assert(oceanId > -1);
+            return oceanId;
         }
         #endregion
 
@@ -1733,10 +1732,10 @@ namespace Proteus.World
                 float h10 = SafeGetHeight(pos.X+1, pos.Y);
                 float h11 = SafeGetHeight(pos.X + 1, pos.Y + 1);
 
-                float smoothstepped_wy = Utils.Lerp(y - ry, 0, 1, h00, h01, true);
-                float smoothstepped_wy_x1 = Utils.Lerp(y - ry, 0, 1, h10, h11, true);
+                float heightAtX0 = Utils.Lerp(y - ry, 0, 1, h00, h01, true);
+                float heightAtX1 = Utils.Lerp(y - ry, 0, 1, h10, h11, true);
 
-                float lerped = Utils.Lerp(x - rx, 0, 1, smoothstepped_wy, smoothstepped_wy_x1, true);
+                float lerped = Utils.Lerp(x - rx, 0, 1, heightAtX0, heightAtX1, true);
                 return lerped;
             }
             //else
@@ -2200,12 +2199,12 @@ namespace Proteus.World
                 // A divine season skip keeps the day, hour and season progress counters, which
                 // NextSeason would otherwise reset.
                 float userT = this.SeasonTransitionGate.UserTimeInCurrentSeason;
-                float hisis = this.SeasonTransitionGate.HoursInCurrentSeason;
+                float hoursInSeason = this.SeasonTransitionGate.HoursInCurrentSeason;
                 float oldHour = this.CelestialSphere.CurrentHour;
 
                 NextSeason();
                 this.CelestialSphere.SetTime(this.CelestialSphere.CurrentDay, oldHour);
-                this.SeasonTransitionGate.HoursInCurrentSeason = hisis;
+                this.SeasonTransitionGate.HoursInCurrentSeason = hoursInSeason;
                 this.SeasonTransitionGate.UserTimeInCurrentSeason = userT;
             }
 
@@ -2273,12 +2272,12 @@ namespace Proteus.World
                 //more cloud blackout makes it move faster.
                 float coverTop = this.CloudLayer.GetCloudLayerTop() - 1; //Min 4 because player can never get higher than this yet (beyond this height it's solid cloud)
 
-                // Winter time speeds up to 7x when the player is below the cloud top and more than
-                // 4 hours from noon; both factors blend in over 0.5 height and 1 hour.
-                float pienessz = Utils.Lerp(this.Player.Position.Z, coverTop - 0.5f, coverTop, 1, 0, true);
-                float pienessh = Utils.Lerp(Math.Abs(this.CelestialSphere.CurrentHour - 12), 3, 4, 1, 0, true);
+                // Winter time speeds up to 7x when the player is below the cloud top and within 3
+                // hours of noon; both factors blend out over 0.5 height and 1 hour.
+                float belowCloudTopFactor = Utils.Lerp(this.Player.Position.Z, coverTop - 0.5f, coverTop, 1, 0, true);
+                float nearNoonFactor = Utils.Lerp(Math.Abs(this.CelestialSphere.CurrentHour - 12), 3, 4, 1, 0, true);
 
-                return (pienessh * pienessz) * 6 + 1;
+                return (nearNoonFactor * belowCloudTopFactor) * 6 + 1;
             }
             else
                 return 1;
@@ -2668,12 +2667,12 @@ namespace Proteus.World
 
         internal List<GameWorldRegion> FindRegionsWithNode(InterestNodeType targetNodeType)
         {
-            List<GameWorldRegion> byomes = new List<GameWorldRegion>();
+            List<GameWorldRegion> matchingRegions = new List<GameWorldRegion>();
             foreach (GameWorldRegion gwr in GameWorldRegions.Values)
                 if (gwr.InterestNodeType == targetNodeType)
-                    byomes.Add(gwr);
+                    matchingRegions.Add(gwr);
 
-            return byomes;
+            return matchingRegions;
         }
 
 
