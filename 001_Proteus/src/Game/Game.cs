@@ -150,8 +150,8 @@ namespace Proteus.Game
             List<string> generatedWordsFilter = new List<string>();
             for (int j = 0; j < 500; j++)
             {
-                string qq = WriteMarkov(markovGenerator, 79);
-                string[] words = qq.Split(separators);
+                string generatedText = WriteMarkov(markovGenerator, 79);
+                string[] words = generatedText.Split(separators);
                 foreach (string word in words)
                 {
                     // Keeps only capitalised words of 4 to 12 characters from the generated text.
@@ -161,36 +161,36 @@ namespace Proteus.Game
                     }
                 }
             }
-            string ffff = "";
+            string wordList = "";
             foreach (string fs in generatedWordsFilter)
             {
                 Console.WriteLine(fs);
-                ffff += fs + "\r\n";
+                wordList += fs + "\r\n";
             }
-            WinFormsClipboard.SetDataObject(ffff, true);
+            WinFormsClipboard.SetDataObject(wordList, true);
         }
 
         private static string WriteMarkov(MarkovChain<char> markovGenerator, int len)
         {
             char[] generatedChars = markovGenerator.Generate(len).ToArray();
 
-            string qq = "";
+            string text = "";
             foreach (char c in generatedChars)
             {
-                qq += c;
+                text += c;
             }
-            return qq;
+            return text;
         }
 
         private static void TrainMarkov(MarkovChain<char> markovGenerator, string filename, bool capitalisedOnly)
         {
-            string job = File.ReadAllText(filename);
+            string fileText = File.ReadAllText(filename);
 
             // Words are joined by single spaces so the chain learns word boundaries; empty pieces
             // between adjacent separators are skipped.
             char[] separators = new char[] { ' ', '\n', '\r', '\t', '*', '[', ']', '(', ')', '.', ',', '\'', ';', ':', '!', '?' };
 
-            string[] words = job.Split(separators);
+            string[] words = fileText.Split(separators);
 
             List<char> allChars = new List<char>();
             foreach (string word in words)
@@ -285,9 +285,9 @@ namespace Proteus.Game
 
                 Rectangle rct = new Rectangle(16, yStart, widthItem, SdlDotNet.Graphics.Video.Screen.Height - yStart);
 
-                ColorF arghc = mRtWorld.Towns[mRtWorld.Player.CarriedPackage].GetTint() * mRtWorld.CurrentGeneralTintColor;
+                ColorF packageTint = mRtWorld.Towns[mRtWorld.Player.CarriedPackage].GetTint() * mRtWorld.CurrentGeneralTintColor;
 
-                BlankSprite.Draw(BlankSprite.Surface.Rectangle, rct, arghc.GetColor(), false, false, 0);
+                BlankSprite.Draw(BlankSprite.Surface.Rectangle, rct, packageTint.GetColor(), false, false, 0);
             }
         }
 
@@ -308,9 +308,9 @@ namespace Proteus.Game
             BlankSprite.Draw(BlankSprite.Surface.Rectangle, SdlDotNet.Graphics.Video.Screen.Rectangle, white, false, false, 0);
 
             // eyes close:
-            float del_eff = mRtWorld.DivineAdministrator.GetEffect(DivEff.EyesCloseQuick);
+            float quick_eff = mRtWorld.DivineAdministrator.GetEffect(DivEff.EyesCloseQuick);
             float slow_eff = mRtWorld.DivineAdministrator.GetEffect(DivEff.EyesCloseSlow);
-            float ec_eff = System.Math.Max(del_eff, slow_eff);
+            float ec_eff = System.Math.Max(quick_eff, slow_eff);
             // Squaring the stronger divine eyelid effect makes it ease in: 0.5 gives 0.25.
             ec_eff = ec_eff * ec_eff;
 
@@ -330,8 +330,8 @@ namespace Proteus.Game
                 // Strip centre mapped to -1..1 across the screen; 1 - cos of that is zero at the
                 // middle and about 0.46 at the edges, so edge strips reach further and the opening
                 // is rounded.
-                float x_thing = 2f * ((rct.Left + rct.Width / 2) - SdlDotNet.Graphics.Video.Screen.Width / 2) / SdlDotNet.Graphics.Video.Screen.Width;
-                float chasm_scale = (1.0f - (float)System.Math.Cos(x_thing));
+                float stripCentreX = 2f * ((rct.Left + rct.Width / 2) - SdlDotNet.Graphics.Video.Screen.Width / 2) / SdlDotNet.Graphics.Video.Screen.Width;
+                float chasm_scale = (1.0f - (float)System.Math.Cos(stripCentreX));
                 // The curve term fades as level nears 1, so lids close flat. The random jitter of
                 // up to 16 pixels scales only with the player's own eyes-closed level.
                 rct.Height = (int)(chasm_scale * (1f - level) * max_eyelid_height + max_eyelid_height

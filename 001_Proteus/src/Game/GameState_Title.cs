@@ -100,7 +100,7 @@ namespace Proteus.Game
 
 		private int mCurrentWorld;
 		private float mScreenBrightness = 0;
-		private float mTempDummyEsrtwhileScreenBrightness = 1;
+		private float mTempDummyErstwhileScreenBrightness = 1;
 		private float mSubStateTimer;
 		private float mCurrentSkyHour;
 		private string mVersionString;
@@ -437,7 +437,7 @@ namespace Proteus.Game
 			// Makes the seed's parity follow the Wild setting: 0 forces it even, 1 forces it odd,
 			// and other values leave it as is. With Wild 0, seed 7 becomes 6. Unless extras are
 			// unlocked, Wild counts as 0.
-			int bitThree = seed % 2;
+			int seedParity = seed % 2;
 
 			int wildVal;
 			if (((ProteusGame)ProteusGame.ProteusInstance).Settings.GetBool(SettingKey.ExtrasUnlocked))
@@ -451,7 +451,7 @@ namespace Proteus.Game
 
 			if (wildVal == 0)
 			{
-				if (bitThree == 1)
+				if (seedParity == 1)
 				{
 					seed--;
 				}
@@ -459,7 +459,7 @@ namespace Proteus.Game
 			else
 			if (wildVal == 1)
 			{
-				if (bitThree == 0)
+				if (seedParity == 0)
 				{
 					seed++;
 				}
@@ -751,8 +751,8 @@ namespace Proteus.Game
 				mMouseTrail[i].Z = die;
 			}
 
-			Point spnd = Mouse.MousePositionChange;
-			if (spnd.X != 0 || spnd.Y != 0)
+			Point mouseMove = Mouse.MousePositionChange;
+			if (mouseMove.X != 0 || mouseMove.Y != 0)
 			{
 				mTimeSinceMouseMove = 0;
 			}
@@ -854,7 +854,7 @@ namespace Proteus.Game
 		{
 			for (int i = 0; i < 7; i++)
 			{
-				mTitleLetters[i].Draw(mTitleSprite, mTempDummyEsrtwhileScreenBrightness);
+				mTitleLetters[i].Draw(mTitleSprite, mTempDummyErstwhileScreenBrightness);
 			}
 		}
 
@@ -869,7 +869,7 @@ namespace Proteus.Game
 
 			for (int i = 0; i < 7; i++)
 			{
-				mTitleLetters[i].Draw(mTitleSprite, mTempDummyEsrtwhileScreenBrightness);
+				mTitleLetters[i].Draw(mTitleSprite, mTempDummyErstwhileScreenBrightness);
 			}
 		}
 
@@ -1682,11 +1682,11 @@ namespace Proteus.Game
 			// daylight palettes.
 			float starScale = (mStarCol.R / 255f) * scale * skyStarScaleFactor;
 
-			Vector2i noob = new Vector2i(Mouse.MousePosition.X, Mouse.MousePosition.Y);
+			Vector2i mousePos = new Vector2i(Mouse.MousePosition.X, Mouse.MousePosition.Y);
 
 			for (int i = 0; i < mStars.Count; i++)
 			{
-				bool twinkled = mStars[i].Update(timeDelta, noob, starScale, ySkyOffset, mBaseY, !mPostCompletionMode, false);
+				bool twinkled = mStars[i].Update(timeDelta, mousePos, starScale, ySkyOffset, mBaseY, !mPostCompletionMode, false);
 				if (twinkled)
 				{
 					// Twinkle volume follows star size, reaching full at size 5.
@@ -2047,9 +2047,9 @@ namespace Proteus.Game
 			}
 
 			StartNextDrawLayer();
-			GLSprite bugly = (Owner as ProteusGame).BlankSprite;
+			GLSprite blankSprite = (Owner as ProteusGame).BlankSprite;
 			// A black overlay whose opacity is 1 minus the brightness carries every fade.
-			bugly.Draw(bugly.Surface.Rectangle, Screen.Rectangle, Color.FromArgb((int)(255 * (1 - mScreenBrightness)), 0, 0, 0), false, false);
+			blankSprite.Draw(blankSprite.Surface.Rectangle, Screen.Rectangle, Color.FromArgb((int)(255 * (1 - mScreenBrightness)), 0, 0, 0), false, false);
 
 			Batcher.Instance.Flush();
 
@@ -2158,20 +2158,20 @@ namespace Proteus.Game
 
 			mClutManager.InvalidateColourCache();
 			ColorF sunCol = mClutManager.GetColor("cel_sun");
-			sunCol.MultiplyExceptAlpha(mTempDummyEsrtwhileScreenBrightness);
+			sunCol.MultiplyExceptAlpha(mTempDummyErstwhileScreenBrightness);
 			mSunCol = sunCol.GetColor();
 			ColorF moonCol = mClutManager.GetColor("cel_moon");
-			moonCol.MultiplyExceptAlpha(mTempDummyEsrtwhileScreenBrightness);
+			moonCol.MultiplyExceptAlpha(mTempDummyErstwhileScreenBrightness);
 			mMoonCol = moonCol.GetColor();
 			ColorF starCol = mClutManager.GetColor("cel_star1");
-			starCol.MultiplyExceptAlpha(mTempDummyEsrtwhileScreenBrightness);
+			starCol.MultiplyExceptAlpha(mTempDummyErstwhileScreenBrightness);
 			mStarCol = starCol.GetColor();
 			mSkyColF = mClutManager.GetColor("atmos_sky");
-			mSkyColF.MultiplyExceptAlpha(mTempDummyEsrtwhileScreenBrightness);
+			mSkyColF.MultiplyExceptAlpha(mTempDummyErstwhileScreenBrightness);
 			ColorF islandCol = mClutManager.GetColor("built_Tower");
 			// The island darkens by the terrain factor: halved at rest, to black at full zoom.
 			islandCol.MultiplyExceptAlpha(mTerrainDarkenFactor);
-			islandCol.MultiplyExceptAlpha(mTempDummyEsrtwhileScreenBrightness);
+			islandCol.MultiplyExceptAlpha(mTempDummyErstwhileScreenBrightness);
 			mIslandCol = islandCol.GetColor();
 		}
 

@@ -71,14 +71,14 @@ namespace Proteus.World
             
             // The new surface is sized from the root texture's width; filling it with ocean first
             // means any area the intermediate pixels don't cover reads as sea.
-            SdlDotNet.Graphics.Surface xnaSurface = GameWorld.MakeNewPowerOfTwoSurface(sourceTexture.Width);
+            SdlDotNet.Graphics.Surface terrainSurface = GameWorld.MakeNewPowerOfTwoSurface(sourceTexture.Width);
                         //final pass, take the intermediate texture and turn it into a font of lit-up colors.
 
-            xnaSurface.Lock();
-            xnaSurface.Fill(clut.GetEntry("terr_ocean").Color.GetColor());
-            xnaSurface.SetPixels(new System.Drawing.Point(0, 0), mIntermediateTexture);
-            xnaSurface.Unlock();
-            TextureHandle th = TextureLoader.Instance.MakeTextureHandleForSurface("terrainSurface"+seasonId, xnaSurface);
+            terrainSurface.Lock();
+            terrainSurface.Fill(clut.GetEntry("terr_ocean").Color.GetColor());
+            terrainSurface.SetPixels(new System.Drawing.Point(0, 0), mIntermediateTexture);
+            terrainSurface.Unlock();
+            TextureHandle th = TextureLoader.Instance.MakeTextureHandleForSurface("terrainSurface"+seasonId, terrainSurface);
 
             return th;
         }
@@ -103,8 +103,8 @@ namespace Proteus.World
             SdlDotNet.Graphics.Surface surface = new Surface(scale * pixelsPerTile, scale * pixelsPerTile,8);
             
             //got the source surface with funky formats here
-            TextureHandle scraph = TextureLoader.Instance.Load("resources/bitmaps/terrain.png");
-            SdlDotNet.Graphics.Surface ss = TextureLoader.Instance.GetTexture(scraph);
+            TextureHandle terrainHandle = TextureLoader.Instance.Load("resources/bitmaps/terrain.png");
+            SdlDotNet.Graphics.Surface ss = TextureLoader.Instance.GetTexture(terrainHandle);
 
             CentroidPainter(surface);
 
@@ -573,7 +573,7 @@ namespace Proteus.World
             //possibly flip the thing a bit
             bool flipX = mWorld.RNG.RandomBool();
             bool flipY = mWorld.RNG.RandomBool();
-            Color[,] colsss = si.mSourceSurface.GetColors(srcRect);
+            Color[,] srcColors = si.mSourceSurface.GetColors(srcRect);
             for (int i = 0; i < srcRect.Width; ++i)
             {
                 for (int j = 0; j < srcRect.Height; j++)
@@ -586,7 +586,7 @@ namespace Proteus.World
                         if (!mWorld.RNG.RandomBool(si.mSolidity))
                             continue;
                     }
-                    if (colsss[i,j].R == 255)
+                    if (srcColors[i,j].R == 255)
                     {
                         int posX = rect.X + (flipX ? srcRect.Width - 1 - i : i);
                         int posY = rect.Y + (flipY ? srcRect.Height - 1 - j : j);
@@ -688,8 +688,8 @@ namespace Proteus.World
         {
             //load up the terrrain, apply the images, produce the first season map.
             SdlDotNet.Graphics.Surface surface;
-            TextureHandle haterrain = TextureLoader.Instance.Load("resources/bitmaps/terrain.png");
-            surface = TextureLoader.Instance.GetTexture(haterrain);
+            TextureHandle terrainHandle = TextureLoader.Instance.Load("resources/bitmaps/terrain.png");
+            surface = TextureLoader.Instance.GetTexture(terrainHandle);
 
             // Buildings are painted once, before the backup, so they show in every season.
             PaintBuildingSplats(surface);
@@ -721,7 +721,7 @@ namespace Proteus.World
                 }
             }
 
-            haterrain.Unload();
+            terrainHandle.Unload();
             FreeTempStuff();
         }
 
