@@ -94,24 +94,24 @@ public class FallingLeaves
             return;
         }
         // Season 0 draws the blossom sprite; any other season draws the leaf sprite.
-        bool flag = mWorld.CurrentSeason == 0;
+        bool isSpring = mWorld.CurrentSeason == 0;
         for (int i = 0; i < mClouds.Count; i++)
         {
-            Vector3f mPos = mClouds[i].mPos;
-            Vector3f vector = World.TxRenderer.Camera.Target - World.TxRenderer.Camera.Position;
-            Vector3f vector2 = World.TxRenderer.Camera.Position - mPos;
+            Vector3f pos = mClouds[i].mPos;
+            Vector3f camDir = World.TxRenderer.Camera.Target - World.TxRenderer.Camera.Position;
+            Vector3f toCamera = World.TxRenderer.Camera.Position - pos;
             // Particles with no tree to fall from have a null colour and are skipped here, so they
             // take up a pool slot but are never drawn.
             if (mClouds[i].colour != null)
             {
                 ColorF color = mWorld.ClutManager.GetColor(mClouds[i].colour);
-                if (flag)
+                if (isSpring)
                 {
-                    DrawBillboard(mPos, color, mBlossomAnim, true, false, vector, vector2.LengthSquared);
+                    DrawBillboard(pos, color, mBlossomAnim, true, false, camDir, toCamera.LengthSquared);
                 }
                 else
                 {
-                    DrawBillboard(mPos, color, mLeafAnim, true, false, vector, vector2.LengthSquared);
+                    DrawBillboard(pos, color, mLeafAnim, true, false, camDir, toCamera.LengthSquared);
                 }
             }
         }
@@ -156,13 +156,13 @@ public class FallingLeaves
         validTrees.Clear();
         // The search square is clamped to the map edges, so near a border it covers fewer tiles
         // than the full radius.
-        int num = Math.Max(0, (int)(mCurrentBillboardCloudAreaCentre.X - mBillboardCloudAreaRadius));
-        int num2 = Math.Min(World.WorldSize - 1, (int)(mCurrentBillboardCloudAreaCentre.X + mBillboardCloudAreaRadius));
-        int num3 = Math.Max(0, (int)(mCurrentBillboardCloudAreaCentre.Y - mBillboardCloudAreaRadius));
-        int num4 = Math.Min(World.WorldSize - 1, (int)(mCurrentBillboardCloudAreaCentre.Y + mBillboardCloudAreaRadius));
-        for (int i = num; i <= num2; i++)
+        int minX = Math.Max(0, (int)(mCurrentBillboardCloudAreaCentre.X - mBillboardCloudAreaRadius));
+        int maxX = Math.Min(World.WorldSize - 1, (int)(mCurrentBillboardCloudAreaCentre.X + mBillboardCloudAreaRadius));
+        int minY = Math.Max(0, (int)(mCurrentBillboardCloudAreaCentre.Y - mBillboardCloudAreaRadius));
+        int maxY = Math.Min(World.WorldSize - 1, (int)(mCurrentBillboardCloudAreaCentre.Y + mBillboardCloudAreaRadius));
+        for (int i = minX; i <= maxX; i++)
         {
-            for (int j = num3; j <= num4; j++)
+            for (int j = minY; j <= maxY; j++)
             {
                 MapTile tile = World.GetTile(i, j);
                 if (tile == null || tile.TreeName == null)
@@ -244,23 +244,23 @@ public class FallingLeaves
 
     private void CheckAndReposition(Particle obj)
     {
-        Vector3f mPos = obj.mPos;
-        Vector3f vector = mPos - mCurrentBillboardCloudAreaCentre;
+        Vector3f pos = obj.mPos;
+        Vector3f offsetFromCentre = pos - mCurrentBillboardCloudAreaCentre;
         // This square test is separate from the circular WithinDrawRadius test. A particle can
         // respawn twice in one call when it is outside on both axes.
-        if (vector.X > mBillboardCloudAreaRadius)
+        if (offsetFromCentre.X > mBillboardCloudAreaRadius)
         {
             RespawnLeaf(obj, midfall: true);
         }
-        else if (vector.X < -mBillboardCloudAreaRadius)
+        else if (offsetFromCentre.X < -mBillboardCloudAreaRadius)
         {
             RespawnLeaf(obj, midfall: true);
         }
-        if (vector.Y > mBillboardCloudAreaRadius)
+        if (offsetFromCentre.Y > mBillboardCloudAreaRadius)
         {
             RespawnLeaf(obj, midfall: true);
         }
-        else if (vector.Y < -mBillboardCloudAreaRadius)
+        else if (offsetFromCentre.Y < -mBillboardCloudAreaRadius)
         {
             RespawnLeaf(obj, midfall: true);
         }
@@ -273,7 +273,7 @@ public class FallingLeaves
         Vector3f pos;
         if (obj.tree != null)
         {
-            float num = obj.tree.CanopyShelterHeight * 0.75f;
+            float canopyDropHeight = obj.tree.CanopyShelterHeight * 0.75f;
             // A random unit direction scaled by a random fraction of 75% of the canopy radius
             // places the spawn inside the canopy.
             pos = new Vector3f((float)(World.RNG.NextDouble() * Math.PI * 2.0));
@@ -283,11 +283,11 @@ public class FallingLeaves
             {
                 // Mid-fall respawns start at a random height so recycled particles do not appear
                 // as a visible layer at the canopy.
-                pos.Z += World.RNG.RandomInRange(0f, num);
+                pos.Z += World.RNG.RandomInRange(0f, canopyDropHeight);
             }
             else
             {
-                pos.Z += num;
+                pos.Z += canopyDropHeight;
             }
             obj.colour = obj.tree.FoliageColourName;
             obj.landed = false;
@@ -313,49 +313,49 @@ public class FallingLeaves
             camDir.Z = 0f;
         }
         camDir.Normalize();
-        Vector3f lhs = camDir.CrossProduct(Vector3f.UnitZ);
-        lhs.Normalize();
-        Vector3f rhs;
+        Vector3f right = camDir.CrossProduct(Vector3f.UnitZ);
+        right.Normalize();
+        Vector3f up;
         if (drawBBVertical)
         {
-            rhs = Vector3f.UnitZ;
+            up = Vector3f.UnitZ;
         }
         else
         {
-            rhs = lhs.CrossProduct(camDir);
+            up = right.CrossProduct(camDir);
         }
         if (flipHorizontal)
         {
-            lhs *= -1f;
+            right *= -1f;
         }
-        DrawQuad(pos, lhs, rhs, color, currentAnimation);
+        DrawQuad(pos, right, up, color, currentAnimation);
     }
 
     protected void DrawQuad(Vector3f pos, Vector3f right, Vector3f up, ColorF color, Animation currentAnimation)
     {
         currentAnimation.DrawPrepare(0, 0, currentAnimation.CurrentFrame, 1f, false, out var sourceRect, out var texRect);
         // Texture pixels map to world units at 0.01, so a 100-pixel frame gives a 1-unit quad.
-        float num = (float)sourceRect.Width * 0.01f;
-        float num2 = (float)sourceRect.Height * 0.01f;
+        float quadWidth = (float)sourceRect.Width * 0.01f;
+        float quadHeight = (float)sourceRect.Height * 0.01f;
         float left = texRect.Left;
-        float right2 = texRect.Right;
+        float texRight = texRect.Right;
         float top = texRect.Top;
         float bottom = texRect.Bottom;
         // The quad hangs from pos upward: pos is the middle of the bottom edge, and the top is
-        // num2 higher.
-        verts[0] = pos - right * (num / 2f);
-        verts[1] = pos + right * (num / 2f);
-        verts[0] += up * num2;
-        verts[1] += up * num2;
+        // quadHeight higher.
+        verts[0] = pos - right * (quadWidth / 2f);
+        verts[1] = pos + right * (quadWidth / 2f);
+        verts[0] += up * quadHeight;
+        verts[1] += up * quadHeight;
         verts[2] = verts[1];
-        verts[2] -= up * num2;
+        verts[2] -= up * quadHeight;
         verts[3] = verts[0];
-        verts[3] -= up * num2;
+        verts[3] -= up * quadHeight;
         texcoords[0].X = left;
         texcoords[0].Y = top;
-        texcoords[1].X = right2;
+        texcoords[1].X = texRight;
         texcoords[1].Y = top;
-        texcoords[2].X = right2;
+        texcoords[2].X = texRight;
         texcoords[2].Y = bottom;
         texcoords[3].X = left;
         texcoords[3].Y = bottom;

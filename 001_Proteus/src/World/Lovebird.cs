@@ -471,7 +471,7 @@ namespace Proteus.World
 		{
 			float vol = state.MakeAttenuatedVolume(1f);
 			float vertVel = BugVel.Z;
-			bool cvi = true;
+			bool pickNewFlatVariant = true;
 
 			if (vertVel > absoluteMinHeight)
 			{
@@ -486,10 +486,10 @@ namespace Proteus.World
 			else
 			{
 				// Flat
-				cvi = false;
+				pickNewFlatVariant = false;
 				this.World.AudioManager.Cue("birdworm_level" + mCurrentFlatIndex, vol * this.World.DivineAdministrator.mCacheMuteCreatures);
 			}
-			if (cvi)
+			if (pickNewFlatVariant)
 			{
 				// A new level-flight sound (1 to 3) is picked only while climbing or diving. A
 				// flat stretch keeps one variant rather than switching on every cue.

@@ -1139,7 +1139,7 @@ namespace Proteus.World
                 return;
             }
 
-            float dummy = 1f;
+            float rainVolume = 1f;
 
             // An active mute effect of 1 silences that category entirely; a partial effect lowers
             // the volume proportionally.
@@ -1335,11 +1335,11 @@ namespace Proteus.World
                 {
                     if (World.CloudLayer.Precipitation == Precipitation.Rain)
                     {
-                        World.AudioManager.Cue("rain sfx", 1f * dummy);
+                        World.AudioManager.Cue("rain sfx", 1f * rainVolume);
 
                         if (ShouldHearRainDrops())
                         {
-                            World.AudioManager.Cue("rain drops", 1f * dummy);
+                            World.AudioManager.Cue("rain drops", 1f * rainVolume);
                         }
                     }
                     else if (World.CloudLayer.Precipitation == Precipitation.Snow)
@@ -2439,17 +2439,17 @@ namespace Proteus.World
                     // samples are queued, the missing ones count as zero.
                     case Mode.Old:
                         {
-                            Vector2f xyMouski;
+                            Vector2f smoothedDelta;
                             {
                                 const float IIR = .7f;
 
                                 Vector3f xyl_new = mQueue.Count >= 1 ? mQueue[0] : Vector3f.Zero;
                                 Vector3f xyl_old = mQueue.Count >= 2 ? mQueue[1] : Vector3f.Zero;
 
-                                xyMouski = new Vector2f(xyl_old.X * IIR + xyl_new.X * (1f - IIR), xyl_old.Y * IIR + xyl_new.Y * (1f - IIR));
+                                smoothedDelta = new Vector2f(xyl_old.X * IIR + xyl_new.X * (1f - IIR), xyl_old.Y * IIR + xyl_new.Y * (1f - IIR));
                             }
                             
-                            return xyMouski;
+                            return smoothedDelta;
                         }
 
                     // Older samples are weighted less. Each sample's weight is 1 minus the
@@ -2458,7 +2458,7 @@ namespace Proteus.World
                     // weighted sum is then halved.
                     case Mode.Dralavan:
                         {
-                            Vector2f xyMouski = Vector2f.Zero;
+                            Vector2f smoothedDelta = Vector2f.Zero;
 
                             float totalMilliseconds = 0;
                             for (int i = 0; i < mQueue.Count; i++)
@@ -2468,12 +2468,12 @@ namespace Proteus.World
                                 float milliFactor = totalMilliseconds / SmoothSampleTime;
                                 Utils.Clamp(ref milliFactor, 0f, 1f);
                                 float importanceFactor = 1f - milliFactor;
-                                xyMouski += (item.XY) * importanceFactor;
+                                smoothedDelta += (item.XY) * importanceFactor;
                             }
 
-                            xyMouski *= dralavanScale;
+                            smoothedDelta *= dralavanScale;
 
-                            return xyMouski;
+                            return smoothedDelta;
                         }
                     default: return Vector2f.Zero;
                 }

@@ -39,39 +39,39 @@ public class TerrainProbes
 
     public Vector2f Test(float radius)
     {
-        int num = 0;
-        Vector2f xY = mOwner.Position.XY;
-        Vector2f vector = default(Vector2f);
+        int badCount = 0;
+        Vector2f ownerPos = mOwner.Position.XY;
+        Vector2f steer = default(Vector2f);
         for (int i = 0; i < mOffsets.Length; i++)
         {
-            Vector2f probePos = xY + mOffsets[i] * radius;
+            Vector2f probePos = ownerPos + mOffsets[i] * radius;
             if (IsPositionBad(probePos))
             {
-                vector -= mOffsets[i];
-                num++;
+                steer -= mOffsets[i];
+                badCount++;
             }
         }
         // This is the fraction of probes that failed, in 0 to 1.
-        mBadProbes = (float)num / (float)mOffsets.Length;
-        if (!vector.IsZero())
+        mBadProbes = (float)badCount / (float)mOffsets.Length;
+        if (!steer.IsZero())
         {
-            // Skip normalizing a zero vector, which happens when no probes failed or the failures
+            // Skip normalizing a zero steer, which happens when no probes failed or the failures
             // cancel out.
-            vector.Normalize();
+            steer.Normalize();
         }
-        mCurrentPosGood = !IsPositionBad(xY);
+        mCurrentPosGood = !IsPositionBad(ownerPos);
         if (mCurrentPosGood)
         {
-            mLastGoodPos = xY;
+            mLastGoodPos = ownerPos;
         }
         else
         {
             // When the owner itself is on bad ground, this pull back toward the last good spot is
             // added without normalizing, so it grows with the distance.
-            Vector2f vector2 = mLastGoodPos - xY;
-            vector += vector2;
+            Vector2f toLastGoodPos = mLastGoodPos - ownerPos;
+            steer += toLastGoodPos;
         }
-        return vector;
+        return steer;
     }
 
     private bool IsPositionBad(Vector2f probePos)
