@@ -2914,15 +2914,14 @@ namespace Proteus.World
             Vector2f playerXY = Player.Position.XY;
             Vector2i playerTile = (Vector2i)playerXY;
 
-            // Despite their names, top/bottom bound x and left/right bound y, giving a square 4
-            // tiles around the player.
-            int top = Math.Max(0, playerTile.X - radi);
-            int bottom = Math.Min(this.WorldSize - 1, playerTile.X + radi);
-            int left = Math.Max(0, playerTile.Y - radi);
-            int right = Math.Min(this.WorldSize - 1, playerTile.Y + radi);
+            // A square 4 tiles around the player.
+            int minX = Math.Max(0, playerTile.X - radi);
+            int maxX = Math.Min(this.WorldSize - 1, playerTile.X + radi);
+            int minY = Math.Max(0, playerTile.Y - radi);
+            int maxY = Math.Min(this.WorldSize - 1, playerTile.Y + radi);
 
-            for (int x = top; x <= bottom; ++x)
-                for (int y = left; y <= right; ++y)
+            for (int x = minX; x <= maxX; ++x)
+                for (int y = minY; y <= maxY; ++y)
                 {
                     MapTile mt0 = this.GetTile(x, y);
                     mt0.ApplySummerBeatPulse(playerXY, summerBeatPulse, summerBeatMod, summerBeatPulseChange);

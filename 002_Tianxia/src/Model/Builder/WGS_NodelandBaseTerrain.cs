@@ -210,22 +210,22 @@ namespace Tianxia.Model.Builder
                 // The base heightmap must be written before features, because feature heights are
                 // estimated from what is already in the map.
                 Nodeland_BaseHeightmap(world);
-                // Despite its name this list starts with every region; plains and water groups are
-                // formed too but only chasm and hill groups get a heightmap.
-                List<SpreadingRegion> nonPlainRegions = new List<SpreadingRegion>(mPatchworkRegions.Regions);
+                // This list starts with every region; plains and water groups are formed too but
+                // only chasm and hill groups get a heightmap.
+                List<SpreadingRegion> ungroupedRegions = new List<SpreadingRegion>(mPatchworkRegions.Regions);
                 // Flood-fills connected regions of equal terrain into one feature, taking each
                 // region out of the list so it joins exactly one feature.
-                while (nonPlainRegions.Count > 0)
+                while (ungroupedRegions.Count > 0)
                 {
                     List<SpreadingRegion> regInThisFeature = new List<SpreadingRegion>();
-                    regInThisFeature.Add(nonPlainRegions[0]);
-                    nonPlainRegions.RemoveAt(0);
+                    regInThisFeature.Add(ungroupedRegions[0]);
+                    ungroupedRegions.RemoveAt(0);
                     GeographicRegionData.Terrain terrainOfThisFeature = GetTerrain(regInThisFeature[0]);
                     bool keepLooking = true;
                     while (keepLooking)
                     {
-                        List<SpreadingRegion> imposters = FindNeighboursInList(regInThisFeature, nonPlainRegions, false);
-                        List< SpreadingRegion> newReg = GetSubsetMatchingTerrain(imposters, terrainOfThisFeature);
+                        List<SpreadingRegion> neighbours = FindNeighboursInList(regInThisFeature, ungroupedRegions, false);
+                        List< SpreadingRegion> newReg = GetSubsetMatchingTerrain(neighbours, terrainOfThisFeature);
                         if (newReg.Count == 0)
                         {
                             keepLooking = false;
@@ -235,7 +235,7 @@ namespace Tianxia.Model.Builder
                             regInThisFeature.AddRange(newReg);
                             for (int i = 0; i < newReg.Count; i++)
                             {
-                                nonPlainRegions.Remove(newReg[i]);
+                                ungroupedRegions.Remove(newReg[i]);
                             }
                         }
                     }
