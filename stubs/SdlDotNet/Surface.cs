@@ -12,7 +12,7 @@ namespace SdlDotNet.Graphics
 {
 	public class Surface : IDisposable
 	{
-		static readonly int P = IntPtr.Size;
+		static readonly int PtrSize = IntPtr.Size;
 
 		// every loaded image is converted to this 1x1 surface's pixel format
 		static readonly IntPtr sArgb = Create(1, 1, 32);
@@ -63,17 +63,17 @@ namespace SdlDotNet.Graphics
 
 		static IntPtr Convert(IntPtr source)
 		{
-			IntPtr s = Sdl.SDL_ConvertSurface(source, Marshal.ReadIntPtr(sArgb, P), Sdl.SDL_SWSURFACE);
+			IntPtr s = Sdl.SDL_ConvertSurface(source, Marshal.ReadIntPtr(sArgb, PtrSize), Sdl.SDL_SWSURFACE);
 			Sdl.SDL_SetAlpha(s, 0, 255);
 			return s;
 		}
 
 		public IntPtr Handle { get { return mHandle; } }
-		IntPtr Format { get { return Marshal.ReadIntPtr(mHandle, P); } }
-		public int Width { get { return Marshal.ReadInt32(mHandle, 2 * P); } }
-		public int Height { get { return Marshal.ReadInt32(mHandle, 2 * P + 4); } }
-		int Pitch { get { return (ushort)Marshal.ReadInt16(mHandle, 2 * P + 8); } }
-		public IntPtr Pixels { get { return Marshal.ReadIntPtr(mHandle, 3 * P + 8); } }
+		IntPtr Format { get { return Marshal.ReadIntPtr(mHandle, PtrSize); } }
+		public int Width { get { return Marshal.ReadInt32(mHandle, 2 * PtrSize); } }
+		public int Height { get { return Marshal.ReadInt32(mHandle, 2 * PtrSize + 4); } }
+		int Pitch { get { return (ushort)Marshal.ReadInt16(mHandle, 2 * PtrSize + 8); } }
+		public IntPtr Pixels { get { return Marshal.ReadIntPtr(mHandle, 3 * PtrSize + 8); } }
 		public Rectangle Rectangle { get { return new Rectangle(0, 0, Width, Height); } }
 
 		/// <summary>A new Bitmap holding a copy of the pixels.</summary>
