@@ -254,7 +254,7 @@ namespace Proteus.Game
 		public GameState_Title(Game game, ProteusGameStateId name)
 			: base(game, name)
 		{
-			mVersionString = ((ProteusGame)ProteusGame.ProteusInstance).GetVersionString();
+			mVersionString = ProteusGame.ProteusInstance.GetVersionString();
 
 			mNewVersionInfo = VersionInfo.BuildFromUri("http://versioncheck.example/currentversion.txt");
 		}
@@ -348,7 +348,7 @@ namespace Proteus.Game
 
 			SetSubState(SubState.WaitingBlack);
 
-			((ProteusGame)ProteusGame.ProteusInstance).Settings.ApplyFullscreenSetting();
+			ProteusGame.ProteusInstance.Settings.ApplyFullscreenSetting();
 		}
 
 		List<Star> mStars;
@@ -440,9 +440,9 @@ namespace Proteus.Game
 			int seedParity = seed % 2;
 
 			int wildVal;
-			if (((ProteusGame)ProteusGame.ProteusInstance).Settings.GetBool(SettingKey.ExtrasUnlocked))
+			if (ProteusGame.ProteusInstance.Settings.GetBool(SettingKey.ExtrasUnlocked))
 			{
-				wildVal = (int)((ProteusGame)ProteusGame.ProteusInstance).Settings.GetNumber(SettingKey.Wild);
+				wildVal = (int)ProteusGame.ProteusInstance.Settings.GetNumber(SettingKey.Wild);
 			}
 			else
 			{
@@ -476,7 +476,7 @@ namespace Proteus.Game
 		{
 			mSeeds = new List<int>();
 
-			Settings.LoadAndParseFile(((ProteusGame)ProteusGame.ProteusInstance).GameDataLocation + "/seeds.txt", new Settings.LineParserFn(this.ParseSeedFileLine));
+			Settings.LoadAndParseFile(ProteusGame.ProteusInstance.GameDataLocation + "/seeds.txt", new Settings.LineParserFn(this.ParseSeedFileLine));
 
 			return mSeeds;
 		}
@@ -662,7 +662,7 @@ namespace Proteus.Game
 			}
 			else
 			{
-				bigVal = Utils.Lerp(mouseDist, islandClickZoneRadius, (int)(170*2), 3.0f/4, 0, true);
+				bigVal = Utils.Lerp(mouseDist, islandClickZoneRadius, islandClickZoneRadius * 2, 3.0f/4, 0, true);
 			}
 
 			bool isOver = MouseOverIsland() && mSubState == SubState.Title;
@@ -818,7 +818,7 @@ namespace Proteus.Game
 		/// <param name="margin"></param>
 		private void RenderCredits(int margin)
 		{
-			BitmapFont font = ((ProteusGame)ProteusGame.ProteusInstance).Font;
+			BitmapFont font = ProteusGame.ProteusInstance.Font;
 
 
 			int indent = 32;
@@ -842,9 +842,9 @@ namespace Proteus.Game
 				str = creatingOrRecreating + mMovingDotStrings[mLoadTickerIndex];
 			}
 
-			BitmapFont fancyFont = ((ProteusGame)ProteusGame.ProteusInstance).FontFancy;
+			BitmapFont fancyFont = ProteusGame.ProteusInstance.FontFancy;
 			// Centres on the word alone, so the cycling dots don't shift the text.
-			int xpos = (Screen.Width - ((ProteusGame)ProteusGame.ProteusInstance).FontFancy.GetStringWidth(creatingOrRecreating, textScale)) / 2;
+			int xpos = (Screen.Width - ProteusGame.ProteusInstance.FontFancy.GetStringWidth(creatingOrRecreating, textScale)) / 2;
 			int ypos = Screen.Height - margin - 40;
 			RectangleF creditRect = new RectangleF(xpos, ypos, Screen.Width, -1);
 			fancyFont.Draw(str, creditRect, BitmapFont.HorizontalJustification.Left, BitmapFont.VerticalJustification.Bottom, 0, new ColorF(1, 1, 1, 0.5f), textScale);
@@ -972,11 +972,11 @@ namespace Proteus.Game
 			// leaving it, and "ok" copies the menu into settings.
 			if (mSubState == SubState.Options)
 			{
-				((ProteusGame)ProteusGame.ProteusInstance).Settings.SaveOnAnyChange = false;
+				ProteusGame.ProteusInstance.Settings.SaveOnAnyChange = false;
 			}
 			else
 			{
-				((ProteusGame)ProteusGame.ProteusInstance).Settings.SaveOnAnyChange = true;
+				ProteusGame.ProteusInstance.Settings.SaveOnAnyChange = true;
 			}
 
 			if (mSubState == SubState.Credits)
@@ -1119,7 +1119,7 @@ namespace Proteus.Game
 
 					if (mScreenBrightness <= 0)
 					{
-						((ProteusGame)ProteusGame.ProteusInstance).Settings.Save(false);
+						ProteusGame.ProteusInstance.Settings.Save(false);
 						Game.Instance.Quit();
 					}
 
@@ -1174,7 +1174,7 @@ namespace Proteus.Game
 
 						if (ProteusGame.CheatKeyJustPressed(SdlDotNet.Input.Key.F1))
 						{
-							((ProteusGame)ProteusGame.ProteusInstance).Settings.Set(SettingKey.ExtrasUnlocked, false);
+							ProteusGame.ProteusInstance.Settings.Set(SettingKey.ExtrasUnlocked, false);
 							OnWildChanged();
 						}
 
@@ -1346,7 +1346,7 @@ namespace Proteus.Game
 				{
 					if (wantsStartGen)
 					{
-						((ProteusGame)ProteusGame.ProteusInstance).JoinWorldGenThread();
+						ProteusGame.ProteusInstance.JoinWorldGenThread();
 
 						return ProteusGameStateId.RtWorld;
 					}

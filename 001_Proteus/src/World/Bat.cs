@@ -174,7 +174,7 @@ namespace Proteus.World
             // Smoothed velocity
             BugVel = BugVel * (1 - velParams.mNewVelMixFactor) + vel * velParams.mNewVelMixFactor;
 
-            float speed = ((Vector3f)BugVel).Length;
+            float speed = BugVel.Length;
             // Limit.
             if (speed > velParams.mMaxSpeed)
             {

@@ -195,8 +195,8 @@ namespace Proteus.World
             {
                 // Sideways push follows the player's right vector, and lift is the absolute tweak,
                 // so the plant always rises whichever way it leans.
-                Vector3f push = World.Player.RightVec * (float)(mTweakOut * 0.5f);
-                push.Z += (float)Math.Abs(mTweakOut);
+                Vector3f push = World.Player.RightVec * (mTweakOut * 0.5f);
+                push.Z += Math.Abs(mTweakOut);
                 // The offset is added only for this draw call and undone right after, so the tweak
                 // never moves the stored position.
                 Position += push;

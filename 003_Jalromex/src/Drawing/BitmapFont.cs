@@ -924,7 +924,7 @@ namespace Jalromex.Drawing
 			}
 
 			// Normal text
-			Draw(text, new RectangleF(position.X, position.Y, 0, 0), HorizontalJustification.Left, VerticalJustification.Top, (float)position.Z, colorf, zoom, true);
+			Draw(text, new RectangleF(position.X, position.Y, 0, 0), HorizontalJustification.Left, VerticalJustification.Top, position.Z, colorf, zoom, true);
 		}
 
 		public int GetStringWidth(String text)

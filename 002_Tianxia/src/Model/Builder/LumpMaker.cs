@@ -84,11 +84,11 @@ namespace Tianxia.Model.Builder
 						}
 						else if (mSrcRegionSys.GetRegionAtTile(testPos) != null) {
 							float iter = (float)mSrcRegionSys.GetIterCountAtTile(testPos);
-							iter = (float)Math.Min( (float)iter, (float)mMaxIter);
+							iter = Math.Min( iter, mMaxIter);
 							mTempHeightOffsets[x, y] = iter;
 						}
 						else {
-							mTempHeightOffsets[x, y] = (float)mMaxIter;
+							mTempHeightOffsets[x, y] = mMaxIter;
 						}
 					}
 				}
@@ -152,7 +152,7 @@ namespace Tianxia.Model.Builder
 					Vector2i testPos = new Vector2i(x, y);
 
 					float iterCount = (float)mSrcRegionSys.GetIterCountAtTile(testPos);
-					maxIterFound = (float)Math.Max(maxIterFound, iterCount);
+					maxIterFound = Math.Max(maxIterFound, iterCount);
 				}
 			}
 

@@ -335,7 +335,7 @@ namespace Tianxia.Model.Builder
                     return;
             }
             // Per-step height; a chasm falls 2 over 4 steps, so 0.5 per step.
-            float heightScalar = (float)(heightChange) / maxIter;
+            float heightScalar = heightChange / maxIter;
 
             CreateHeightmapOfFeature(numRamps, maxIter, heightScalar, regInThisFeature, bestRampNeighbours, fallbackRampNeighbours);            
         }
