@@ -81,7 +81,7 @@ namespace Proteus.World
 			// Full brightness within 4.5 hours of midnight, none beyond 5.5.
 			float	brightness = Utils.Lerp (night, 5.5f, 4.5f, 0f, 1f, true);
 			
-			if (World.CurrentSeason == 3 && mWorld.EndingEvent == EndingEvent.Aurora && mWorld.Player.FloatingAwayBegun())
+			if (World.CurrentSeason == Seasons.Winter && mWorld.EndingEvent == EndingEvent.Aurora && mWorld.Player.FloatingAwayBegun())
 			{
 				mAuroraBrightnessControl = 1;
 			}
@@ -95,7 +95,7 @@ namespace Proteus.World
 			
 			// Curtains keep moving when hidden from season 2 on, so they are already in motion
 			// when they fade in.
-			if (mVisible || mWorld.CurrentSeason >= 2)
+			if (mVisible || mWorld.CurrentSeason >= Seasons.Autumn)
 			{
 				for (int idx = 0; idx < mCurtains.Count; idx++)
 				{

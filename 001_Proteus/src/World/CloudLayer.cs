@@ -132,7 +132,7 @@ namespace Proteus.World
 
 			float alpha = 1;
 			
-			if(mWorld.CurrentSeason == 0)
+			if(mWorld.CurrentSeason == Seasons.Spring)
 			{
 				int npt = 30;
 				
@@ -142,7 +142,7 @@ namespace Proteus.World
 				
 				alpha = Utils.Sigmoid(alpha);
 			}
-			else if(mWorld.CurrentSeason == 2)
+			else if(mWorld.CurrentSeason == Seasons.Autumn)
 			{
 				alpha = 1 - mWorld.VignetteManager.EffectiveNighttimeFactor;
 			}
@@ -256,7 +256,7 @@ namespace Proteus.World
 					if(mAvgHeight > mWorld.WorldInitData.CloudLayerHeight * 1.5f)
 					{
 						mIntroState = IntroState.Normal;
-						SetFromSeason(mWorld.CurrentSeason, mWorld.CurrentSeason == 3);
+						SetFromSeason(mWorld.CurrentSeason, mWorld.CurrentSeason == Seasons.Winter);
 					}
 					
 					break;
@@ -739,7 +739,7 @@ namespace Proteus.World
 			
 			switch(season)
 			{
-				case 1: //spring
+				case Seasons.Summer:
 					
 					Stratus = false;
 					Cirrus = true;
@@ -747,7 +747,7 @@ namespace Proteus.World
 					
 					break;
 					
-				case 2:
+				case Seasons.Autumn:
 					
 					Stratus = true;
 					Cirrus = false;
@@ -757,7 +757,7 @@ namespace Proteus.World
 					
 					break;
 					
-				case 0:
+				case Seasons.Spring:
 					
 					Stratus = true;
 					Cirrus = false;
@@ -767,7 +767,7 @@ namespace Proteus.World
 
 					break;
 					
-				case 3: //winter
+				case Seasons.Winter:
 					
 					Stratus = true;
 					Cirrus = false;
@@ -791,7 +791,7 @@ namespace Proteus.World
 			
 			InitObjects();
 			
-			if(season == 3)
+			if(season == Seasons.Winter)
 			{
 				if(noPrecipitationAtFirst)
 				{

@@ -114,7 +114,7 @@ namespace Proteus.World
 
 			// Only season 1 moves at full pace. Every other season halves both the swarm force and
 			// the animation speed.
-			if (World.CurrentSeason != 1)
+			if (World.CurrentSeason != Seasons.Summer)
 			{
 				swarmForce *= 0.5f;
 				AnimSpeedScale = 0.5f;
@@ -148,7 +148,7 @@ namespace Proteus.World
 
 		private bool TimeToHopCheck(CritterState state, Critter owner)
 		{
-			if (World.CurrentSeason == 1)
+			if (World.CurrentSeason == Seasons.Summer)
 			{
 				// Staggers calls across the group so they don't all fire at once. For LocalId 3 of
 				// 10 critters, hopTime = 3/10*5+5 = 6.5 s. Lower ids call sooner, within 5 to 10 s
@@ -166,7 +166,7 @@ namespace Proteus.World
 
 			// Sleep window in season 1 is after 19:00 or before 07:00. In other seasons it is
 			// after 16:30 or before 08:00.
-			if (World.CurrentSeason == 1)
+			if (World.CurrentSeason == Seasons.Summer)
 				return currentHour > 19 || currentHour < 7;
 
 			return currentHour > 16.5f || currentHour < 8;

@@ -94,7 +94,7 @@ public class FallingLeaves
             return;
         }
         // Season 0 draws the blossom sprite; any other season draws the leaf sprite.
-        bool isSpring = mWorld.CurrentSeason == 0;
+        bool isSpring = mWorld.CurrentSeason == Seasons.Spring;
         for (int i = 0; i < mClouds.Count; i++)
         {
             Vector3f pos = mClouds[i].mPos;
@@ -175,7 +175,7 @@ public class FallingLeaves
                     // Only season 2 with leaf-shedding trees or season 0 with blossom-shedding
                     // trees qualify, so in any other season the list stays empty and no particle
                     // is drawn.
-                    if ((mWorld.CurrentSeason == 2 && tree.ShedsLeaves) || (mWorld.CurrentSeason == 0 && tree.ShedsBlossom))
+                    if ((mWorld.CurrentSeason == Seasons.Autumn && tree.ShedsLeaves) || (mWorld.CurrentSeason == Seasons.Spring && tree.ShedsBlossom))
                     {
                         validTrees.Add(tree);
                     }
@@ -189,7 +189,7 @@ public class FallingLeaves
         // A random starting age in [0, lifetime) staggers deaths so the pool does not respawn all
         // at once.
         Particle particle = new Particle(World.RNG.RandomFloat() * mParticleLifetime, Vector3f.Zero);
-        if (mWorld.CurrentSeason == 0)
+        if (mWorld.CurrentSeason == Seasons.Spring)
         {
             particle.FallSpeed = mWorld.RNG.RandomInRange(0.12f, 0.14f);
         }

@@ -2100,25 +2100,25 @@ namespace Proteus.World
             if (mAudioManagers[mCurrentSeason] == null)
                 mAudioLoaderThread.Join();
             mAudioManagers[mCurrentSeason].Start();
-            if (mCurrentSeason == 1)
+            if (mCurrentSeason == Seasons.Summer)
                 mAudioManagers[mCurrentSeason].SetFastVolChange();
              
             TerrainRenderer.CurrentTextureIndex = mCurrentSeason;
 
-            mCloudLayer.SetFromSeason(mCurrentSeason, mCurrentSeason == 3);
+            mCloudLayer.SetFromSeason(mCurrentSeason, mCurrentSeason == Seasons.Winter);
             mFallingLeaves.Enabled = false;
             mSparkles.WaterMode = true;
             mGhostDust.Enabled = false;
             switch (mCurrentSeason)
             {
-                case 0:
+                case Seasons.Spring:
                     mFallingLeaves.Enabled = true;
                     break;
-                case 2:
+                case Seasons.Autumn:
                     mFallingLeaves.Enabled = true;
                     mGhostDust.Enabled = true;
                     break;
-                case 3:
+                case Seasons.Winter:
                     mSparkles.WaterMode = false;
                     break;
             }
@@ -2131,15 +2131,15 @@ namespace Proteus.World
             
             switch (mCurrentSeason)
             {
-                case 0:
-                case 1:
-                case 2:
+                case Seasons.Spring:
+                case Seasons.Summer:
+                case Seasons.Autumn:
                     mVignetteManager.Reset();
                     mCelestialSphere.SetHour(SEASONSTARTHOUR);
                     break;
 
-                case 3:
-                    mCelestialSphere.SetHour(3.5f);
+                case Seasons.Winter:
+                    mCelestialSphere.SetHour(SeasonTransitionGate.WINTER_START_TIME);
                     break;
             }
             this.CelestialSphere.OnSeasonChange();
@@ -2267,7 +2267,7 @@ namespace Proteus.World
 
         private float GetWinterDayTimeAccel()
         {
-            if (this.CurrentSeason == 3)
+            if (this.CurrentSeason == Seasons.Winter)
             {
                 //more cloud blackout makes it move faster.
                 float coverTop = this.CloudLayer.GetCloudLayerTop() - 1; //Min 4 because player can never get higher than this yet (beyond this height it's solid cloud)

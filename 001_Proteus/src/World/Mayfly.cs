@@ -90,7 +90,7 @@ namespace Proteus.World
 
 		public override void OnSeasonChange()
 		{
-			if (World.CurrentSeason == 0)
+			if (World.CurrentSeason == Seasons.Spring)
 			{
 				// Entering season 0 forces every mayfly back underground whatever it was doing,
 				// restarting the life cycle.
@@ -174,7 +174,7 @@ namespace Proteus.World
 
 		private bool HatchCheck(CritterState state, Critter owner)
 		{
-			return World.CurrentSeason == 1;
+			return World.CurrentSeason == Seasons.Summer;
 		}
 
 		private bool PeepFromGroundCheck(CritterState state, Critter owner)

@@ -1489,11 +1489,11 @@ namespace Proteus.World
 
                 // Seasonal overrides are applied last: season 3 never pulses, and season 2 always
                 // follows the vignette value whatever the timer says.
-                if (World.CurrentSeason == 3)
+                if (World.CurrentSeason == Seasons.Winter)
                 {
                     val = 0f;
                 }
-                else if (World.CurrentSeason == 2)
+                else if (World.CurrentSeason == Seasons.Autumn)
                 {
                     val = World.VignetteManager.VignetteStarPulse;
                 }
@@ -1781,7 +1781,7 @@ namespace Proteus.World
                 moveVec *= .5f;
             }
 
-            if (World.CurrentSeason == 1)
+            if (World.CurrentSeason == Seasons.Summer)
             {
                 moveVec *= 1.25f;
             }
@@ -2525,10 +2525,10 @@ namespace Proteus.World
             float seasonFactor;
             switch (World.CurrentSeason)
             {
-                case 0: seasonFactor = .5f; break;
-                case 1: seasonFactor = 1f; break;
-                case 2: seasonFactor = .3f; break;
-                case 3: default: seasonFactor = .5f; break;
+                case Seasons.Spring: seasonFactor = .5f; break;
+                case Seasons.Summer: seasonFactor = 1f; break;
+                case Seasons.Autumn: seasonFactor = .3f; break;
+                case Seasons.Winter: default: seasonFactor = .5f; break;
             }
             mSunGlare = glareFactor * seasonFactor;
             mSunGlare *= (1f - World.Fog.FogFactor);
@@ -2833,7 +2833,7 @@ namespace Proteus.World
 
             // A speed boost is halved except in season 1; a penalty applies at full strength in
             // every season.
-            if (World.CurrentSeason != 1 && speedFactor > 0f)
+            if (World.CurrentSeason != Seasons.Summer && speedFactor > 0f)
             {
                 speedFactor *= .5f;
             }

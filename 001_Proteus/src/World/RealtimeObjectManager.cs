@@ -207,7 +207,7 @@ namespace Proteus.World
         private bool CreatureDirectorEnabled(GameWorld world)
         {
             // The director only runs in season 1, even when it is toggled on by key.
-            return mCreatureDirectorEnabled && world.CurrentSeason == 1;
+            return mCreatureDirectorEnabled && world.CurrentSeason == Seasons.Summer;
         }
 
         private List<MapTile> FindTilesAtActiveEdges(GameWorld world)

@@ -394,7 +394,7 @@ namespace Proteus.World
         public void SpawnClueSparkCloud(Vector3f pos, int numToSpawn)
         {
             // No sparks during winter!!
-            if (mWorld.CurrentSeason % 4 == 3)
+            if (mWorld.CurrentSeason % 4 == Seasons.Winter)
                 return;
 
             while (numToSpawn > 0)
@@ -473,7 +473,7 @@ namespace Proteus.World
             HoursInCurrentSeason += (mWorld.CelestialSphere.ConvertToGameHours(time) * mWorld.SkyAndWeatherAcceleration);
 
             // No visible gate in winter
-            if (mWorld.CurrentSeason % 4 == 3)
+            if (mWorld.CurrentSeason % 4 == Seasons.Winter)
             {
                 DoAudioCues(time);
                 HandleNormalAccel(1);
@@ -496,7 +496,7 @@ namespace Proteus.World
                     // On a first playthrough in the first season the pull starts only at distance
                     // 0.25 along the ramp; otherwise it reaches 0.25 at the centre and jumps to
                     // full inside the inner ring.
-                    if (mWorld.CurrentSeason == 0 && mWorld.FirstPlaythrough)
+                    if (mWorld.CurrentSeason == Seasons.Spring && mWorld.FirstPlaythrough)
                         suckScalar = Utils.Lerp(distance, 0, mInnerRadius, 0, 1, true);
                     else
                     {

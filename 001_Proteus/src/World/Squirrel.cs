@@ -268,7 +268,7 @@ namespace Proteus.World
 		{
 			// In season 1 the squirrel squeaks three times and waits 2.7 seconds; otherwise it
 			// stays silent and waits 15 seconds.
-			if(World.CurrentSeason == 1)
+			if(World.CurrentSeason == Seasons.Summer)
 			{
 				mItchyFeetTimer = 2.7f;
 				mSqueaks = 3;
@@ -462,7 +462,7 @@ namespace Proteus.World
 			// A season change puts the squirrel back to sleep and lifts any grudge.
 			SetStartState(State.Sleeping);
 			mBearingGrudgeAgainstPlayer = false;
-			if(World.CurrentSeason == 1)
+			if(World.CurrentSeason == Seasons.Summer)
 			{
 				// Season 1 uses a much smaller player detection range, 1.2 against 4.2, so
 				// squirrels tolerate the player closer then.

@@ -353,7 +353,7 @@ namespace Proteus.World
 		bool ShouldDrawBareBranches() {
 			// Season 3 is treated as winter here; without a bare canopy sprite the tree always
 			// keeps foliage.
-			return (World.CurrentSeason == 3 && mInitData.LosesLeavesInWinter || World.ForceTreesToAppearBare) && 
+			return (World.CurrentSeason == Seasons.Winter && mInitData.LosesLeavesInWinter || World.ForceTreesToAppearBare) && 
 				mBareCanopyAnim != null;
 		}
 
