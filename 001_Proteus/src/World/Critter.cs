@@ -289,10 +289,10 @@ namespace Proteus.World
         {
             // make a list of all the region's tiles which are low and flat
             var tiles = region.GetFilteredTiles(
-                0.005f,
-                6.0f,
+                MapTile.WATER_LEVEL_FUZZ,
+                MapTile.SNOW_LEVEL,
                 0,
-                27.0f);
+                MapTile.CLIFF_SLOPE);
 
             for (int i = tiles.Count - 1; i >= 0; --i)
             {

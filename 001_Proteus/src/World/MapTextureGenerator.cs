@@ -300,15 +300,15 @@ namespace Proteus.World
 
                     // Steep ground above sea level is painted bare whatever its terrain; this test
                     // comes before the height bands so cliffs near the shore stay bare.
-                    if (height > 0 && slope > 27)
+                    if (height > 0 && slope > MapTile.CLIFF_SLOPE)
                     {
                         colourGrid[localPixelX, localPixelY] = mWorld.WorldInitData.GetTPD("bare").GetPaintColorName(worldPosX, worldPosY, height, slope, 0, mWorld.RNG);
                     }
-                    else if (height >= 0.005f && height < 0.15f)
+                    else if (height >= MapTile.WATER_LEVEL_FUZZ && height < MapTile.BEACH_MAX_Z)
                     {
                         colourGrid[localPixelX, localPixelY] = "terr_beach";
                     }
-                    else if (height < 0.005f)
+                    else if (height < MapTile.WATER_LEVEL_FUZZ)
                     {
                         colourGrid[localPixelX, localPixelY] = "terr_ocean";
                     }
