@@ -93,8 +93,7 @@ public class SettingNumber : Setting
 		string val = Default.ToString();
 		// "$$$" in the help text is replaced with the default value, so the file shows the
 		// recommendation.
-		string ret = Help.Replace("$$$",val);
-		return ret;
+		return Help.Replace("$$$",val);
 	}
 
 	public override void Read(string data)
@@ -156,8 +155,7 @@ public class SettingBool : Setting
 	protected override string MakeHelpString()
 	{
 		string val = Default.ToString();
-		string ret = Help.Replace("$$$",val);
-		return ret;
+		return Help.Replace("$$$",val);
 	}
 
 	public override void Read(string data)

@@ -121,8 +121,7 @@ namespace Proteus.UI
             // Value names, when present, are indexed the same as the numeric items, so they need
             // at least as many entries.
             string content = mDisplayItems != null ? mDisplayItems[itemIndex] : mItems[itemIndex];
-            string res = helpStr.Replace("$$$", content);
-            return res;
+            return helpStr.Replace("$$$", content);
         }
 
         void SetItems()

@@ -420,8 +420,7 @@ namespace Proteus.World
             float absXYLengthOnPlainCrossSec = (float)Math.Cos(radPos.Y);
             float x = (float)Math.Cos(radPos.X) * absXYLengthOnPlainCrossSec;
             float y = (float)Math.Sin(radPos.X) * absXYLengthOnPlainCrossSec;
-            Vector3f ret = new Vector3f(x, y, z);
-            return ret;
+            return new Vector3f(x, y, z);
         }
 
         public static Vector3f ConvertSphericalToCartesian(Vector2f sphericalPos, Matrix mat)

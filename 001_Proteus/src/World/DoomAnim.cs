@@ -140,8 +140,7 @@ namespace Proteus.World
                 frame.X = frame.X + Math.Max(0, mCurrentAnimFrame);
             }
 
-            Rectangle rOut = new Rectangle(frame.X * mFrameSize.X, frame.Y * mFrameSize.Y, mFrameSize.X, mFrameSize.Y);
-            return rOut;
+            return new Rectangle(frame.X * mFrameSize.X, frame.Y * mFrameSize.Y, mFrameSize.X, mFrameSize.Y);
         }
 
         internal DoomAnim Reverse()

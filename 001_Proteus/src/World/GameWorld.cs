@@ -1127,8 +1127,7 @@ namespace Proteus.World
         public static Surface MakeNewPowerOfTwoSurface(int texSize)
         {
             int size = (int)Utils.NextLargestPowerOfTwo((uint)texSize);
-            Surface surf = new Surface(size, size);
-            return surf;
+            return new Surface(size, size);
         }
 
         void CreateHeightmap()
@@ -1735,8 +1734,7 @@ namespace Proteus.World
                 float heightAtX0 = Utils.Lerp(y - ry, 0, 1, h00, h01, true);
                 float heightAtX1 = Utils.Lerp(y - ry, 0, 1, h10, h11, true);
 
-                float lerped = Utils.Lerp(x - rx, 0, 1, heightAtX0, heightAtX1, true);
-                return lerped;
+                return Utils.Lerp(x - rx, 0, 1, heightAtX0, heightAtX1, true);
             }
             //else
                 return 0f;
@@ -1845,8 +1843,7 @@ namespace Proteus.World
         {
             // Takes the absolute value so that a height step larger than 1 gives a finite z
             // instead of NaN, though such normals are no longer exact.
-            float z = (float)Math.Sqrt(Math.Abs(1d - (side * side)));
-            return z;
+            return (float)Math.Sqrt(Math.Abs(1d - (side * side)));
         }
 
         internal Vector3f GenerateTileNormal(Vector2i gridPos)
@@ -2153,8 +2150,7 @@ namespace Proteus.World
          
         int DecomposeTimeSkipFactor()
         {
-            int div = (int)(TimeSkipFactor / MaxSpeedUp);
-            return div; 
+            return (int)(TimeSkipFactor / MaxSpeedUp);
         }
 
         private void Update2(float time, bool interactive)

@@ -105,8 +105,7 @@ namespace Proteus.World
 
         protected override ColorF GetColour()
         {
-            ColorF col = new ColorF(1.0f, 1.0f, 1.0f, 1.0f);
-            return col;
+            return new ColorF(1.0f, 1.0f, 1.0f, 1.0f);
         }
 
         protected override Vector3f GenerateCloudPos(bool midfall)

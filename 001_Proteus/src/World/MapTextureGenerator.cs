@@ -727,8 +727,7 @@ namespace Proteus.World
 
         private string[,] BackupMasterTexture()
         {
-            string[,] ret = (string[,])mMasterTexture.Clone();
-            return ret;
+            return (string[,])mMasterTexture.Clone();
         }
         
     }

@@ -83,8 +83,7 @@ namespace Proteus.World
 
 		internal string GetDebugDisplayString(GameWorldRegion gameWorldRegion)
 		{
-			string ret=mStartRegion.Id+", "+Id+", "+Name+"(M="+Mission;
-			return ret;
+			return mStartRegion.Id+", "+Id+", "+Name+"(M="+Mission;
 		}
 
 		Jalromex.Core.ColorF[] mTints=new Jalromex.Core.ColorF[] {

@@ -144,8 +144,7 @@ namespace Jalromex.Core
         public short ReadShort()
         {
             byte[] intBytes = ReadEndianBytes(2);
-            short result = BitConverter.ToInt16(intBytes, 0);
-            return result;
+            return BitConverter.ToInt16(intBytes, 0);
         }
 
         public void WriteInt(int value)
