@@ -15,8 +15,7 @@ namespace Tianxia.Model.Builder
 		bool mBaseHeightMapBuildStarted;
 		SpreadingRegionSystem mHeightmapBuilderRegions;
 		List<int> mHillRegionIdsLeftToBuild;
-		int mHillRegionIdInProgress;
-		bool mHillRegionBuildInProgress;
+		int mHillRegionIdInProgress = -1;
 		WGS_PatchworkBaseTerrain.State mCurrentState;
 		WGS_PatchworkBaseTerrain.RegionStyle mRegionStyle;
 		
@@ -376,13 +375,12 @@ namespace Tianxia.Model.Builder
 				}
 			}
 			
-			// A separate flag marks whether a hill region is being built, so any region id,
-			// including 0, is grown.
-			if (mHillRegionIdsLeftToBuild.Count > 0 || mHillRegionBuildInProgress)
+			// An id of -1 means no hill region is being built, so any region id, including 0, is
+			// grown.
+			if (mHillRegionIdsLeftToBuild.Count > 0 || mHillRegionIdInProgress != -1)
 			{
-				if (!mHillRegionBuildInProgress)
+				if (mHillRegionIdInProgress == -1)
 				{
-					mHillRegionBuildInProgress = true;
 					mHillRegionIdInProgress = mHillRegionIdsLeftToBuild[0];
 					mHillRegionIdsLeftToBuild.RemoveAt(0);
 
@@ -404,8 +402,7 @@ namespace Tianxia.Model.Builder
 					float heightScalar = world.RNG.RandomInRange(0.5f, 1.5f);
 					MakeHeightFromIterCounts(world, heightScalar, maxReg);
 					
-					mHillRegionIdInProgress = 0;
-					mHillRegionBuildInProgress = false;
+					mHillRegionIdInProgress = -1;
 				}
 				else
 					mHeightmapBuilderRegions.Grow(WorldBuilder.mIterationsPerFrame);
