@@ -240,16 +240,14 @@ public class Settings
 		foreach (string line in lines)
 		{
 			string[] words = line.Split(new char[]{' ','\t'},StringSplitOptions.RemoveEmptyEntries);
-			// A line holding only a comment or spaces gives an empty words array, which ParseLine
-			// skips.
-			lineParserFn(words);
+			// A line holding only a comment or spaces gives no words and is not handed on.
+			if (words.Length > 0)
+				lineParserFn(words);
 		}
 	}
 
 	private void ParseLine(string[] words)
 	{
-		if (words.Length == 0)
-			return;
 		string keyTest = words[0];
 		switch (keyTest)
 		{
