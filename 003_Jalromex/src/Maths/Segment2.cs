@@ -277,10 +277,8 @@ namespace Jalromex.Maths
 
         public Vector2f ClosestPointTo(Vector2f searchPos)
         {
-            // t is divided by the squared length, so it is a fraction along the segment; a
-            // zero-length segment gives Start.
-            float lengthSquared = LengthSquared;
-            float t = lengthSquared > 0.0f ? (searchPos - Start).DotProduct(End - Start) / lengthSquared : 0.0f;
+            // The fraction along the segment, clamped to it; a zero-length segment gives Start.
+            float t = ProportionAlongSegment(searchPos);
             t = Math.Max(Math.Min(1.0f, t), 0.0f);
             return Vector2f.Lerp(Start, End, t);
         }

@@ -196,12 +196,8 @@ namespace Jalromex.Maths
 
         public Vector3f ClosestPointTo(Vector3f searchPos)
         {
-            // The projection is divided by the squared length to give the fraction along the
-            // segment.
-            float t = (searchPos - Start).DotProduct(End - Start);
-            float lengthSquared = LengthSquared;
-            if (lengthSquared > 0.0f)
-                t /= lengthSquared;
+            // The fraction along the segment, clamped to it; a zero-length segment gives Start.
+            float t = ProportionAlongSegment(searchPos);
             t = Math.Max(Math.Min(1.0f, t), 0.0f);
             return Vector3f.Lerp(Start, End, t);
         }
