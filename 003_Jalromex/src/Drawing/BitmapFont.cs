@@ -349,7 +349,8 @@ namespace Jalromex.Drawing
 			if (mIsPixelFont)
 				lineHeight = (int)lineHeight;
 			// Adjust vertical position
-			if (bounds.Height > 0)
+			// Top-justified text needs no line count, so it skips the extra layout pass.
+			if (bounds.Height > 0 && vjustify != VerticalJustification.Top)
 			{
 				// Layout pass at the final scale to count the lines. The formatting state is kept as it was.
 				FormattingInfo savedFormattingInfo = new FormattingInfo(mFormattingInfo);
