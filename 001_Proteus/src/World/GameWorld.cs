@@ -1678,8 +1678,8 @@ namespace Proteus.World
                 SpreadingRegion r = srs.GetRegionFromId(id);
                 GeographicRegionData geoData = (GeographicRegionData)r.Data;
 
-                // The non-ocean region wins whenever one is present, so a
-                // tile goes to ocean only if all four corners are ocean.
+                // The non-ocean region wins whenever one is present, so a tile goes to ocean only if
+                // all four corners are ocean.
                 if (geoData.MyTerrain == GeographicRegionData.Terrain.Ocean)
                 {
                     if (occurrenceCounts[id] > oceanCount)
