@@ -34,9 +34,8 @@ namespace Proteus.World
 					return litColour * Utils.Lerp(this.EffectScale, 0.0f, 2.0f, ColorF.White, mChannels[i].mColour);
 				}
 			}
-			// Entries with no matching category return the table's raw colour, not the lit colour
-			// passed in.
-			return ce.Color;
+			// Entries with no matching category keep the lit colour passed in.
+			return litColour;
 		}
 
 		public override void Update(float time, GameWorld world)
