@@ -110,9 +110,7 @@ namespace Tianxia.Model.Builder
 					delta = Math.Sqrt(delta);
 					delta *= amount;
 
-					// This multiplies rather than subtracts, so every height changes sign and is
-					// scaled by its distance; the tile at the hotspot becomes zero.
-					GetTile(x, y).Height *= -(float)delta;
+					GetTile(x, y).Height -= (float)delta;
 				}
 			}
 		}
