@@ -28,9 +28,9 @@ namespace Jalromex.Editors
 
         public override void Undo()
         {
-            // Undo puts this one stored duplicate into the grid. Redo then resizes whatever layer
-            // sits at that index.
-            this.Level.Grid.SetLayer(mLayerIndex, mCopyOfOldLayer);
+            // Undo puts a fresh duplicate into the grid, so a Redo that resizes it leaves the
+            // stored copy at the old size for the next Undo.
+            this.Level.Grid.SetLayer(mLayerIndex, mCopyOfOldLayer.Duplicate());
         }
 
         public override void Redo()
