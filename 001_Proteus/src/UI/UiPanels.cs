@@ -168,31 +168,31 @@ namespace Proteus.UI
             }
             if (anh == AnchorH.Center)
             {
-                // For centred anchors, the smaller offset loses half the panel width and the other
-                // becomes zero, so only one side's offset is kept. Equal offsets, meaning a rect
-                // already centred, are left as they are.
+                // A centred widget is placed by the difference of its two offsets, so the smaller
+                // is taken from the larger and becomes zero, and only one side's offset is kept.
+                // Equal offsets, meaning a rect already centred, are left as they are.
                 if (btn.AnchorOffsetLeft < btn.AnchorOffsetRight)
                 {
-                    btn.AnchorOffsetLeft -= (uint)(Width / 2);
-                    btn.AnchorOffsetRight = 0;
+                    btn.AnchorOffsetRight -= btn.AnchorOffsetLeft;
+                    btn.AnchorOffsetLeft = 0;
                 }
                 else if (btn.AnchorOffsetLeft > btn.AnchorOffsetRight)
                 {
-                    btn.AnchorOffsetLeft = 0;
-                    btn.AnchorOffsetRight -= (uint)(Width / 2);
+                    btn.AnchorOffsetLeft -= btn.AnchorOffsetRight;
+                    btn.AnchorOffsetRight = 0;
                 }
             }
             if (anv == AnchorV.Center)
             {
                 if (btn.AnchorOffsetTop < btn.AnchorOffsetBottom)
                 {
-                    btn.AnchorOffsetTop -= (uint)(Height / 2);
-                    btn.AnchorOffsetBottom = 0;
+                    btn.AnchorOffsetBottom -= btn.AnchorOffsetTop;
+                    btn.AnchorOffsetTop = 0;
                 }
                 else if (btn.AnchorOffsetTop > btn.AnchorOffsetBottom)
                 {
-                    btn.AnchorOffsetTop = 0;
-                    btn.AnchorOffsetBottom -= (uint)(Height / 2);
+                    btn.AnchorOffsetTop -= btn.AnchorOffsetBottom;
+                    btn.AnchorOffsetBottom = 0;
                 }
             }
             return btn;
