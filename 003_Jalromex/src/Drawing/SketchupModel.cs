@@ -42,18 +42,14 @@ namespace Jalromex.Drawing
 
 						if (parsed.Length > 0)
 						{
-							// On usemtl, the current material name is assigned to the current
-							// mesh, which is then stored and a new one started. Faces after the
-							// last usemtl are never added to submeshes.
+							// Each usemtl starts a new mesh with that material, stored at once, so the
+							// faces that follow land in it. Faces before the first usemtl belong to
+							// no stored mesh and are never drawn.
 							if (parsed[0] == "usemtl")
 							{
-								if (currentMesh != null)
-								{
-									currentMesh.mMaterialName = parsed[1];
-									submeshes.Add(currentMesh);
-								}
-
 								currentMesh = new RawMesh();
+								currentMesh.mMaterialName = parsed[1];
+								submeshes.Add(currentMesh);
 							}
 							else if ( parsed[0] == "v" )
 							{
@@ -79,7 +75,8 @@ namespace Jalromex.Drawing
 							else if (parsed[0] == "vt")
 							{
 								float[] xyz = new float[3];
-								for (int i = 1; i < 4; i++)
+								// The third texture component is optional.
+								for (int i = 1; i < 4 && i < parsed.Length; i++)
 								{
 									float.TryParse(parsed[i], NumberStyles.Float, CultureInfo.InvariantCulture, out xyz[i - 1]);
 								}
@@ -122,15 +119,17 @@ namespace Jalromex.Drawing
 					}
 				}
 
-				// Positions, normals and UVs are paired by the same index, so each of those lists
-				// must be at least as long as the vertex list.
+				// Positions, normals and UVs are paired by the same index; a vertex past the end of
+				// the normal or UV list keeps the default.
 				Vertex[] vertsForGL = new Vertex[verts.Count];
 				for (int i = 0; i < verts.Count; i++)
 				{
 				    vertsForGL[i] = new Vertex();
 				    vertsForGL[i].VertexPos = verts[i];
-					vertsForGL[i].Normal = normals[i];
-					vertsForGL[i].TexCoord[0] = uvs[i];
+					if (i < normals.Count)
+						vertsForGL[i].Normal = normals[i];
+					if (i < uvs.Count)
+						vertsForGL[i].TexCoord[0] = uvs[i];
 					vertsForGL[i].Color = new ColorF(System.Drawing.Color.White);
 				}
 
@@ -169,6 +168,7 @@ namespace Jalromex.Drawing
 				Matrix xform = rot2 * rot;
 
 				mVertices[i].VertexPos = mVertices[i].VertexPos.Transform(xform);
+				mVertices[i].Normal = mVertices[i].Normal.Transform(xform);
 			}
 		}
 	}
