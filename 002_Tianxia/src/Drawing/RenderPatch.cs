@@ -247,8 +247,8 @@ namespace Tianxia.Drawing
 		{
 			if (Parent == null)
 			{
-                // -1 marks a height not yet fetched; DrawLitTriangle skips any triangle with a
-                // negative height.
+                // -1 marks a height not yet fetched; DrawLitTriangle draws a negative height at
+                // sea level (0).
                 return -1;
 			}
 
@@ -834,12 +834,20 @@ namespace Tianxia.Drawing
 		}
         private static void DrawLitTriangle(Vector3f a, Vector3f b, Vector3f c)
 		{
-            // A negative height means unfetched data (-1), so the triangle is skipped rather than
-            // drawn.
-            if (a.Z < 0 || b.Z < 0 || c.Z < 0)
+            // A negative height is the root's unfetched corner (-1), at the map's edge in the sea,
+            // so it is drawn at sea level (0).
+			if (a.Z < 0)
             { 
-                return;
-            }
+				a.Z = 0;
+			}
+			if (b.Z < 0)
+			{
+				b.Z = 0;
+			}
+			if (c.Z < 0)
+			{
+				c.Z = 0;
+			}
             // Normal is (b-a) x (b-c); swapping the vertex order flips it.
             Vector3f first = b - a;
             Vector3f second = b - c;
@@ -848,22 +856,8 @@ namespace Tianxia.Drawing
 
             Vector3f[] positions = new Vector3f[3];
 			positions[0] = a;
-			if (a.Z < 0)
-            { 
-				a.Z = 0;
-			}
-
             positions[1] = b;
-			if (b.Z < 0)
-			{
-				b.Z = 0;
-			}
-
             positions[2] = c;
-			if (c.Z < 0)
-			{
-				c.Z = 0;
-			}
 
 			TerrainRenderer.TriBlitter.Draw(positions, normal, mCOLOR);
 		}
